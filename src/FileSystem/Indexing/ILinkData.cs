@@ -1,0 +1,13 @@
+namespace GarreLix.FileSystem.Indexing
+{
+    public interface ILinkData
+    {
+        byte[] ID { get; set; }
+        long buf_num { get; set; }
+    }
+
+    /// <summary>
+    /// Implicit values follow declared order: BasicLink 0, ResMetaLink 1, LinkHub 2.
+    /// </summary>
+    public enum LinkType { BasicLink, ResMetaLink, LinkHub }
+}
