@@ -1286,7 +1286,7 @@ namespace GarreLix.Code.Globalization
                   }
                 }
               }
-            } while (iter.NextItem(out idx));
+            } while (iter.NextItem(ref idx));
             if (!halt && l.Count > 0)
             {
               batch_msg_list = null;
@@ -1306,49 +1306,6 @@ namespace GarreLix.Code.Globalization
               l.Clear(); h.Clear();
             }
         }
-        //-------
-        private Regex _treg = new Regex("_T\\s*\\(\\s*\"|'");
-        /// <summary>
-        /// Strips a _T("...") wrapper or surrounding double quotes. For example, "  _T(\"abc\") "
-        /// becomes abc: the match ends after the opening quote, the trailing ) and spaces are
-        /// trimmed, and the last character is dropped. The wrapper is removed only when the match
-        /// begins at the first non-whitespace character.
-        /// </summary>
-        private match_str NormalizeString(string instr)
-        {
-            match_str m = new match_str();
-            Match t = _treg.Match(instr);
-            if (t.Success)
-            {
-                int i = 0;
-                char c;
-                // Counts leading whitespace so the match must start the string. instr is not empty
-                // here, because the regex succeeded on it.
-                while ((c = instr[i]) == ' ' || c == '\t' || c == '\r' || c == '\n')
-                    ++i;
-                if (t.Index == i)
-                {
-                    instr = instr.Substring(t.Index + t.Length);
-                    instr = instr.TrimEnd();
-                    m.str = instr.TrimEnd(')');
-                    m.str = m.str.TrimEnd();
-                    m.str = m.str.Substring(0, m.str.Length - 1);
-                }
-                else
-                    m.str = instr;
-            }
-            else
-            {
-                if (instr.Trim().StartsWith("\""))
-                {
-                    instr = instr.Trim();
-                    m.str = instr.Trim('"');
-                }
-                else m.str = instr;
-            }
-            return m;
-        }
-
         //-------
         public override string[] GetPages(string culture, IResEnum iter, out StoreMatchState matchState, Nullable<Boolean> textOnly = null)
         {

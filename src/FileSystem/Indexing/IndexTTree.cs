@@ -485,6 +485,11 @@ namespace GarreLix.FileSystem.Indexing
         /// </summary>
         private void Abort_Actions()
         {
+            // The deletes below queue what they remove in FreeOnCommit, and an item added since the
+            // last commit stays gone even when it was deleted again, so the re-adds are taken first.
+            List<LinkBase> deleted = new List<LinkBase>();
+            foreach (LinkBase n in this.FreeOnCommit.Keys)
+                if (!this.FreeOnAbort.ContainsKey(n)) deleted.Add(n);
             foreach (KeyValuePair<LinkBase, bool> kv in this.FreeOnAbort)
             {
                 LinkBase n = kv.Key;
@@ -505,11 +510,8 @@ namespace GarreLix.FileSystem.Indexing
                 list[pos] = n;
             }
 
-            foreach (KeyValuePair<LinkBase, bool> kv in this.FreeOnCommit)
-            {
-                LinkBase n = kv.Key;
+            foreach (LinkBase n in deleted)
                 Add(n);
-            }
         }
 
         /// <summary>

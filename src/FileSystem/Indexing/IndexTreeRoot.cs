@@ -40,6 +40,14 @@ namespace GarreLix.FileSystem.Indexing
 
         private JointFile stream = null;
 
+        public IndexTreeRoot()
+        {
+            FreeOnAbort = new Dictionary<LinkBase, bool>();
+            FreeOnCommit = new Dictionary<LinkBase, bool>();
+            RecoverOnAbort = new Dictionary<LinkBase, bool>();
+            ChangedBuffer = new Dictionary<long, bool>();
+        }
+
         internal IndexTreeNode<NodeSetProvider> EntryEntity
         {
             get
@@ -423,6 +431,11 @@ namespace GarreLix.FileSystem.Indexing
         private void Abort_Actions()//undo the effect of FreeOnAbort
         {
             KeyValuePair<LinkBase, bool> kv;
+            // The deletes below queue what they remove in FreeOnCommit, and an addition that was
+            // deleted again stays gone, so the records to add back are taken first.
+            List<LinkBase> deleted = new List<LinkBase>();
+            foreach (LinkBase link in FreeOnCommit.Keys)
+                if (!FreeOnAbort.ContainsKey(link)) deleted.Add(link);
             foreach (KeyValuePair<LinkBase, bool> pair in FreeOnAbort)
             {
                 kv = (KeyValuePair<LinkBase, bool>)pair;
@@ -442,13 +455,8 @@ namespace GarreLix.FileSystem.Indexing
                 list[index] = link;
             }
 
-            foreach (KeyValuePair<LinkBase, bool> pair in FreeOnCommit)//undo the effect of the deletes in adjustevent on trees
-            {
-                kv = (KeyValuePair<LinkBase, bool>)pair;
-                LinkBase link = kv.Key;
-                ILinkData outd = (ILinkData)link;
-                Add(outd);
-            }
+            foreach (LinkBase link in deleted)//undo the effect of the deletes in adjustevent on trees
+                Add(link);
 
         }
         

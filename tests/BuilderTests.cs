@@ -1,0 +1,37 @@
+using System;
+using System.IO;
+using System.Linq;
+using GarreLix.Code.Globalization;
+using GarreLix.Resources.Shared;
+using Xunit;
+
+namespace ResourceStorage.Tests
+{
+    public class BuilderTests
+    {
+        [Fact]
+        public void CreateAndLoadRefuseUntilAStorageTypeIsChosen()
+        {
+            UniStrResBuilder b = new UniStrResBuilder(Path.GetTempPath(), "en-US");
+            Exception e = Assert.Throws<Exception>(() => b.CreateDatabase(Path.Combine(Path.GetTempPath(), "none")));
+            Assert.Equal("The storage type is not yet specified", e.Message);
+            e = Assert.Throws<Exception>(() => b.LoadDatabase(Path.Combine(Path.GetTempPath(), "none")));
+            Assert.Equal("The storage type is not yet specified", e.Message);
+        }
+
+        [Fact]
+        public void ListStoreInfoNamesSevenStoresWithTheirExtensions()
+        {
+            UniStrResBuilder b = new UniStrResBuilder(Path.GetTempPath(), "en-US");
+            StoreInfo[] stores = b.ListStoreInfo();
+            Assert.Equal(7, stores.Length);
+            Assert.Equal(new[] { ".didxl", ".datal" }, stores.Single(s => s.StoreID == (int)ResStorageType.UniResLite).DBExtensions);
+            Assert.Equal(new[] { ".xunires" }, stores.Single(s => s.StoreID == (int)ResStorageType.Xml).DBExtensions);
+            Assert.Equal(new[] { ".resources" }, stores.Single(s => s.StoreID == (int)ResStorageType.DotNetFile).DBExtensions);
+            Assert.Equal(new[] { ".resx" }, stores.Single(s => s.StoreID == (int)ResStorageType.DotNetX).DBExtensions);
+            Assert.Equal(new[] { ".dll" }, stores.Single(s => s.StoreID == (int)ResStorageType.DotNetDll).DBExtensions);
+            Assert.Equal(new[] { ".resw" }, stores.Single(s => s.StoreID == (int)ResStorageType.WinRT).DBExtensions);
+            Assert.Empty(stores.Single(s => s.StoreID == (int)ResStorageType.RemoteSOAP).DBExtensions);
+        }
+    }
+}
