@@ -1,0 +1,169 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using GarreLix.BPlusTree64;
+using GarreLix.FileSystem.Indexing;
+using GarreLix.FileSystem.Indexing.IndexTree;
+using Xunit;
+
+namespace ResourceStorage.Tests
+{
+    public class TreeFileTests : IDisposable
+    {
+        readonly string dir = Path.Combine(Path.GetTempPath(), "trees-" + Guid.NewGuid().ToString("N"));
+        public TreeFileTests() { Directory.CreateDirectory(dir); }
+        public void Dispose() { Directory.Delete(dir, true); }
+
+        static readonly DateTime T0 = new DateTime(2020, 5, 6, 7, 8, 9, DateTimeKind.Utc);
+
+        static List<LinkBase> Sample()
+        {
+            return new List<LinkBase>
+            {
+                new LinkBase { ID = new byte[] { 1, 2, 3 }, LocIndex = 11, StorageUri = "text/plain", Weight = 5, Weak = true },
+                new ResMetaLink { ID = Enumerable.Range(0, 28).Select(i => (byte)i).ToArray(), LocIndex = 12, ContentType = "image/png",
+                    CreatedAt = T0, LastModified = T0.AddDays(1), LastAccess = T0.AddDays(2), EncodingSeq = "utf-8" },
+                new LinkHub { ID = new byte[] { 2, 2, 3, 4, 5, 6 }, LocIndex = 13, RelatedIds = { new byte[] { 9, 9 }, new byte[] { 8 } } },
+                new LinkBase { ID = new byte[] { 0, 200, 3, 4 }, LocIndex = 14 },
+            };
+        }
+
+        static string Describe(ILinkData d)
+        {
+            LinkBase l = d is LinkPtr ? ((LinkPtr)d).Materialize() : (LinkBase)d;
+            string s = IndexTTree.HexEncode(l.ID, 0) + " " + l.GetType().Name + " " + l.LocIndex + " " + l.StorageUri + " " + l.Weight + " " + l.Weak;
+            if (l is ResMetaLink m) s += " " + m.ContentType + " " + m.CreatedAt.ToString("o") + " " + m.LastModified.ToString("o") + " " + m.LastAccess.ToString("o") + " " + m.EncodingSeq;
+            if (l is LinkHub h) s += " " + string.Join(",", h.RelatedIds.Select(r => IndexTTree.HexEncode(r, 0)));
+            return s;
+        }
+
+        static List<string> All(IndexTTree t)
+        {
+            List<string> l = new List<string>();
+            ILinkData d;
+            for (byte[] k = t.GetFirstKey(out d); k != null; k = t.NextKey(out d)) l.Add(Describe(t.SearchLink(k)));
+            return l;
+        }
+
+        [Fact]
+        public void IndexTreeSavesItsLinksAndReopensThem()
+        {
+            string path = Path.Combine(dir, "tree.idx");
+            IndexTTree t = IndexTTree.InitializeInStream(new FileStream(path, FileMode.Create, FileAccess.ReadWrite));
+            foreach (LinkBase l in Sample()) t.Add(l);
+            List<string> expected = All(t);
+            t.Commit();
+            t.Shutdown();
+
+            t = IndexTTree.SetupFromExistingStream(new FileStream(path, FileMode.Open, FileAccess.ReadWrite));
+            Assert.Equal(expected, All(t));
+            Assert.Equal(4, expected.Count);
+
+            // Deleted links stay gone after a commit, and their pages are used again.
+            t.Delete(new byte[] { 1, 2, 3 });
+            t.Delete(new byte[] { 2, 2, 3, 4, 5, 6 });
+            t.Commit();
+            long length = new FileInfo(path).Length;
+            t.Add(new LinkBase { ID = new byte[] { 5, 5, 5 }, LocIndex = 15 });
+            t.Commit();
+            t.Shutdown();
+            Assert.Equal(length, new FileInfo(path).Length);
+
+            t = IndexTTree.SetupFromExistingStream(new FileStream(path, FileMode.Open, FileAccess.ReadWrite), true);
+            Assert.Equal(new[] { expected[0], expected[1], "050505 LinkBase 15  0 False" }, All(t));
+            t.Shutdown();
+        }
+
+        [Fact]
+        public void AbortReturnsTheTreeToItsLastCommit()
+        {
+            string path = Path.Combine(dir, "abort.idx");
+            IndexTTree t = IndexTTree.InitializeInStream(new FileStream(path, FileMode.Create, FileAccess.ReadWrite));
+            foreach (LinkBase l in Sample()) t.Add(l);
+            t.Commit();
+            List<string> committed = All(t);
+            t.Delete(new byte[] { 0, 200, 3, 4 });
+            t.Add(new LinkBase { ID = new byte[] { 7, 7, 7 }, LocIndex = 1 });
+            t.Abort();
+            Assert.Equal(committed, All(t));
+            t.Shutdown();
+        }
+
+        [Fact]
+        public void IndexTreeRootSavesAndReopensToo()
+        {
+            string path = Path.Combine(dir, "root.idx");
+            IndexTreeRoot<PlainNodeSetProvider> t = IndexTreeRoot<PlainNodeSetProvider>.InitializeInStream(new FileStream(path, FileMode.Create, FileAccess.ReadWrite));
+            foreach (LinkBase l in Sample()) t.Add(l);
+            t.Commit();
+            t.Delete(new byte[] { 1, 2, 3 });
+            t.Abort();
+            t.Delete(new byte[] { 0, 200, 3, 4 });
+            t.Commit();
+            t.Shutdown();
+
+            t = IndexTreeRoot<PlainNodeSetProvider>.SetupFromExistingStream(new FileStream(path, FileMode.Open, FileAccess.ReadWrite));
+            List<string> keys = new List<string>();
+            for (byte[] k = t.GetFirstKey(); k != null; k = t.NextKey()) keys.Add(Describe(t.SearchLink(k)));
+            List<string> expected = Sample().Where(l => l.LocIndex != 14).Select(Describe).OrderBy(s => s, StringComparer.Ordinal).ToList();
+            Assert.Equal(expected, keys);
+            Assert.Contains("010203", t.Print());
+            t.Shutdown();
+        }
+
+        [Fact]
+        public void RawIndexFilePopulatesATree()
+        {
+            string path = Path.Combine(dir, "raw.idx");
+            using (FileStream fs = new FileStream(path, FileMode.Create))
+                foreach (byte[] id in new[] { new byte[] { 3, 3, 3 }, new byte[] { 1, 2, 3 } })
+                {
+                    fs.WriteByte((byte)id.Length);
+                    fs.WriteByte(0);
+                    fs.Write(id, 0, id.Length);
+                    fs.Write(BitConverter.GetBytes(513L), 0, 8);
+                }
+            IndexTTree t = new IndexTTree(path);
+            Assert.Equal(513, t.SearchLink(new byte[] { 1, 2, 3 }).LocIndex);
+            Assert.Contains("030303", t.Print().Replace(":", ""));
+        }
+
+        [Fact]
+        public void LinkedFileKeysStayValidAndFreedKeysAreReusedOnce()
+        {
+            MemoryStream ms = new MemoryStream();
+            LinkedFile f = LinkedFile.InitializeLinkedFileInStream(ms, 50, 0);
+            byte[] longer = Enumerable.Range(0, 200).Select(i => (byte)i).ToArray();
+            long first = f.PeekNextBuffer();
+            Assert.Equal(first, f.StoreNewChunk(longer, 0, longer.Length));
+            long second = f.StoreNewChunk(new byte[] { 1, 2 }, 0, 2);
+            f.StoreNewChunk(first, new byte[] { 5 }, 0, 1);
+            Assert.Equal(new byte[] { 5 }, f.GetChunk(first));
+            f.StoreNewChunk(first, longer, 10, 150);
+            Assert.Equal(longer.Skip(10).Take(150), f.GetChunk(first));
+
+            f.DeallocateBuffer(second, true);
+            f.DeallocateBuffer(second, true);
+            Assert.Equal(second, f.StoreNewChunk(new byte[] { 3 }, 0, 1));
+            Assert.NotEqual(second, f.PeekNextBuffer());
+
+            LinkedFile again = LinkedFile.SetupFromExistingStream(new MemoryStream(ms.ToArray()), 0);
+            Assert.Equal(longer.Skip(10).Take(150), again.GetChunk(first));
+            Assert.Equal(new byte[] { 3 }, again.GetChunk(second));
+        }
+
+        [Fact]
+        public void LargeLinkHubKeepsItsRelatedIds()
+        {
+            LargeLinkHub h = new LargeLinkHub { ID = new byte[] { 1, 2, 3 }, LocIndex = 4 };
+            for (int i = 0; i < 300; i++) h.RelatedIds.Add(BitConverter.GetBytes(i));
+            string err;
+            byte[] buf = h.Serialize(1, 8, out err);
+            LargeLinkHub back = new LargeLinkHub();
+            back.Deserialize(buf, 1, out err);
+            Assert.Equal(h.RelatedIds, back.RelatedIds);
+            Assert.Equal(4, back.LocIndex);
+        }
+    }
+}
