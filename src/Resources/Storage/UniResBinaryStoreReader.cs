@@ -1642,7 +1642,7 @@ namespace GarreLix.Resources.Storage
 		public void Print(string indexfile, string datafile)
 		{
 			StreamWriter wr = new StreamWriter(indexfile);
-			wr.Write(IdMap.Print(indexfile));
+			wr.Write(IdMap.Print());
 			wr.Close();
 			wr = new StreamWriter(datafile);
 			wr.Write(ArchivePrint());

@@ -616,7 +616,7 @@ namespace GarreLix.Resources.Storage
 			IndexTTree.HexDecode(Member.ID, out vnh);
 			byte[] dist_id = GetDistID(vnh, Member.LocID, ss);
 
-			if (IdMap.Search(dist_id))
+			if (!IdMap.Search(dist_id))
 				return Member.ID;
 
 			int dinc = 1;

@@ -1,0 +1,253 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Xml;
+using GarreLix.Code.Globalization;
+using GarreLix.Resources.Shared;
+using Xunit;
+
+namespace ResourceStorage.Tests
+{
+    /// <summary>
+    /// A builder over a new store of one type in a folder of its own, with en-US as the seed
+    /// culture and de-DE as a translation.
+    /// </summary>
+    public class StoreFixture : IDisposable
+    {
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "store-" + Guid.NewGuid().ToString("N"));
+        public readonly int De = new System.Globalization.CultureInfo("de-DE").LCID;
+        public readonly int En = new System.Globalization.CultureInfo("en-US").LCID;
+        static readonly Regex Literals = new Regex("(?:[^\"]*(?<str>\"[^\"]*\"))+");
+
+        public StoreFixture() { Directory.CreateDirectory(Dir); }
+        public void Dispose() { Directory.Delete(Dir, true); }
+
+        public string Path_(string name) { return Path.Combine(Dir, name); }
+
+        public UniStrResBuilder Builder(ResStorageType type)
+        {
+            UniStrResBuilder b = new UniStrResBuilder(Dir, "en-US");
+            b.SetCultures(new[] { new ACulture { Code = "en-US" }, new ACulture { Code = "de-DE" } });
+            b.SetWriter(type);
+            return b;
+        }
+
+        public string Process(UniStrResBuilder b, string line, string page = "page1")
+        {
+            Match m = Literals.Match(line);
+            string newstring = line;
+            bool refresh = false;
+            b.Process(page, null, m, m.Index, null, line, ref newstring, ref refresh);
+            NoErrors(b);
+            return newstring;
+        }
+
+        public static string TextID(string text)
+        {
+            byte[] raw = null;
+            return Utils.GetTextID(ref text, ref raw);
+        }
+
+        public void NoErrors(UniStrResBuilder b)
+        {
+            Assert.Equal("", string.Join("\n", b.Errors.OfType<DBMessages>().Select(m => m.Error + m.Warning)));
+        }
+
+        public void Translate(UniStrResBuilder b, string text, string translation)
+        {
+            ResStrItem t = new ResStrItem { ID = TextID(text), LocID = De, Text = translation, Note = "note of " + text };
+            b.UpdateText(t);
+            NoErrors(b);
+        }
+
+        /// <summary>
+        /// A form whose first text is a control's and the others menu entries'.
+        /// </summary>
+        public XmlDocument Preprocessed(params string[] texts)
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml("<form type='class'><resource><control/><menu/></resource></form>");
+            for (int i = 0; i < texts.Length; i++)
+            {
+                XmlElement t = doc.CreateElement("text");
+                t.SetAttribute("guid", TextID(texts[i]));
+                t.AppendChild(doc.CreateCDataSection(texts[i]));
+                doc.SelectSingleNode(i == 0 ? "//control" : "//menu").AppendChild(t);
+            }
+            return doc;
+        }
+    }
+
+    public class LiteStoreTests : IClassFixture<StoreFixture>
+    {
+        readonly StoreFixture f;
+        public LiteStoreTests(StoreFixture f) { this.f = f; }
+
+        [Fact]
+        public void CreateProcessTranslateCommitAndReopen()
+        {
+            string path = f.Path_("create");
+            UniStrResBuilder b = f.Builder(ResStorageType.UniResLite);
+            b.CreateDatabase(path);
+            f.NoErrors(b);
+            Assert.True(File.Exists(path + ".didxl") && File.Exists(path + ".datal"));
+
+            string hello = StoreFixture.TextID("Hello"), world = StoreFixture.TextID("World");
+            string line = f.Process(b, "label = \"Hello\" + \"World\";");
+            Assert.Equal("label = Get_UNI_STR_RES(_T(\"" + hello + "\"),_T(\"Hello\")) + Get_UNI_STR_RES(_T(\"" + world + "\"),_T(\"World\"));", line);
+            Assert.Contains(hello, f.Process(b, "x(\"Hello\");"));
+            Assert.True(b.HasString("\"Hello\"", "page1"));
+            Assert.Equal(2, b.ItemCount(f.En));
+            Assert.True(b.ItemExists("en-US", "page1", world));
+            ResStrItem seed = b.FindText("en-US", "page1", hello);
+            Assert.Equal("Hello", seed.Text);
+
+            f.Translate(b, "Hello", "Hallo");
+            Assert.Equal("Hallo", b.FindText("de-DE", "page1", hello).Text);
+            Assert.Equal(new[] { "Hallo", "Hello" }, b.ListItems("page1", hello).Select(i => ((ResStrItem)i).Text).OrderBy(t => t));
+
+            b.UpdateData(new ResBinItem { ID = StoreFixture.TextID("icon"), LocID = f.En, Seed = true, RawData = new byte[] { 1, 2, 3 } });
+            f.NoErrors(b);
+            Assert.Equal(new byte[] { 1, 2, 3 }, ((ResBinItem)b.FindItem("en-US", "page1", StoreFixture.TextID("icon"))).RawData);
+
+            b.StorageCommit();
+            b.Shutdown();
+
+            b = f.Builder(ResStorageType.UniResLite);
+            b.LoadDatabase(path);
+            f.NoErrors(b);
+            Assert.Equal("Hallo", b.FindText("de-DE", "page1", hello).Text);
+            Assert.Equal("World", b.FindText("en-US", "page1", world).Text);
+            Assert.Equal(new byte[] { 1, 2, 3 }, ((ResBinItem)b.FindItem("en-US", "page1", StoreFixture.TextID("icon"))).RawData);
+            b.Shutdown();
+        }
+    
+        UniStrResBuilder Filled(string path)
+        {
+            UniStrResBuilder b = f.Builder(ResStorageType.UniResLite);
+            b.CreateDatabase(path);
+            b.GetPreprocessed(f.Preprocessed("OK", "Cancel"), "page1");
+            f.NoErrors(b);
+            b.GetPreprocessed(f.Preprocessed("OK"), "page1");
+            f.NoErrors(b);
+            f.Translate(b, "OK", "Gut");
+            return b;
+        }
+
+        [Fact]
+        public void PreprocessedTextsContentTypeAndResIDs()
+        {
+            UniStrResBuilder b = Filled(f.Path_("pre"));
+            string ok = StoreFixture.TextID("OK");
+            Assert.Equal(2, b.ItemCount(f.En));
+            Assert.Equal("Cancel", b.FindText("en-US", "p", StoreFixture.TextID("Cancel")).Text);
+
+            ResStrItem seed = b.FindText("en-US", "p", ok);
+            seed.ContentType = "text/html";
+            b.UpdateContentType(seed, "text/html");
+            f.NoErrors(b);
+            Assert.Equal("text/html", b.FindText("de-DE", "p", ok).ContentType);
+
+            seed.Seed = true;
+            string other = b.UpdateResID(seed);
+            Assert.NotEqual(ok, other);
+            Assert.Equal(ok.Substring(0, 28), other.Substring(0, 28));
+            Assert.False(b.ItemExists(f.En, "p", other));
+            ResStrItem free = new ResStrItem { ID = other, LocID = f.En, Seed = true };
+            Assert.Equal(other, b.UpdateResID(free));
+
+            // The family's culture-0 link keeps its seed culture.
+            Exception e = Assert.Throws<Exception>(() => b.UpdateText(new ResStrItem { ID = StoreFixture.TextID("Cancel"), LocID = f.De, Seed = true, Text = "Cancel" }));
+            Assert.Equal("Changing seeding text culture is not allowed", e.Message);
+            b.Shutdown();
+        }
+
+        [Fact]
+        public void PagesListLoadSaveAndRemoveItems()
+        {
+            UniStrResBuilder b = Filled(f.Path_("pages"));
+            for (int i = 0; i < 150; i++) f.Process(b, "s(\"text " + i + "\");");
+            b.UpdateData(new ResBinItem { ID = StoreFixture.TextID("icon"), LocID = f.En, Seed = true, RawData = new byte[] { 9 }, ContentType = "image/png" });
+
+            StoreMatchState state;
+            string[] pages = b.GetPages("en-US", null, out state);
+            Assert.Equal(StoreMatchState.HasMatch, state);
+            Assert.Equal(2, pages.Length);
+            int count = 0;
+            foreach (string page in pages)
+            {
+                Hashtable table = null;
+                Hashtable multiples;
+                ArrayList lookup = new ArrayList();
+                b.LoadPageItems("en-US", page, ref table, lookup, out multiples);
+                f.NoErrors(b);
+                count += table.Count;
+                Assert.Equal(table.Values.OfType<ResStrItem>().Count(), lookup.Count);
+            }
+            Assert.Equal(153, count);
+
+            Hashtable texts = null, datas = null, m;
+            b.LoadPageItems("en-US", pages[0], ref texts, null, out m, true);
+            b.LoadPageItems("en-US", pages[0], ref datas, null, out m, false);
+            Assert.All(texts.Values.Cast<ResItemBase>(), i => Assert.IsType<ResStrItem>(i));
+            Assert.All(datas.Values.Cast<ResItemBase>(), i => Assert.IsType<ResBinItem>(i));
+
+            // A text changed in the page's table is stored by SavePage.
+            string ok = StoreFixture.TextID("OK");
+            Hashtable de = null;
+            string okPage = pages.First(p => { Hashtable t = null; Hashtable mm; b.LoadPageItems("de-DE", p, ref t, null, out mm); return t.ContainsKey(ok); });
+            b.LoadPageItems("de-DE", okPage, ref de, null, out m);
+            ResStrItem gut = (ResStrItem)de[ok];
+            Assert.Equal(ResItemTransaction.None, gut.TransactMode);
+            gut.Text = "Sehr gut";
+            gut.Update = true;
+            b.SavePage("de-DE", okPage, de);
+            f.NoErrors(b);
+            Assert.False(gut.Modified);
+            Assert.Equal("Sehr gut", b.FindText("de-DE", "p", ok).Text);
+
+            // Removing a translation removes that culture alone; removing a seed, the family.
+            b.RemovePageItem(gut, okPage, ok);
+            Assert.Null(b.FindText("de-DE", "p", ok));
+            Assert.Equal("OK", b.FindText("en-US", "p", ok).Text);
+            ResStrItem seed = b.FindText("en-US", "p", ok);
+            seed.Seed = true;
+            b.RemovePageItem(seed, okPage, ok);
+            Assert.Null(b.FindText("en-US", "p", ok));
+            Assert.False(b.ItemExists(f.En, "p", ok));
+            Assert.Equal(152, b.ItemCount(-1));
+            b.Shutdown();
+        }
+
+        [Fact]
+        public void ReadOnlyAbortFinalCommitPrintAndTheCachedReader()
+        {
+            string path = f.Path_("ro");
+            UniStrResBuilder b = Filled(path);
+            b.StorageCommit();
+            f.Translate(b, "Cancel", "Abbrechen");
+            b.StorageAbort();
+            Assert.Null(b.FindText("de-DE", "p", StoreFixture.TextID("Cancel")));
+            Assert.Equal("Gut", b.FindText("de-DE", "p", StoreFixture.TextID("OK")).Text);
+            b.Print(f.Path_("index.txt"), f.Path_("data.txt"));
+            Assert.Contains(StoreFixture.TextID("OK").Substring(6, 26), File.ReadAllText(f.Path_("index.txt")));
+            b.FinalCommit("");
+
+            b = f.Builder(ResStorageType.UniResLite);
+            b.ReadDatabase(path);
+            f.NoErrors(b);
+            Assert.Equal("Gut", b.FindText("de-DE", "p", StoreFixture.TextID("OK")).Text);
+            Exception e = Assert.Throws<Exception>(() => b.UpdateText(new ResStrItem { ID = StoreFixture.TextID("Cancel"), LocID = f.De, Text = "Abbrechen" }));
+            Assert.Equal("Not implemented, use the writer class!", e.Message);
+            b.Shutdown();
+
+            GarreLix.Resources.Storage.UniResStoreLiteReader rd = GarreLix.Resources.Storage.UniResStoreLiteReader.Load(path, null, true);
+            for (int i = 0; i < 2; i++)
+                Assert.Equal("Gut", rd.GetText(new ResStrItem { ID = StoreFixture.TextID("OK"), LocID = f.De }).Text);
+            rd.ShutDown();
+        }
+    }
+}
