@@ -1892,15 +1892,21 @@ namespace GarreLix.Resources.Storage
 				XmlNode block = item_node.ParentNode;
 				block.RemoveChild(item_node);
 				// Removing one item shifts the position of every later item in the same block.
-				// Each later map therefore has the last bracketed index in its path lowered by
-				// one, for example ".../item[3]" becomes ".../item[2]". This assumes the later
-				// maps belong to items that followed the removed one.
+				// Each later map of that block therefore has the last bracketed index in its path
+				// lowered by one, for example ".../item[3]" becomes ".../item[2]"; the maps of
+				// other blocks keep theirs.
+				string block_path = path.Substring(0, path.LastIndexOf('['));
 				XmlNode ks = nextSibling(key_node);
 				while (ks != null)
 				{
 					string str;
 					str = ks.Attributes["path"].Value;
 					int pos1 = str.LastIndexOf('[');
+					if (str.Substring(0, pos1) != block_path)
+					{
+						ks = nextSibling(ks);
+						continue;
+					}
 					int pos2 = str.IndexOf(']', pos1);
 					int num = Int32.Parse(str.Substring(pos1 + 1, pos2 - pos1 - 1));
 					num -= 1;

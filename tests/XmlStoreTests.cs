@@ -1,0 +1,99 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using GarreLix.Code.Globalization;
+using GarreLix.Resources.Shared;
+using Xunit;
+
+namespace ResourceStorage.Tests
+{
+    public class XmlStoreTests : IClassFixture<StoreFixture>
+    {
+        readonly StoreFixture f;
+        public XmlStoreTests(StoreFixture f) { this.f = f; }
+
+        [Fact]
+        public void TextJobsOnTheXmlStore()
+        {
+            string path = f.Path_("texts.xunires");
+            UniStrResBuilder b = f.Builder(ResStorageType.Xml);
+            b.CreateDatabase(path);
+            f.NoErrors(b);
+            string hello = StoreFixture.TextID("Hello");
+            string line = f.Process(b, "label = \"Hello\" + \"World\";");
+            Assert.Contains("Get_UNI_STR_RES(_T(\"" + hello + "\"),_T(\"Hello\"))", line);
+            b.GetPreprocessed(f.Preprocessed("OK", "Hello"), "page1");
+            f.NoErrors(b);
+            Assert.Equal(3, b.ItemCount(f.En));
+            Assert.True(b.ItemExists("en-US", "page1", StoreFixture.TextID("OK")));
+
+            f.Translate(b, "Hello", "Hallo");
+            Assert.Equal("Hallo", b.FindText("de-DE", "p", hello).Text);
+            Assert.Equal(new[] { "Hallo", "Hello" }, b.ListItems("p", hello).Select(i => ((ResStrItem)i).Text).OrderBy(t => t));
+
+            ResStrItem seed = b.FindText("en-US", "p", hello);
+            seed.ContentType = "text/html";
+            b.UpdateContentType(seed, "text/html");
+            Assert.Equal("text/html", b.FindText("de-DE", "p", hello).ContentType);
+            string other = b.UpdateResID(seed);
+            Assert.NotEqual(hello, other);
+            Assert.Equal(other, b.UpdateResID(new ResStrItem { ID = other, LocID = f.En, Seed = true }));
+
+            StoreMatchState state;
+            string[] pages = b.GetPages("en-US", null, out state);
+            Assert.Equal(StoreMatchState.HasMatch, state);
+            Hashtable table = null, m;
+            b.LoadPageItems("de-DE", pages.Single(), ref table, null, out m);
+            ResStrItem hallo = (ResStrItem)table[hello];
+            hallo.Text = "Hallo!";
+            b.SavePage("de-DE", pages.Single(), table);
+            f.NoErrors(b);
+            Assert.Equal("Hallo!", b.FindText("de-DE", "p", hello).Text);
+
+            Hashtable data = null;
+            b.LoadPageItems("en-US", pages.Single(), ref data, null, out m, false);
+            Assert.Equal("binary data can not be handled by xml store...", b.Errors.OfType<DBMessages>().Single().Error);
+
+            b.StorageCommit();
+            b.RemovePageItem(hallo, pages.Single(), hello);
+            Assert.Null(b.FindText("de-DE", "p", hello));
+            ResStrItem ok = b.FindText("en-US", "p", StoreFixture.TextID("OK"));
+            b.RemovePageItem(ok, pages.Single(), ok.ID);
+            Assert.False(b.ItemExists(f.En, "p", ok.ID));
+            b.StorageAbort();
+            Assert.Equal("Hallo!", b.FindText("de-DE", "p", hello).Text);
+            Assert.True(b.ItemExists(f.En, "p", ok.ID));
+            b.Shutdown();
+
+            b = f.Builder(ResStorageType.Xml);
+            b.LoadDatabase(path);
+            Assert.Equal("Hallo!", b.FindText("de-DE", "p", hello).Text);
+            b.Shutdown();
+            b = f.Builder(ResStorageType.Xml);
+            b.ReadDatabase(path);
+            Assert.Equal("World", b.FindText("en-US", "p", StoreFixture.TextID("World")).Text);
+            b.Shutdown();
+        }
+
+        [Fact]
+        public void RemovingAnItemKeepsTheOtherItemsFoundByTheirKeys()
+        {
+            UniStrResBuilder b = f.Builder(ResStorageType.Xml);
+            b.CreateDatabase(f.Path_("paths.xunires"));
+            f.Process(b, "a(\"One\", \"Two\", \"Three\");");
+            f.Translate(b, "One", "Eins");
+            f.Translate(b, "Two", "Zwei");
+            f.Translate(b, "Three", "Drei");
+            // Keys are given in order: 1-3 the seeds, 4-6 the translations.
+            b.RemovePageItem(b.FindText("de-DE", "p", StoreFixture.TextID("One")), "p", "");
+            Assert.Equal("note of Two", b.GetTextResComments(5).Single().CmtText);
+            ResStrItem two = b.FindText("en-US", "p", StoreFixture.TextID("Two"));
+            b.RemovePageItem(b.FindText("de-DE", "p", two.ID), "p", "");
+            b.RemovePageItem(two, "p", "");
+            Assert.Equal("note of Three", b.GetTextResComments(6).Single().CmtText);
+            b.Shutdown();
+        }
+    }
+}
