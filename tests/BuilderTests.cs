@@ -17,6 +17,11 @@ namespace ResourceStorage.Tests
             Assert.Equal("The storage type is not yet specified", e.Message);
             e = Assert.Throws<Exception>(() => b.LoadDatabase(Path.Combine(Path.GetTempPath(), "none")));
             Assert.Equal("The storage type is not yet specified", e.Message);
+
+            // A type that no listed store has is refused, not opened as another store.
+            b.SetWriter(ResStorageType.DotNetDllX);
+            e = Assert.Throws<Exception>(() => b.CreateDatabase(Path.Combine(Path.GetTempPath(), "none")));
+            Assert.EndsWith("is unknown!", e.Message);
         }
 
         [Fact]

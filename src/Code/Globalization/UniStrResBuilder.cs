@@ -412,7 +412,7 @@ namespace GarreLix.Code.Globalization
                   break;
                 }
             }
-            if (store == null) throw new Exception("Resource storage type: " + dbname + " is unknown!");
+            if (store == null || store.StoreID != (int)_stype) throw new Exception("Resource storage type: " + dbname + " is unknown!");
             CreateDatabase(dbname, store);
         }
         //-------
@@ -544,7 +544,7 @@ namespace GarreLix.Code.Globalization
                   break;
                 }
             }
-            if (store == null) throw new Exception("Resource storage type: " + dbname + " is unknown!");
+            if (store == null || store.StoreID != (int)_stype) throw new Exception("Resource storage type: " + dbname + " is unknown!");
             loadDatabase(dbname, store, readOnly);
         }
         //-------
