@@ -107,7 +107,7 @@ namespace ResourceStorage.Tests
 
             f.Translate(b, "Hello", "Hallo");
             Assert.Equal("Hallo", b.FindText("de-DE", "page1", hello).Text);
-            Assert.Equal(new[] { "Hallo", "Hello" }, b.ListItems("page1", hello).Select(i => ((ResStrItem)i).Text).OrderBy(t => t));
+            Assert.Equal(new[] { "Hallo False", "Hello True" }, b.ListItems("page1", hello).Cast<ResStrItem>().Select(i => i.Text + " " + i.Seed).OrderBy(t => t));
 
             b.UpdateData(new ResBinItem { ID = StoreFixture.TextID("icon"), LocID = f.En, Seed = true, RawData = new byte[] { 1, 2, 3 } });
             f.NoErrors(b);
@@ -201,7 +201,7 @@ namespace ResourceStorage.Tests
             string okPage = pages.First(p => { Hashtable t = null; Hashtable mm; b.LoadPageItems("de-DE", p, ref t, null, out mm); return t.ContainsKey(ok); });
             b.LoadPageItems("de-DE", okPage, ref de, null, out m);
             ResStrItem gut = (ResStrItem)de[ok];
-            Assert.Equal(ResItemTransaction.None, gut.TransactMode);
+            Assert.Equal(ResItemTransaction.Reversible, gut.TransactMode);
             gut.Text = "Sehr gut";
             gut.Update = true;
             b.SavePage("de-DE", okPage, de);

@@ -353,17 +353,17 @@ namespace GarreLix.Resources.Storage
 
         protected override string SetExtension { get { return ".resw"; } }
 
-        public static DotNetResXStore Initialize(string name, bool fileBased, bool Override, CultureInfo[] cultures)
+        public static new DotNetResXStore Initialize(string name, bool fileBased, bool Override, CultureInfo[] cultures)
         {
             return Open(new WinRTReswStore(), name, Override, false, cultures);
         }
 
-        public static DotNetResXStore LoadExisting(string name, bool fileBased, CultureInfo[] cultures)
+        public static new DotNetResXStore LoadExisting(string name, bool fileBased, CultureInfo[] cultures)
         {
             return Open(new WinRTReswStore(), name, false, false, cultures);
         }
 
-        public static DotNetResXStore Load(string name, bool fileBased, CultureInfo[] cultures)
+        public static new DotNetResXStore Load(string name, bool fileBased, CultureInfo[] cultures)
         {
             return Open(new WinRTReswStore(), name, false, true, cultures);
         }
