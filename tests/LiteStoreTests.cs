@@ -233,7 +233,9 @@ namespace ResourceStorage.Tests
             Assert.Null(b.FindText("de-DE", "p", StoreFixture.TextID("Cancel")));
             Assert.Equal("Gut", b.FindText("de-DE", "p", StoreFixture.TextID("OK")).Text);
             b.Print(f.Path_("index.txt"), f.Path_("data.txt"));
-            Assert.Contains(StoreFixture.TextID("OK").Substring(6, 26), File.ReadAllText(f.Path_("index.txt")));
+            string index = File.ReadAllText(f.Path_("index.txt"));
+            Assert.Contains(StoreFixture.TextID("OK").Substring(6, 26), index);
+            Assert.DoesNotContain("index.txt", index);
             b.FinalCommit("");
 
             b = f.Builder(ResStorageType.UniResLite);
