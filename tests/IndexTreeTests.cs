@@ -4,7 +4,11 @@ using System.IO;
 using System.Linq;
 using GarreLix.BPlusTree64;
 using GarreLix.FileSystem.Indexing;
+using GarreLix.FileSystem.Indexing.IndexTree;
 using Xunit;
+
+// The split settings of the trees are static: the tests that change them must not run beside others.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ResourceStorage.Tests
 {
@@ -38,6 +42,72 @@ namespace ResourceStorage.Tests
             // Abort removes what was added since the last commit and brings back what was deleted.
             t.Abort();
             Assert.Empty(Keys(t));
+        }
+    
+        static IEnumerable<dynamic> BothTrees()
+        {
+            return new dynamic[] { new IndexTTree(), new IndexTreeRoot<PlainNodeSetProvider>() };
+        }
+
+        static int Count(dynamic t)
+        {
+            int c = 0;
+            for (byte[] k = t.GetFirstKey(); k != null; k = t.NextKey()) c++;
+            return c;
+        }
+
+        [Fact]
+        public void LeafScanComparesEveryByteBeforeTheOneThatDiffers()
+        {
+            // A+01 and B+24 share a leaf: A and B differ early but share the byte before the last.
+            byte[] a01 = new byte[15], b24 = new byte[15], a24 = new byte[15];
+            a01[3] = a24[3] = 1; b24[3] = 2;
+            a01[13] = b24[13] = a24[13] = 5;
+            a01[14] = 1; b24[14] = a24[14] = 0x24;
+            foreach (dynamic t in BothTrees())
+            {
+                t.Add(new LinkBase { ID = a01, LocIndex = 1 });
+                t.Add(new LinkBase { ID = b24, LocIndex = 2 });
+                Assert.False(t.Search(a24));
+                Assert.Null(t.SearchLink(a24));
+                t.Add(new LinkBase { ID = a24, LocIndex = 3 });
+                Assert.Equal(2, t.SearchLink(b24).LocIndex);
+                Assert.Equal(3, t.SearchLink(a24).LocIndex);
+                Assert.Equal(3, Count(t));
+            }
+        }
+
+        [Fact]
+        public void DeleteAfterASplitKeepsTheOtherKeys()
+        {
+            IndexTTree.Init(3, 8);
+            IndexTreeRoot<PlainNodeSetProvider>.Init(3, 8);
+            try
+            {
+                // Ten ids with four variants each, that differ in their last byte only, in one leaf.
+                Random rnd = new Random(5);
+                List<byte[]> keys = new List<byte[]>();
+                for (int i = 0; i < 40; i++)
+                {
+                    byte[] k = new byte[20];
+                    if (i % 4 == 0) { rnd.NextBytes(k); k[0] = k[1] = k[2] = 7; }
+                    else Array.Copy(keys[i - 1], k, 20);
+                    k[19] = (byte)(i % 4);
+                    keys.Add(k);
+                }
+                foreach (dynamic t in BothTrees())
+                {
+                    foreach (byte[] k in keys) t.Add(new LinkBase { ID = k });
+                    for (int i = 0; i < 40; i += 5) t.Delete(keys[i]);
+                    Assert.Equal(32, Count(t));
+                    for (int i = 0; i < 40; i++) Assert.Equal(i % 5 != 0, t.Search(keys[i]));
+                }
+            }
+            finally
+            {
+                IndexTTree.Init(-1, 100);
+                IndexTreeRoot<PlainNodeSetProvider>.Init(-1, 100);
+            }
         }
     }
 }

@@ -115,18 +115,28 @@ namespace ResourceStorage.Tests
         [Fact]
         public void RawIndexFilePopulatesATree()
         {
-            string path = Path.Combine(dir, "raw.idx");
-            using (FileStream fs = new FileStream(path, FileMode.Create))
-                foreach (byte[] id in new[] { new byte[] { 3, 3, 3 }, new byte[] { 1, 2, 3 } })
-                {
-                    fs.WriteByte((byte)id.Length);
-                    fs.WriteByte(0);
-                    fs.Write(id, 0, id.Length);
-                    fs.Write(BitConverter.GetBytes(513L), 0, 8);
-                }
-            IndexTTree t = new IndexTTree(path);
+            string Raw(string name, params byte[][] ids)
+            {
+                string path = Path.Combine(dir, name);
+                using (FileStream fs = new FileStream(path, FileMode.Create))
+                    foreach (byte[] id in ids)
+                    {
+                        fs.WriteByte((byte)id.Length);
+                        fs.WriteByte(0);
+                        fs.Write(id, 0, id.Length);
+                        fs.Write(BitConverter.GetBytes(513L), 0, 8);
+                    }
+                return path;
+            }
+            IndexTTree t = new IndexTTree(Raw("raw.idx", new byte[] { 3, 3, 3 }, new byte[] { 1, 2, 3 }));
             Assert.Equal(513, t.SearchLink(new byte[] { 1, 2, 3 }).LocIndex);
             Assert.Contains("030303", t.Print().Replace(":", ""));
+
+            // ClearOld drops the keys held before and takes the file's.
+            t.PopulateTree(Raw("raw2.idx", new byte[] { 4, 4, 4, 4 }, new byte[] { 2, 2, 2 }), true, false, true);
+            List<string> keys = new List<string>();
+            for (byte[] k = t.GetFirstKey(); k != null; k = t.NextKey()) keys.Add(IndexTTree.HexEncode(k, 0) + " " + t.SearchLink(k).LocIndex);
+            Assert.Equal(new[] { "020202 -1000", "04040404 -1000" }, keys);
         }
 
         [Fact]

@@ -998,11 +998,11 @@ namespace GarreLix.FileSystem.Indexing
 
         /// <summary>
         /// A leaf counts as having children when it has entries. A branch counts when it has any
-        /// child nodes.
+        /// child nodes, even a split child that keeps the empty list of its constructor.
         /// </summary>
         public bool HasChildren()
         {
-            if (this.ilist == null)
+            if (this.ilist == null || node_count > 0)
                 return node_count > 0;
             else
                 return ilist.Count > 0;
@@ -1150,8 +1150,8 @@ namespace GarreLix.FileSystem.Indexing
         }
 
         /// <summary>
-        /// Clear removes every entry. A node that had been split below TermLev is set back to a
-        /// single empty list.
+        /// Clear removes every entry and child node. A node that had been split below TermLev is
+        /// set back to a single empty list.
         /// </summary>
         private void _clear()
         {
@@ -1159,10 +1159,8 @@ namespace GarreLix.FileSystem.Indexing
             if (this.level < TermLev || node_count > 0)
             {
                 for (int i = 0; i < IndexTTree.MaxByte; i++)
-                {
-                    if (nodes[i] != null)
-                        nodes[i]._clear();
-                }
+                    nodes[i] = null;
+                node_count = 0;
 
                 // re-initialize
                 if (this.level >= TermLev && nodes != null)
@@ -1175,13 +1173,6 @@ namespace GarreLix.FileSystem.Indexing
             else
             {
                 ilist.Clear();
-                // re-initialize                
-                if (!(this.level < TermLev))
-                {
-                    ilist = null;
-                    nodes = new IndexTTree[IndexTTree.MaxByte];
-                }
-
             }
 
         }
@@ -1800,7 +1791,9 @@ namespace GarreLix.FileSystem.Indexing
                             }
                             lnk = ilist[++i];
 
-                            bef_b = _getMaskedByte(j - 1, lnk.ID);
+                            // The bytes before j may differ too: the first that differs decides.
+                            for (int k = level; k < j && bef_b == bef_b1; k++)
+                            { bef_b = _getMaskedByte(k, lnk.ID); bef_b1 = _getMaskedByte(k, id); }
                             cur_b = _getMaskedByte(j, lnk.ID);
 
                             if (cur_b > cur_b1 || bef_b > bef_b1)

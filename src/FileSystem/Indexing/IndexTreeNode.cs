@@ -418,7 +418,8 @@ namespace GarreLix.FileSystem.Indexing
 
         public bool HasChildren()
         {
-            return (ilist == null) ? (node_count > 0) : (ilist.Count > 0);
+            // a split child keeps the empty ilist of its constructor while it branches
+            return node_count > 0 || (ilist != null && ilist.Count > 0);
         }
 
         public void Delete(string idstr)
@@ -583,12 +584,8 @@ namespace GarreLix.FileSystem.Indexing
             if (level < IndexTreeRoot<NodeSetProvider>.TermLev || node_count > 0)
             {
                 for (int i = 0; i < 256; i++)
-                {
-                    var setProvider = SetProvider;
-                    var node = setProvider.Get_Node(i);
-                    if (node != null)
-                        node._clear();
-                }
+                    SetProvider.Delete_Node(i);
+                node_count = 0;
 
                 // A terminal-level node that had split goes back to an empty list once its
                 // children are cleared.
@@ -604,15 +601,6 @@ namespace GarreLix.FileSystem.Indexing
             else
             {
                 ilist.Clear();
-
-                if (level >= IndexTreeRoot<NodeSetProvider>.TermLev)
-                {
-                    // A terminal-level node that held a list becomes a node with an empty set.
-                    ilist = null;
-
-                    var setProvider = SetProvider;
-                    setProvider.CreateSet();
-                }
             }
         }
 
@@ -1162,7 +1150,9 @@ namespace GarreLix.FileSystem.Indexing
 
                             lnk = ilist[++i];
 
-                            prev_lhs = _getMaskedByte(j - 1, lnk.ID);
+                            // the bytes before j may differ too: the first that differs decides
+                            for (int k = unit; k < j && prev_lhs == prev_rhs; k++)
+                            { prev_lhs = _getMaskedByte(k, lnk.ID); prev_rhs = _getMaskedByte(k, id); }
                             lhs = _getMaskedByte(j, lnk.ID);
 
                             //missing condition check
