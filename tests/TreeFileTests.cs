@@ -38,7 +38,7 @@ namespace ResourceStorage.Tests
             return s;
         }
 
-        static List<string> All(IndexTTree t)
+        static List<string> All(dynamic t)
         {
             List<string> l = new List<string>();
             ILinkData d;
@@ -73,6 +73,68 @@ namespace ResourceStorage.Tests
             t = IndexTTree.SetupFromExistingStream(new FileStream(path, FileMode.Open, FileAccess.ReadWrite), true);
             Assert.Equal(new[] { expected[0], expected[1], "050505 LinkBase 15  0 False" }, All(t));
             t.Shutdown();
+        }
+
+        static dynamic Open(bool root, string path, bool create, bool lazy = false)
+        {
+            FileStream fs = new FileStream(path, create ? FileMode.Create : FileMode.Open, FileAccess.ReadWrite);
+            if (create)
+                return root ? (dynamic)IndexTreeRoot<PlainNodeSetProvider>.InitializeInStream(fs) : IndexTTree.InitializeInStream(fs);
+            return root ? (dynamic)IndexTreeRoot<PlainNodeSetProvider>.SetupFromExistingStream(fs, lazy) : IndexTTree.SetupFromExistingStream(fs, lazy);
+        }
+
+        [Fact]
+        public void LazilyLoadedTreesChangeCommitAndPrintLikeEagerOnes()
+        {
+            Func<int, byte[]> key = i => new byte[] { (byte)(i * 7), (byte)i, 3, 4 };
+            foreach (bool root in new[] { false, true })
+            {
+                string path = Path.Combine(dir, "lazy" + root + ".idx");
+                dynamic t = Open(root, path, true);
+                for (int i = 0; i < 40; i++) t.Add(new LinkBase { ID = key(i), LocIndex = i });
+                t.Commit();
+                t.Shutdown();
+
+                t = Open(root, path, false, true);
+                Assert.Equal(40, ((string)t.Print()).Split(new[] { "-->" }, StringSplitOptions.None).Length - 1);
+                List<string> before = All(t);
+                t.Delete(key(5));
+                t.Abort();
+                Assert.Equal(before, All(t));
+                t.Delete(key(5));
+                t.Add(new LinkBase { ID = key(50), LocIndex = 50 });
+                t.Commit();
+                List<string> changed = All(t);
+                t.Shutdown();
+                Assert.Equal(40, changed.Count);
+                Assert.DoesNotContain(changed, d => d.StartsWith("23050304 "));
+                Assert.Contains("5e320304 LinkBase 50  0 False", changed);
+
+                foreach (bool lazy in new[] { false, true })
+                {
+                    t = Open(root, path, false, lazy);
+                    Assert.Equal(changed, All(t));
+                    t.Shutdown();
+                }
+            }
+        }
+
+        [Fact]
+        public void TwoLazilyLoadedFilesKeepTheirOwnRecords()
+        {
+            List<IndexTTree> trees = new List<IndexTTree>();
+            foreach (int offset in new[] { 0, 100 })
+            {
+                string path = Path.Combine(dir, "same" + offset + ".idx");
+                IndexTTree t = IndexTTree.InitializeInStream(new FileStream(path, FileMode.Create, FileAccess.ReadWrite));
+                for (int i = 0; i < 5; i++) t.Add(new LinkBase { ID = new byte[] { (byte)i, 1, 2 }, LocIndex = offset + i });
+                t.Commit();
+                t.Shutdown();
+                trees.Add(IndexTTree.SetupFromExistingStream(new FileStream(path, FileMode.Open, FileAccess.ReadWrite), true));
+            }
+            Assert.Equal(3, trees[0].SearchLink(new byte[] { 3, 1, 2 }).LocIndex);
+            Assert.Equal(103, trees[1].SearchLink(new byte[] { 3, 1, 2 }).LocIndex);
+            trees.ForEach(t => t.Shutdown());
         }
 
         [Fact]

@@ -22,6 +22,12 @@ namespace GarreLix.BPlusTree64
         protected long freeHead = BplusIndexTreeDef.NULLBUFFERNUMBER;
         protected long firstItem = BplusIndexTreeDef.NULLBUFFERNUMBER;
 
+        /// <summary>
+        /// Names this opening of the file: what is cached of its chunks is told apart from another
+        /// file's, and from the same file's once it is opened again.
+        /// </summary>
+        public readonly string Name = Guid.NewGuid().ToString("N");
+
         private int payload { get { return blockSize - BLOCKHEAD; } }
 
         public static LinkedFile InitializeLinkedFileInStream(Stream fromfile, int blockSize, long seekStart)

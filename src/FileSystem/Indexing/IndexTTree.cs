@@ -634,7 +634,7 @@ namespace GarreLix.FileSystem.Indexing
                     stream.StoreNewChunk(prev, buf, 0, buf.Length);
                 }
 
-                edit = temp as LinkBase;
+                edit = list[pos] as LinkBase;
             }
 
 			stream.setHeader();
@@ -697,6 +697,7 @@ namespace GarreLix.FileSystem.Indexing
                     string val = "";
                     lptr.Deserialize(buf, 1, out val);
                     lptr.buf_num = c;
+                    lptr.prev_buf_num = p;
                     this.Add(lptr);
                     p = c;
                     c = BufferFileBase.RetrieveLong(buf, buf.Length - 8);
@@ -1881,8 +1882,9 @@ namespace GarreLix.FileSystem.Indexing
             }
             else
             {
-                foreach (LinkBase elem in ilist)
+                foreach (ILinkData item in ilist)
                 {
+                    LinkBase elem = item is LinkPtr ? (item as LinkPtr).Materialize() : item as LinkBase;
                     // The key is shown as the bytes up to level - 1 (the path), a colon, and then
                     // the rest.
                     sb.Append(_tabSpace() + HexEncode(elem.ID, 0, level - 1) + ":" + HexEncode(elem.ID, level) + " --> " + elem.LocIndex + " (page: " + elem.buf_num + ", prev page: " + elem.prev_buf_num + ", dirty: " + elem.Dirty + ")\r\n");

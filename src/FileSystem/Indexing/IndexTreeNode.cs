@@ -1242,12 +1242,15 @@ namespace GarreLix.FileSystem.Indexing
             }
             else
             {
-                foreach (LinkBase item in ilist)
+                foreach (ILinkData link in ilist)
+                {
+                    var item = link is LinkPtr ? (link as LinkPtr).Materialize() : link as LinkBase;
                     sb.Append(_tabSpace() + IndexTreeRoot<NodeSetProvider>.HexEncode(item.ID, 0, level - 1) +
                         ":" + IndexTreeRoot<NodeSetProvider>.HexEncode(item.ID, level) +
                         " --> " + item.LocIndex + " (page: " + item.buf_num +
                         ", prev page: " + item.prev_buf_num +
                         ", dirty: " + item.Dirty + ")" + "\r\n");
+                }
             }
         }
 

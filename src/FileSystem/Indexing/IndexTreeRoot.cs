@@ -225,6 +225,7 @@ namespace GarreLix.FileSystem.Indexing
                 {                  
                     l.Deserialize(serio, 1, out string parsed);
                     l.buf_num = cur_buf_num;
+                    l.prev_buf_num = last_buf_num;
                     this.Add(l);
                     last_buf_num = cur_buf_num;
                     cur_buf_num = BufferFileBase.RetrieveLong(serio, serio.Length - 8);
@@ -328,7 +329,7 @@ namespace GarreLix.FileSystem.Indexing
 
                     stream.StoreNewChunk(last_buf_num, serio, 0, serio.Length);                                    
                 }
-                l = ldata as LinkBase;
+                l = list[index] as LinkBase;
             }
             stream.setHeader();
 

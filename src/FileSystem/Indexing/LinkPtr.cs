@@ -15,6 +15,11 @@ namespace GarreLix.FileSystem.Indexing
         byte[] m_Id;
         byte[] m_Pos;
 
+        /// <summary>
+        /// The page that links to this one, as Load sets it on the records it reads.
+        /// </summary>
+        public long prev_buf_num = -1;
+
         GarreLix.BPlusTree64.JointFile m_Store;
 
         #region ILinkData implementation
@@ -96,7 +101,8 @@ namespace GarreLix.FileSystem.Indexing
             try
             {
                 LinkBase result = null;
-                string key = buf_num.ToString();
+                // The key names the opened file as well as the page.
+                string key = store.Name + ":" + buf_num;
 
                 data_lock.EnterReadLock();
                 result = data_cache[key] as LinkBase;
@@ -154,6 +160,7 @@ namespace GarreLix.FileSystem.Indexing
                 string err;
                 plink.Deserialize(data, 1, out err);
                 plink.buf_num = buf_num;
+                plink.prev_buf_num = prev_buf_num;
                 plink.Dirty = false;
             }
 
