@@ -214,11 +214,68 @@ namespace ResourceStorage.Tests
             Assert.Null(b.FindText("de-DE", "p", ok));
             Assert.Equal("OK", b.FindText("en-US", "p", ok).Text);
             ResStrItem seed = b.FindText("en-US", "p", ok);
-            seed.Seed = true;
+            Assert.True(seed.Seed);
             b.RemovePageItem(seed, okPage, ok);
             Assert.Null(b.FindText("en-US", "p", ok));
             Assert.False(b.ItemExists(f.En, "p", ok));
             Assert.Equal(152, b.ItemCount(-1));
+            b.Shutdown();
+        }
+
+        [Fact]
+        public void FoundItemsCarryTheirSeedFlag()
+        {
+            UniStrResBuilder b = Filled(f.Path_("seeds"));
+            string ok = StoreFixture.TextID("OK"), icon = StoreFixture.TextID("icon");
+            b.UpdateData(new ResBinItem { ID = icon, LocID = f.En, Seed = true, RawData = new byte[] { 1 }, ContentType = "image/png" });
+            Assert.True(b.FindText("en-US", "p", ok).Seed);
+            Assert.False(b.FindText("de-DE", "p", ok).Seed);
+            Assert.True(((ResBinItem)b.FindItem("en-US", "p", icon)).Seed);
+            b.Shutdown();
+        }
+
+        [Fact]
+        public void AbortBringsBackChangedAndRemovedItems()
+        {
+            string path = f.Path_("undo");
+            UniStrResBuilder b = Filled(path);
+            for (int i = 0; i < 50; i++)
+            {
+                f.Process(b, "s(\"text " + i + "\");");
+                f.Translate(b, "text " + i, "Text " + i);
+            }
+            b.StorageCommit();
+            for (int i = 0; i < 50; i++)
+                b.UpdateText(new ResStrItem { ID = StoreFixture.TextID("text " + i), LocID = f.De, Text = "a longer changed text " + i, Update = true });
+            string ok = StoreFixture.TextID("OK");
+            b.RemovePageItem(b.FindText("de-DE", "p", ok), "p", ok);
+            b.StorageAbort();
+
+            // The blocks of the removed item are its own again, not free for the next one.
+            f.Process(b, "s(\"new\");");
+            b.StorageCommit();
+            b.Shutdown();
+            b = f.Builder(ResStorageType.UniResLite);
+            b.LoadDatabase(path);
+            for (int i = 0; i < 50; i++)
+                Assert.Equal("Text " + i, b.FindText("de-DE", "p", StoreFixture.TextID("text " + i)).Text);
+            Assert.Equal("Gut", b.FindText("de-DE", "p", ok).Text);
+            Assert.Equal("new", b.FindText("en-US", "p", StoreFixture.TextID("new")).Text);
+            b.Shutdown();
+        }
+
+        [Fact]
+        public void AReaderSeesWhatTheOpenWriterCommitted()
+        {
+            string path = f.Path_("shared");
+            UniStrResBuilder b = Filled(path);
+            b.StorageCommit();
+            UniStrResBuilder r = f.Builder(ResStorageType.UniResLite);
+            r.ReadDatabase(path);
+            f.NoErrors(r);
+            Assert.Equal(3, r.ItemCount(-1));
+            Assert.Equal("Gut", r.FindText("de-DE", "p", StoreFixture.TextID("OK")).Text);
+            r.Shutdown();
             b.Shutdown();
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 
 namespace GarreLix.BPlusTree64
@@ -27,6 +28,13 @@ namespace GarreLix.BPlusTree64
         /// file's, and from the same file's once it is opened again.
         /// </summary>
         public readonly string Name = Guid.NewGuid().ToString("N");
+
+        /// <summary>
+        /// Since the last Commit: the bytes each block of that time held before it was first written
+        /// again, and the file's length and header then. Nothing is kept before the first Commit.
+        /// </summary>
+        private Dictionary<long, byte[]> undo = new Dictionary<long, byte[]>();
+        private long undoLength = -1, undoFree, undoFirst;
 
         private int payload { get { return blockSize - BLOCKHEAD; } }
 
@@ -95,6 +103,8 @@ namespace GarreLix.BPlusTree64
 
         private void writeBlock(long number, byte state, long next, byte[] data, int start, int length)
         {
+            if (undoLength != -1 && !undo.ContainsKey(number) && number < (undoLength - seekStart - HEADERSIZE) / blockSize)
+                undo[number] = readBlock(number);
             byte[] block = new byte[blockSize];
             block[0] = state;
             BufferFileBase.Store(next, block, 1);
@@ -200,6 +210,36 @@ namespace GarreLix.BPlusTree64
             }
         }
 
+        /// <summary>
+        /// Writes all through to the file and makes this state the one that Abort goes back to.
+        /// </summary>
+        public void Commit()
+        {
+            fromfile.Flush();
+            undo.Clear();
+            undoLength = fromfile.Length;
+            undoFree = freeHead;
+            undoFirst = firstItem;
+        }
+
+        /// <summary>
+        /// Puts back the blocks, length and header of the last Commit.
+        /// </summary>
+        public void Abort()
+        {
+            if (undoLength == -1) return;
+            foreach (KeyValuePair<long, byte[]> block in undo)
+            {
+                fromfile.Seek(seekStart + HEADERSIZE + block.Key * blockSize, SeekOrigin.Begin);
+                fromfile.Write(block.Value, 0, blockSize);
+            }
+            fromfile.SetLength(undoLength);
+            freeHead = undoFree;
+            firstItem = undoFirst;
+            writeHeader();
+            Commit();
+        }
+
         public void Shutdown()
         {
             if (fromfile == null) return;
@@ -238,6 +278,8 @@ namespace GarreLix.BPlusTree64
         public void setHeader()
         {
             writeHeader();
+            // The index trees set the header last on each commit.
+            fromfile.Flush();
         }
 
         public long AllocateBuffer()

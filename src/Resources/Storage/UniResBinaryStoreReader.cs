@@ -643,9 +643,8 @@ namespace GarreLix.Resources.Storage
 				return null;
 			ResStrItem itm = new ResStrItem();
 			itm.ID = IndexTTree.HexEncode(key, 0, 15);
-			// itm.Seed receives the key's seed flag. Keys built by GetDistID(guid, lcid) never
-			// have it set, so it is false here.
-			itm.LocID = GetCultureID(key, 16, out itm.Seed);
+			// itm.Seed receives the stored key's seed flag: the search key never has it set.
+			itm.LocID = GetCultureID(lnk.ID, 16, out itm.Seed);
 			itm.InitText(GetArchiveAt(lnk.LocIndex));
 			if(lnk is ResMetaLink)
 			{
@@ -712,7 +711,7 @@ namespace GarreLix.Resources.Storage
 				return null;
 			ResBinItem itm = new ResBinItem();
 			itm.ID = IndexTTree.HexEncode(key, 0, 15);
-			itm.LocID = GetCultureID(key, 16, out itm.Seed);
+			itm.LocID = GetCultureID(lnk.ID, 16, out itm.Seed);
 			itm.InitData(GetArchiveDataAt(lnk.LocIndex));
 			if(lnk is ResMetaLink)
 			{

@@ -200,10 +200,12 @@ namespace GarreLix.Resources.Storage
 
         override protected void ArchiveCommit()
         {
+            Archive.Commit();
         }
 
         override protected void ArchiveAbort()
         {
+            Archive.Abort();
         }
 
         override protected void ArchiveShutdown()
@@ -231,6 +233,7 @@ namespace GarreLix.Resources.Storage
             joint.IdMap.SetMaskedByte(19, 127);
 
             joint.Archive = LinkedFile.InitializeLinkedFileInStream(docs, blocksize, 0);
+            joint.Archive.Commit();
 
             joint.didxname = db_name + joint.FileExtensions[0];
             joint.dataname = db_name + joint.FileExtensions[1];
@@ -259,6 +262,7 @@ namespace GarreLix.Resources.Storage
             joint.IdMap.SetMaskedByte(19, 127);
 
             joint.Archive = LinkedFile.SetupFromExistingStream(docs, 0);
+            joint.Archive.Commit();
 
             joint.didxname = db_name + joint.FileExtensions[0];
             joint.dataname = db_name + joint.FileExtensions[1];
