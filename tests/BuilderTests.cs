@@ -24,6 +24,35 @@ namespace ResourceStorage.Tests
             Assert.EndsWith("is unknown!", e.Message);
         }
 
+        [Theory]
+        [InlineData(ResStorageType.UniResLite, "")]
+        [InlineData(ResStorageType.Xml, ".xunires")]
+        [InlineData(ResStorageType.DotNetX, "")]
+        public void ReloadClosesTheOpenStoreAndReadsItsFilesAgain(ResStorageType type, string ext)
+        {
+            StoreFixture f = new StoreFixture();
+            try
+            {
+                string path = f.Path_("reload" + ext);
+                UniStrResBuilder b = f.Builder(type);
+                b.CreateDatabase(path);
+                f.Process(b, "a(\"One\");");
+                b.StorageCommit();
+                b.ReloadDatabase(path);
+                f.NoErrors(b);
+                f.Translate(b, "One", "Eins");
+                b.StorageCommit();
+                b.Shutdown();
+
+                b = f.Builder(type);
+                b.LoadDatabase(path);
+                Assert.Equal("Eins", b.FindText("de-DE", "p", StoreFixture.TextID("One")).Text);
+                Assert.Equal(2, b.ItemCount(-1));
+                b.Shutdown();
+            }
+            finally { f.Dispose(); }
+        }
+
         [Fact]
         public void ListStoreInfoNamesSevenStoresWithTheirExtensions()
         {

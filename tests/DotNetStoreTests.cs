@@ -61,6 +61,22 @@ namespace ResourceStorage.Tests
             b.Shutdown();
         }
 
+        [Fact]
+        public void CreateWithOverrideStartsEmpty()
+        {
+            string path = f.Path_("override");
+            UniStrResBuilder b = f.Builder(ResStorageType.DotNetFile);
+            b.CreateDatabase(path);
+            f.Process(b, "a(\"One\");");
+            b.StorageCommit();
+            b.Shutdown();
+            b = f.Builder(ResStorageType.DotNetFile);
+            b.CreateDatabase(path, true);
+            f.NoErrors(b);
+            Assert.Equal(0, b.ItemCount(-1));
+            b.Shutdown();
+        }
+
         [Theory]
         [MemberData(nameof(Types))]
         public void ExportFromLiteAndImportBack(ResStorageType type, string ext)

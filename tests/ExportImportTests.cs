@@ -131,6 +131,19 @@ namespace ResourceStorage.Tests
         }
 
         [Fact]
+        public void AnEmptyStoreExportsAndImportsNothing()
+        {
+            UniStrResBuilder lite = f.Builder(ResStorageType.UniResLite);
+            lite.CreateDatabase(f.Path_("empty"));
+            lite.ExportResources(f.Path_("empty.xunires"), ResStorageType.Xml, true, null, null, false);
+            f.NoErrors(lite);
+            lite.ImportResources(f.Path_("empty.xunires"), ResStorageType.Xml, null, false);
+            f.NoErrors(lite);
+            Assert.Equal(0, lite.ItemCount(-1));
+            lite.Shutdown();
+        }
+
+        [Fact]
         public void ImportIntoOpenStoresUpdatesOnlyWhenAsked()
         {
             Filled(ResStorageType.UniResLite, f.Path_("src")).Shutdown();

@@ -146,7 +146,6 @@ namespace ResourceStorage.Tests
             Assert.Equal("Cancel", b.FindText("en-US", "p", StoreFixture.TextID("Cancel")).Text);
 
             ResStrItem seed = b.FindText("en-US", "p", ok);
-            seed.ContentType = "text/html";
             b.UpdateContentType(seed, "text/html");
             f.NoErrors(b);
             Assert.Equal("text/html", b.FindText("de-DE", "p", ok).ContentType);

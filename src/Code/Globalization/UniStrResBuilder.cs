@@ -413,7 +413,7 @@ namespace GarreLix.Code.Globalization
                 }
             }
             if (store == null || store.StoreID != (int)_stype) throw new Exception("Resource storage type: " + dbname + " is unknown!");
-            CreateDatabase(dbname, store);
+            CreateDatabase(dbname, Override, store);
         }
         //-------
         public override void CreateDatabase(string dbname, StoreInfo store)
@@ -524,6 +524,7 @@ namespace GarreLix.Code.Globalization
         {
             if (_stype == (ResStorageType)(-1)) throw new Exception("The storage type is not yet specified");
             //---
+            Shutdown();
             loadDatabase(dbname);
             if (!HasErrors()) _loadedDb[dbname + ":" + _stype] = 1; else _dbname = dbname;
         }
@@ -569,6 +570,7 @@ namespace GarreLix.Code.Globalization
         public override void ReloadDatabase(string dbname, StoreInfo store)
         {
             _stype = (ResStorageType)store.StoreID;
+            Shutdown();
             loadDatabase(dbname, store);
             if (!HasErrors()) _loadedDb[dbname + ":" + _stype] = 1; else _dbname = dbname;
         }
@@ -915,8 +917,11 @@ namespace GarreLix.Code.Globalization
                 ResItemBase item = rd.FirstItem(out datatype);
                 if (item is ResStrItem) ((ResStrItem)item).Text = ((ResStrItem)item).Text.TrimEnd(trims);
                 //------
-                item.ContextID = ContextID;
-                item.ProjectID = ProjectID;
+                if (item != null)
+                {
+                    item.ContextID = ContextID;
+                    item.ProjectID = ProjectID;
+                }
                 //-------
                 while (!halt && datatype != null)
                 {
@@ -1135,8 +1140,11 @@ namespace GarreLix.Code.Globalization
             OnProgress("Resource DB Export", "items", size, 0);
             ResItemBase item = ResWriter.FirstItem(out datatype);
             if (item is ResStrItem) ((ResStrItem)item).Text = ((ResStrItem)item).Text.TrimEnd(trims);
-            item.ContextID = ContextID;
-            item.ProjectID = ProjectID;
+            if (item != null)
+            {
+                item.ContextID = ContextID;
+                item.ProjectID = ProjectID;
+            }
             while (!halt && datatype != null)
             {
                 bool seed = (item is ResStrItem) ? ((ResStrItem)item).Seed : ((ResBinItem)item).Seed;
@@ -1678,9 +1686,9 @@ namespace GarreLix.Code.Globalization
             Errors.Clear();
             DBMessages msg;
             // The item ID is stored hex-encoded, and the store expects raw bytes. The content type
-            // written is ResItem.ContentType.
+            // written is the ContentType argument.
             byte[] resid = Utils.HexDecode(ResItem.ID);
-            ResWriter.SetContentType(resid, ResItem.ContentType, out msg);
+            ResWriter.SetContentType(resid, ContentType, out msg);
             if (msg != null) Errors.Add(msg);
             else ResItem.ContentTypeChanged = false;
         }

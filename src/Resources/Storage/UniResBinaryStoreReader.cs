@@ -384,6 +384,8 @@ namespace GarreLix.Resources.Storage
 		{
 			ILinkData link;
 			resid = IdMap.GetFirstKey(out link);
+			if(resid==null)
+				return null;
 			getItemBlock(resid);
 			ResItemBase itm=null;
 			if(currBlock!=null)

@@ -285,8 +285,11 @@ namespace GarreLix.Resources.Storage
 			ResItemBase bi;
 
 			block = this.xdb.SelectSingleNode("/dbroot/texts/block[1]");
-			item_node = block.SelectSingleNode("item[1]");
+			item_node = block == null ? null : block.SelectSingleNode("item[1]");
 			currNode = nextTextNode(item_node);
+			resid = null;
+			if (currNode == null)
+				return null;
 				bi = getResItem(currNode, out resid);
 			return bi;
 		}
