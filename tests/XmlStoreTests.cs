@@ -31,6 +31,9 @@ namespace ResourceStorage.Tests
 
             f.Translate(b, "Hello", "Hallo");
             Assert.Equal("Hallo", b.FindText("de-DE", "p", hello).Text);
+            Assert.Equal(3, b.ItemCount(f.En));
+            Assert.Equal(1, b.ItemCount(f.De));
+            Assert.Equal(4, b.ItemCount(-1));
             Assert.Equal(new[] { "Hallo", "Hello" }, b.ListItems("p", hello).Select(i => ((ResStrItem)i).Text).OrderBy(t => t));
 
             ResStrItem seed = b.FindText("en-US", "p", hello);
@@ -75,6 +78,23 @@ namespace ResourceStorage.Tests
             b.ReadDatabase(path);
             Assert.Equal("World", b.FindText("en-US", "p", StoreFixture.TextID("World")).Text);
             b.Shutdown();
+        }
+
+        [Fact]
+        public void ANameWithoutTheExtensionOpensTheSameStore()
+        {
+            string path = f.Path_("noext");
+            UniStrResBuilder b = f.Builder(ResStorageType.Xml);
+            b.CreateDatabase(path);
+            f.Process(b, "a(\"One\", \"Two\");");
+            b.Shutdown();
+            foreach (string name in new[] { path, path + ".xunires" })
+            {
+                b = f.Builder(ResStorageType.Xml);
+                b.LoadDatabase(name);
+                Assert.Equal(2, b.ItemCount(-1));
+                b.Shutdown();
+            }
         }
 
         [Fact]

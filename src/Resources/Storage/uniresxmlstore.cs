@@ -112,7 +112,8 @@ namespace GarreLix.Resources.Storage
 
 		public static UniResXmlStore LoadExisting(string fname, System.Globalization.CultureInfo[] cultureOps)
 		{
-			if (!File.Exists(fname))
+			// The store's file is the name with its extension added where it is missing.
+			if (!File.Exists(new UniResXmlStore(null, fname).filename))
 				return UniResXmlStore.Initialize(fname, cultureOps);
 			else
 				return Load(fname, cultureOps);
@@ -258,7 +259,7 @@ namespace GarreLix.Resources.Storage
 			{
 				if (bn.LocalName != "block")
 					continue;
-				nlist = bn.SelectNodes("item");
+				nlist = bn.SelectNodes(lcid == -1 ? "item" : "item[@lcid='" + lcid + "']");
 				cnt += nlist.Count;
 			}
 
