@@ -77,6 +77,43 @@ namespace ResourceStorage.Tests
             b.Shutdown();
         }
 
+        [Fact]
+        public void RemovingACulturesLastItemRemovesItsSet()
+        {
+            string path = f.Path_("last"), ext = ".resources";
+            ResStorageType type = ResStorageType.DotNetFile;
+            UniStrResBuilder b = f.Builder(type);
+            b.CreateDatabase(path);
+            f.Process(b, "a(\"One\");");
+            f.Translate(b, "One", "Eins");
+            b.StorageCommit();
+            Assert.True(File.Exists(path + ".de-DE" + ext));
+            b.RemovePageItem(b.FindText("de-DE", "p", StoreFixture.TextID("One")), "p", "");
+            b.StorageCommit();
+            b.Shutdown();
+            Assert.False(File.Exists(path + ".de-DE" + ext));
+            b = f.Builder(type);
+            b.LoadDatabase(path);
+            Assert.Null(b.FindText("de-DE", "p", StoreFixture.TextID("One")));
+            Assert.Equal(1, b.ItemCount(-1));
+            b.Shutdown();
+        }
+
+        [Fact]
+        public void BinaryItemsKeepTheirNotes()
+        {
+            string path = f.Path_("notes");
+            StoreInfo store = new StoreInfo { StoreID = (int)ResStorageType.DotNetDllX };
+            UniStrResBuilder b = f.Builder(ResStorageType.DotNetDllX);
+            b.CreateDatabase(path, true, store);
+            string icon = StoreFixture.TextID("icon");
+            b.UpdateData(new ResBinItem { ID = icon, LocID = f.En, Seed = true, RawData = new byte[] { 1, 2 }, Note = "the icon" });
+            f.NoErrors(b);
+            b.StorageCommit();
+            b.Shutdown();
+            Assert.Contains("<comment>the icon</comment>", System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(path + ".dll")));
+        }
+
         [Theory]
         [MemberData(nameof(Types))]
         public void ExportFromLiteAndImportBack(ResStorageType type, string ext)

@@ -183,6 +183,12 @@ namespace GarreLix.Resources.Storage
             keepNote(Item);
         }
 
+        public override void AddDataRes(ResBinItemBase Item, out DBMessages Msg)
+        {
+            base.AddDataRes(Item, out Msg);
+            keepNote(Item);
+        }
+
         public override void InsertResBlock(ResItemBase[] block, out DBMessages[] Msgs)
         {
             base.InsertResBlock(block, out Msgs);
@@ -223,6 +229,10 @@ namespace GarreLix.Resources.Storage
             string name = Path.GetFileName(basePath);
             if (fileBased)
             {
+                // A culture that has no items left keeps no set.
+                foreach (string culture in readSets().Keys)
+                    if (!sets.ContainsKey(culture == "" ? 0 : new CultureInfo(culture).LCID))
+                        File.Delete(basePath + (culture == "" ? "" : "." + culture) + SetExtension);
                 foreach (KeyValuePair<int, List<ResItemBase>> set in sets)
                     using (FileStream fs = new FileStream(basePath + setName(set.Key), FileMode.Create))
                         WriteSet(fs, set.Value);
