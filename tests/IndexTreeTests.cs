@@ -102,6 +102,24 @@ namespace ResourceStorage.Tests
                     Assert.Equal(32, Count(t));
                     for (int i = 0; i < 40; i++) Assert.Equal(i % 5 != 0, t.Search(keys[i]));
                 }
+
+                // A child that split after its parent did has no list when a delete in a sibling
+                // leaf asks that parent to merge.
+                keys.Clear();
+                foreach (int third in Enumerable.Repeat(10, 9).Concat(Enumerable.Repeat(1, 9)).Concat(new[] { 5, 5 }))
+                {
+                    byte[] k = new byte[20];
+                    rnd.NextBytes(k);
+                    k[0] = k[1] = k[2] = 7;
+                    k[3] = (byte)third;
+                    keys.Add(k);
+                }
+                foreach (dynamic t in BothTrees())
+                {
+                    foreach (byte[] k in keys) t.Add(new LinkBase { ID = k });
+                    t.Delete(keys[19]);
+                    Assert.Equal(19, Count(t));
+                }
             }
             finally
             {

@@ -1084,8 +1084,9 @@ namespace GarreLix.FileSystem.Indexing
                             node = nodes[i];
                             if (f)
                                 f = (node.node_count == 0);
-                            // In a split node every child is a leaf here, so ilist is never null.
-                            c += node.ilist.Count;
+                            // A child that has split since has no list; f then stops the merge.
+                            if (node.ilist != null)
+                                c += node.ilist.Count;
                         }
                     }
 

@@ -509,7 +509,8 @@ namespace GarreLix.FileSystem.Indexing
                         // All children must be plain lists, with a node_count of 0, for a merge to
                         // happen.
                         all_merge = all_merge && node.node_count == 0;//focus
-                        list_num += node.ilist.Count;
+                        // a child that has split since has no ilist, and all_merge stops the merge
+                        if (node.ilist != null) list_num += node.ilist.Count;
                     }
 
 
