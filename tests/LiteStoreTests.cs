@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using GarreLix.Code.Globalization;
 using GarreLix.Resources.Shared;
+using GarreLix.Resources.Storage;
 using Xunit;
 
 namespace ResourceStorage.Tests
@@ -261,6 +262,50 @@ namespace ResourceStorage.Tests
             Assert.Equal("Gut", b.FindText("de-DE", "p", ok).Text);
             Assert.Equal("new", b.FindText("en-US", "p", StoreFixture.TextID("new")).Text);
             b.Shutdown();
+        }
+
+        [Fact]
+        public void ShutdownWithoutACommitLeavesTheCommittedTexts()
+        {
+            string path = f.Path_("uncommitted");
+            UniStrResBuilder b = f.Builder(ResStorageType.UniResLite);
+            b.CreateDatabase(path);
+            f.Process(b, "f(\"Hello\", \"World\");");
+            f.Translate(b, "Hello", "Hallo");
+            b.StorageCommit();
+            b.UpdateText(new ResStrItem { ID = StoreFixture.TextID("Hello"), LocID = f.De, Text = "Servus", Update = true });
+            f.Process(b, "f(\"Cancel\");");
+            b.Shutdown();
+            b = f.Builder(ResStorageType.UniResLite);
+            b.LoadDatabase(path);
+            Assert.Equal(3, b.ItemCount(-1));
+            Assert.Equal("Hallo", b.FindText("de-DE", "p", StoreFixture.TextID("Hello")).Text);
+            b.Shutdown();
+        }
+
+        [Fact]
+        public void ACachingWriterReadsWhatItUpdatedAndAborted()
+        {
+            UniResStoreLiteWriter w = UniResStoreLiteWriter.Initialize(f.Path_("cached"), null, 50, true);
+            DBMessages msg;
+            string[] texts = { "short", new string('x', 80) };
+            Func<int, ResStrItem> item = i => new ResStrItem { ID = StoreFixture.TextID("seed " + i), LocID = f.De };
+            for (int i = 0; i < 2; i++)
+            {
+                w.AddTextRes(new ResStrItem { ID = item(i).ID, LocID = f.En, Seed = true, Text = "seed " + i }, out msg);
+                w.AddTextRes(new ResStrItem { ID = item(i).ID, LocID = f.De, Text = "alt " + i }, out msg);
+            }
+            w.Commit();
+            for (int i = 0; i < 2; i++)
+            {
+                Assert.Equal("alt " + i, w.GetText(item(i)).Text);
+                w.AddTextRes(new ResStrItem { ID = item(i).ID, LocID = f.De, Text = texts[i], Update = true }, out msg);
+                Assert.Equal(texts[i], w.GetText(item(i)).Text);
+            }
+            w.Abort();
+            for (int i = 0; i < 2; i++)
+                Assert.Equal("alt " + i, w.GetText(item(i)).Text);
+            w.ShutDown();
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Text;
 using System.Runtime.Caching;
 using System.IO;
@@ -140,7 +141,7 @@ namespace GarreLix.Resources.Storage
             bool wr = false;
             try
             {
-                if (control_concurrency) { text_lock.EnterWriteLock(); wr = true; }
+                if (control_concurrency) { text_lock.EnterWriteLock(); wr = true; text_cache.Remove(key.ToString()); }
                 byte[] data = System.Text.Encoding.UTF8.GetBytes(val);
                 if (!newKey) Archive.StoreNewChunk(key, data, 0, data.Length);
                 else Archive.StoreNewChunk(data, 0, data.Length);
@@ -167,7 +168,7 @@ namespace GarreLix.Resources.Storage
             bool wr = false;
             try
             {
-                if (control_concurrency) { data_lock.EnterWriteLock(); wr = true; }
+                if (control_concurrency) { data_lock.EnterWriteLock(); wr = true; data_cache.Remove(key.ToString()); }
                 if (!newKey) Archive.StoreNewChunk(key, val, 0, val.Length);
                 else Archive.StoreNewChunk(val, 0, val.Length);
                 if (wr) { data_lock.ExitWriteLock(); wr = false; }
@@ -206,10 +207,14 @@ namespace GarreLix.Resources.Storage
         override protected void ArchiveAbort()
         {
             Archive.Abort();
+            if (control_concurrency)
+                foreach (MemoryCache cache in new MemoryCache[] { text_cache, data_cache })
+                    foreach (String key in cache.Select(entry => entry.Key).ToList()) cache.Remove(key);
         }
 
         override protected void ArchiveShutdown()
         {
+            Archive.Abort();
             Archive.Shutdown();
         }
 
