@@ -121,7 +121,7 @@ namespace ResourceStorage.Tests
         public void ExportOfTheFamiliesThatAQueryFound()
         {
             UniStrResBuilder lite = Filled(ResStorageType.UniResLite, f.Path_("query"));
-            lite.ExportResources(f.Path_("query.xunires"), ResStorageType.Xml, true, null, new IdList(StoreFixture.TextID("Two"), StoreFixture.TextID("Three")), false);
+            lite.ExportResources(f.Path_("query.xunires"), ResStorageType.Xml, true, null, new IdList(StoreFixture.TextID("Two"), "ffffffffffffffffffffffffffffffff", StoreFixture.TextID("Three")), false);
             f.NoErrors(lite);
             lite.Shutdown();
             UniStrResBuilder xml = f.Builder(ResStorageType.Xml);

@@ -35,6 +35,7 @@ namespace ResourceStorage.Tests
             Assert.Equal(1, b.ItemCount(f.De));
             Assert.Equal(4, b.ItemCount(-1));
             Assert.Equal(new[] { "Hallo", "Hello" }, b.ListItems("p", hello).Select(i => ((ResStrItem)i).Text).OrderBy(t => t));
+            Assert.Empty(b.ListItems("p", StoreFixture.TextID("absent")));
 
             ResStrItem seed = b.FindText("en-US", "p", hello);
             seed.ContentType = "text/html";

@@ -1518,8 +1518,9 @@ namespace GarreLix.FileSystem.Indexing
         public byte[] NextKey(out ILinkData lnk)
         {
             // _firstKeyAfter is called on the root, which takes the branch path, so the cursor
-            // moves to the next key in order.
-            curr_key = _firstKeyAfter(curr_key, out lnk);
+            // moves to the next key in order. A cursor past the last key stays there.
+            lnk = null;
+            if (curr_key != null) curr_key = _firstKeyAfter(curr_key, out lnk);
             return curr_key;
         }
 

@@ -1041,6 +1041,7 @@ namespace GarreLix.Resources.Storage
 		{
 			List<ResItemBase> rilist = new List<ResItemBase>();
 			XmlNode block = this.xdb.SelectSingleNode("/dbroot/texts/block[@guid='" + resID + "']");
+			if (block == null) return rilist.ToArray();
 			XmlNodeList nlist = block.SelectNodes("item");
 			byte[] resid;
 			foreach (XmlNode n in nlist)
