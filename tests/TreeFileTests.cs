@@ -152,6 +152,55 @@ namespace ResourceStorage.Tests
             t.Shutdown();
         }
 
+        static byte[] Key16(int first, int last) { byte[] k = new byte[16]; k[0] = (byte)first; k[15] = (byte)last; return k; }
+
+        [Fact]
+        public void CategoryIterationStartsAtAStoredKeyOnALazyTreeAndEndsPastTheLastKey()
+        {
+            foreach (bool root in new[] { false, true })
+            {
+                string path = Path.Combine(dir, "categ" + root + ".idx");
+                dynamic t = Open(root, path, true);
+                for (int a = 1; a <= 3; a++) for (int b = 1; b <= 2; b++) t.Add(new LinkBase { ID = Key16(a * 16, b), LocIndex = a });
+                t.Commit();
+                t.Shutdown();
+                t = Open(root, path, false, true);
+                List<string> keys = new List<string>();
+                t.StartCategIter(Key16(0x20, 1), true);
+                for (byte[] k = t.NextKey(); k != null; k = t.NextKey()) keys.Add(IndexTTree.HexEncode(k, 0).Substring(0, 2) + k[15]);
+                Assert.Equal(new[] { "202", "301", "302" }, keys);
+                t.StartCategIter(Key16(0xfa, 0), true);
+                Assert.Null(t.NextKey());
+                t.Shutdown();
+            }
+        }
+
+        [Fact]
+        public void AReplacedLinkComesBackOnAbortAndItsPageIsFreedOnCommit()
+        {
+            foreach (bool root in new[] { false, true })
+            {
+                string path = Path.Combine(dir, "replace" + root + ".idx");
+                dynamic t = Open(root, path, true);
+                for (int a = 1; a <= 3; a++) t.Add(new LinkBase { ID = Key16(a * 16, 1), LocIndex = a });
+                t.Commit();
+                t.Add(new LinkBase { ID = Key16(0x20, 1), LocIndex = 99 });
+                t.Abort();
+                Assert.Equal(2, t.SearchLink(Key16(0x20, 1)).LocIndex);
+                long length = new FileInfo(path).Length;
+                for (int i = 0; i < 3; i++)
+                {
+                    t.Add(new LinkBase { ID = Key16(0x20, 1), LocIndex = 99 + i });
+                    t.Commit();
+                }
+                t.Shutdown();
+                Assert.Equal(length, new FileInfo(path).Length);
+                t = Open(root, path, false);
+                Assert.Equal(101, t.SearchLink(Key16(0x20, 1)).LocIndex);
+                t.Shutdown();
+            }
+        }
+
         [Fact]
         public void IndexTreeRootSavesAndReopensToo()
         {

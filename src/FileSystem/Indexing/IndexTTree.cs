@@ -411,7 +411,7 @@ namespace GarreLix.FileSystem.Indexing
         }
 
         /// <summary>
-        /// This releases the pages of deleted items and of items whose id was replaced. A page
+        /// This releases the pages of deleted items and of items that were replaced. A page
         /// shared by several items is released only once, which is why CommittedBuffer tracks them.
         /// The page before each removed item is marked changed so its forward link gets rewritten.
         /// </summary>
@@ -453,9 +453,6 @@ namespace GarreLix.FileSystem.Indexing
             foreach (KeyValuePair<LinkBase, bool> kv in this.RecoverOnAbort)
             {
                 LinkBase n = kv.Key;
-                // The item that was replaced is dropped from the tree. Note that Delete looks it
-                // up by id, so it may also remove the new item if the two share an id.
-                this.Delete(n.ID);
                 if (n.prev_buf_num != -1)
                 {
                     ChangedBuffer[n.prev_buf_num] = true;
@@ -478,10 +475,10 @@ namespace GarreLix.FileSystem.Indexing
         }
 
         /// <summary>
-        /// Rollback runs in this order: first remove items added since the last commit, then put
-        /// replaced items back into their slots, then re-add deleted items. Deletes happen before
-        /// re-adds so an item that was deleted and then added again ends up with its original
-        /// entry.
+        /// Rollback runs in this order: first remove items added since the last commit, then
+        /// re-add deleted items, then put replaced items back into their slots. Deletes happen
+        /// before re-adds so an item that was deleted and then added again ends up with its
+        /// original entry, and a replacement deleted since is back in its slot to be replaced.
         /// </summary>
         private void Abort_Actions()
         {
@@ -496,6 +493,9 @@ namespace GarreLix.FileSystem.Indexing
                 Delete(n.ID);
             }
 
+            foreach (LinkBase n in deleted)
+                Add(n);
+
 			int pos;
 			List<ILinkData> list;
             foreach (KeyValuePair<LinkBase, bool> kv in this.RecoverOnAbort)
@@ -504,14 +504,9 @@ namespace GarreLix.FileSystem.Indexing
 
                 pos = -1;
                 list = null;
-                // This assumes the key is still present. If it were missing, pos would be -1 or
-                // list would be null, and the assignment would throw.
                 _search(n.ID, ref list, ref pos);
                 list[pos] = n;
             }
-
-            foreach (LinkBase n in deleted)
-                Add(n);
         }
 
         /// <summary>
@@ -727,7 +722,7 @@ namespace GarreLix.FileSystem.Indexing
 
         /// <summary>
         /// Add must be called on the root. If the key already exists, the entry is replaced unless
-        /// Idempotence is set. A replaced entry whose id bytes differ is queued in RecoverOnAbort,
+        /// Idempotence is set. A replaced committed entry is queued in RecoverOnAbort,
         /// and each new item is queued in FreeOnAbort.
         /// </summary>
         public void Add(ILinkData distindx)
@@ -757,27 +752,10 @@ namespace GarreLix.FileSystem.Indexing
                             lnk1 = (lnk1 as LinkPtr).Materialize();
                     }
                     list[pos] = distindx;
-                    // it's an update
-                    if (!IsInitializing)
-                    {
-                        // Search can match on masked bytes, so the stored id may differ from the
-                        // new one. Only then is the old entry queued, which also makes Commit
-                        // release its page.
-                        if (lnk1.ID.Length != distindx.ID.Length)
-                            this.RecoverOnAbort[lnk1 as LinkBase] = true;
-                        else
-                        {
-                            bool diff = false;
-                            for (int i = 0; i < lnk1.ID.Length; i++)
-                            {
-                                diff = lnk1.ID[i] != distindx.ID[i];
-                                if (diff)
-                                    break;
-                            }
-                            if (diff)
-                                this.RecoverOnAbort[lnk1 as LinkBase] = true;
-                        }
-                    }
+                    // it's an update: a committed entry (one that has a page of its own) is
+                    // queued, so Abort puts it back and Commit releases its page.
+                    if (!IsInitializing && lnk1.buf_num != -1 && lnk1.buf_num != distindx.buf_num)
+                        this.RecoverOnAbort[lnk1 as LinkBase] = true;
                 }
             }
             else if (pos != -1)
@@ -1473,9 +1451,7 @@ namespace GarreLix.FileSystem.Indexing
                 lnk = list[pos];
                 if (lnk is LinkPtr)
                     list[pos] = (lnk as LinkPtr).Materialize();
-                // lnk still holds the value read before materializing. If it was a LinkPtr, the
-                // cast gives null and this line throws.
-                loct = (lnk as LinkBase).LocIndex;
+                loct = (list[pos] as LinkBase).LocIndex;
             }
             if (loct != -1)
                 curr_key = cat_id;                

@@ -136,32 +136,10 @@ namespace GarreLix.FileSystem.Indexing
 
                     curr_list[pos] = distindx;
 
-                    //changing state info to recover when aborted
-                    if (!root.IsInitializing)
-                    {
-                        // The old link is marked for recovery on abort only when its key bytes
-                        // differ from the new one, either in length or in any byte. For example,
-                        // 0A0B replaced by 0A0C is marked, and 0A0B replaced by 0A0B is not.
-                        if (deleted_item.ID.Length != distindx.ID.Length)
-                        {
-                            //index changed in such a case
-                            root.RecoverOnAbort[deleted_item as LinkBase] = true;
-                        }
-                        else
-                        {
-                            bool changed = false;
-
-                            for (int i = 0; i < deleted_item.ID.Length; i++)
-                            {
-                                changed = (deleted_item.ID[i] != distindx.ID[i]);
-                                if (changed) break;
-                            }
-
-                            if (changed)
-                                //index changed in such a case
-                                root.RecoverOnAbort[deleted_item as LinkBase] = true;
-                        }
-                    }
+                    //changing state info to recover when aborted: a committed link (one that has
+                    // a buffer of its own) is restored on abort, and its buffer released on commit
+                    if (!root.IsInitializing && deleted_item.buf_num != -1 && deleted_item.buf_num != distindx.buf_num)
+                        root.RecoverOnAbort[deleted_item as LinkBase] = true;
                 }
             }
             //never be equal to null
@@ -890,7 +868,7 @@ namespace GarreLix.FileSystem.Indexing
                 var lnk = list[pos];
                 if (lnk is LinkPtr)
                     list[pos] = (ILinkData)(lnk as LinkPtr).Materialize();
-                addr = (lnk as LinkBase).LocIndex;
+                addr = (list[pos] as LinkBase).LocIndex;
             }
             if (addr != -1)
                 existing_frame = cat_id;
@@ -934,7 +912,9 @@ namespace GarreLix.FileSystem.Indexing
             var root = Root_;
             var key = root.curr_key;
 
-            key = _firstKeyAfter(key, out lnk);
+            // A cursor past the last key stays there.
+            lnk = null;
+            if (key != null) key = _firstKeyAfter(key, out lnk);
             root.curr_key = key;
 
             return key;

@@ -412,7 +412,6 @@ namespace GarreLix.FileSystem.Indexing
             {
                 kv = (KeyValuePair<LinkBase, bool>)pair;
                 LinkBase lnk = kv.Key;
-                Delete(lnk.ID);//delete the entity - the bufferkeys are available and will be reallocated
                 if(lnk.prev_buf_num != BplusIndexTreeDef.NULLBUFFERNUMBER)
                     ChangedBuffer[(long)lnk.prev_buf_num] = true;//we cannot have the clean buffer key in both dictionaries
                 if (localToDeleteBufKeys.ContainsKey((long)lnk.buf_num)) continue; 
@@ -426,8 +425,8 @@ namespace GarreLix.FileSystem.Indexing
         }
 
         /// <summary>
-        /// Rolls back in order: removes the additions, restores the deleted records in place, then
-        /// adds back the records that were to be freed on commit.
+        /// Rolls back in order: removes the additions, adds back the records that were to be freed
+        /// on commit, then restores the replaced records in place.
         /// </summary>
         private void Abort_Actions()//undo the effect of FreeOnAbort
         {
@@ -443,7 +442,10 @@ namespace GarreLix.FileSystem.Indexing
                 LinkBase link = kv.Key;
                 Delete(link.ID);//delete the additions on Add
             }
-            //undo the effect of deletes
+            foreach (LinkBase link in deleted)//undo the effect of the deletes in adjustevent on trees
+                Add(link);
+
+            //undo the effect of replacements
             foreach (KeyValuePair<LinkBase, bool> pair in RecoverOnAbort)
             {
                 kv = (KeyValuePair<LinkBase, bool>)pair;
@@ -451,13 +453,8 @@ namespace GarreLix.FileSystem.Indexing
                 int index = -1;
                 List<ILinkData> list = null;
                 _search(link.ID, ref  list, ref  index);
-                // This assumes the search left a valid index for the record's key, otherwise the
-                // list access throws.
                 list[index] = link;
             }
-
-            foreach (LinkBase link in deleted)//undo the effect of the deletes in adjustevent on trees
-                Add(link);
 
         }
         
