@@ -222,6 +222,55 @@ namespace ResourceStorage.Tests
             b.Shutdown();
         }
 
+        UniStrResBuilder WithTexts(ResStorageType type, string name, int count)
+        {
+            UniStrResBuilder b = f.Builder(type);
+            b.CreateDatabase(f.Path_(name + type + (type == ResStorageType.Xml ? ".xunires" : "")));
+            for (int i = 0; i < count; i++) f.Process(b, "s(\"text " + i + "\");");
+            b.StorageCommit();
+            return b;
+        }
+
+        Hashtable PageItems(UniStrResBuilder b, string page)
+        {
+            Hashtable table = null, m;
+            b.LoadPageItems("en-US", page, ref table, null, out m);
+            f.NoErrors(b);
+            return table;
+        }
+
+        [Theory]
+        [InlineData(ResStorageType.UniResLite)]
+        [InlineData(ResStorageType.Xml)]
+        public void AFullLastPageIsListed(ResStorageType type)
+        {
+            UniStrResBuilder b = WithTexts(type, "full", 200);
+            StoreMatchState state;
+            string[] pages = b.GetPages("en-US", null, out state);
+            Assert.Equal(2, pages.Length);
+            Assert.Equal(200, pages.SelectMany(p => PageItems(b, p).Keys.Cast<string>()).Distinct().Count());
+            b.Shutdown();
+        }
+
+        [Theory]
+        [InlineData(ResStorageType.UniResLite)]
+        [InlineData(ResStorageType.Xml)]
+        public void APageReloadedAfterRemovingItsFirstAndLastItemsKeepsTheRest(ResStorageType type)
+        {
+            UniStrResBuilder b = WithTexts(type, "bounds", 150);
+            StoreMatchState state;
+            string page = b.GetPages("en-US", null, out state)[0];
+            Hashtable table = PageItems(b, page);
+            List<string> ids = table.Keys.Cast<string>().OrderBy(k => k, StringComparer.Ordinal).ToList();
+            foreach (string id in new[] { ids.First(), ids.Last() })
+            {
+                b.RemovePageItem((ResItemBase)table[id], page, id);
+                f.NoErrors(b);
+            }
+            Assert.Equal(ids.Skip(1).Take(98), PageItems(b, page).Keys.Cast<string>().OrderBy(k => k, StringComparer.Ordinal));
+            b.Shutdown();
+        }
+
         [Fact]
         public void FoundItemsCarryTheirSeedFlag()
         {

@@ -1340,9 +1340,9 @@ namespace GarreLix.Code.Globalization
                 a.Add(n);
             }
             // The last frame left by GetNextPageFrame is kept as a page when it still has a lower
-            // bound or sequence number. If nothing was listed at all, one empty page is still
-            // added, so a matching store always yields at least one page name.
-            if ((fr.highid == null || n != null) && (fr.lowid != null || fr.lSeqNum != null))
+            // bound or sequence number, full or not. If nothing was listed at all, one empty page
+            // is still added, so a matching store always yields at least one page name.
+            if (fr.lowid != null || fr.lSeqNum != null)
             {
                 if (n == null) n = pageroot + (++page);
                 PageTable[n] = fr;

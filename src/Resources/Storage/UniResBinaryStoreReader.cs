@@ -915,6 +915,10 @@ namespace GarreLix.Resources.Storage
 				int seedLCID = -1;
 				// ok becomes true once the current range reaches the page's upper prefix, so this
 				// pass is the last. A null highid means the page runs to the end of the map.
+				// Without a query the keys come in order, so a family past highid ends the page
+				// when the page's last family was removed.
+				if(enumer==null && page.highid!=null && string.CompareOrdinal(IndexTTree.HexEncode(prv, 0, 15), IndexTTree.HexEncode(page.highid, 0, 15))>0)
+					break;
 				if(page.highid!=null)
 					ok = IsMatch(prv, page.highid, 16, ref seedLCID);
 				//get seed language item
@@ -1429,10 +1433,8 @@ namespace GarreLix.Resources.Storage
 			byte[] item = GetDefaultDistID(guid);
 			int iLen = item.Length;
 
-			IResEnum enumer = hiterators[Thread.CurrentThread.GetHashCode()] as IResEnum;
-			// The iteration mode depends on whether this thread has a query enumerator registered,
-			// so the same guid can be scanned differently inside and outside paging.
-			IdMap.StartCategIter(item, enumer==null?false:true);
+			// A missing item starts the scan at the next key.
+			IdMap.StartCategIter(item, true);
 
 			ILinkData mitemv;
 			do
@@ -1459,8 +1461,8 @@ namespace GarreLix.Resources.Storage
 					}
 				}
 			} while(item!=null);
-			// This returns -1 when no entry with the same 28-byte length carries the seed bit,
-			// including when the item does not exist.
+			// This returns -1 when no later entry with the same 28-byte length carries the seed
+			// bit.
 			return -1;
 		}
 

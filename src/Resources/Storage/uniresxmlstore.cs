@@ -752,21 +752,15 @@ namespace GarreLix.Resources.Storage
 				}
 				else
 				{
-					// Once the cached list exists, the range is found by exact guid match instead
-					// of by comparison. Collecting starts at lowguid and stops at highguid, and if
-					// lowguid is never found the page comes back empty.
-					bool begin = false;
+					// Once the cached list exists, the range is taken from it by the same
+					// comparison, so a bound whose block was removed still holds.
 					for (int i = 0; i < ItemNodeList.Count; i++)
 					{
 						XmlStorageItemNode xj = ItemNodeList[i];
 						string guid = xj.node.Attributes["guid"].Value;
-						if (!begin)
-							begin = lowguid == guid;
-						if (begin)
+						if ((string.Compare(lowguid, guid) <= 0) &&
+							(highguid == "" || string.Compare(highguid, guid) >= 0))
 							curNodeList.Add(xj);
-
-						if (highguid == guid)
-							break;
 					}
 				}
 				for (int bi = 0; bi < curNodeList.Count; bi++)
