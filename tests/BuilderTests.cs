@@ -53,6 +53,50 @@ namespace ResourceStorage.Tests
             finally { f.Dispose(); }
         }
 
+        [Theory]
+        [InlineData(ResStorageType.UniResLite, "")]
+        [InlineData(ResStorageType.Xml, ".xunires")]
+        public void ALiteralHoldingAnApostropheIsStoredWithoutItsQuotes(ResStorageType type, string ext)
+        {
+            StoreFixture f = new StoreFixture();
+            try
+            {
+                UniStrResBuilder b = f.Builder(type);
+                b.CreateDatabase(f.Path_("quote" + ext));
+                string dont = StoreFixture.TextID("Don't"), not = StoreFixture.TextID("Do not");
+                Assert.Equal("msg = Get_UNI_STR_RES(_T(\"" + dont + "\"),_T(\"Don't\")); ok = Get_UNI_STR_RES(_T(\"" + not + "\"),_T(\"Do not\"));",
+                    f.Process(b, "msg = \"Don't\"; ok = \"Do not\";"));
+                Assert.Equal("Don't", b.FindText("en-US", "p", dont).Text);
+                b.Shutdown();
+            }
+            finally { f.Dispose(); }
+        }
+
+        [Fact]
+        public void ALoadAfterAFailedReadIsRecordedAndShutDown()
+        {
+            StoreFixture f = new StoreFixture();
+            try
+            {
+                string path = f.Path_("after");
+                UniStrResBuilder b = f.Builder(ResStorageType.UniResLite);
+                b.CreateDatabase(path);
+                b.Shutdown();
+
+                b = f.Builder(ResStorageType.UniResLite);
+                b.ReadDatabase(f.Path_("missing"));
+                Assert.Contains("FileNotFoundException", ((DBMessages)b.Errors[0]).Error);
+                b.LoadDatabase(path);
+                Assert.True(b.IsLoaded);
+                b.Shutdown();
+                b = f.Builder(ResStorageType.UniResLite);
+                b.LoadDatabase(path);
+                f.NoErrors(b);
+                b.Shutdown();
+            }
+            finally { f.Dispose(); }
+        }
+
         [Fact]
         public void ListStoreInfoNamesSevenStoresWithTheirExtensions()
         {

@@ -31,6 +31,7 @@ namespace ResourceStorage.Tests
             f.NoErrors(b);
             string hello = StoreFixture.TextID("Hello"), icon = StoreFixture.TextID("icon");
             Assert.Contains(hello, f.Process(b, "label = \"Hello\" + \"World\";"));
+            Assert.True(b.HasString("\"Hello\"", "page1"));
             f.Translate(b, "Hello", "Hallo");
             if (type != ResStorageType.WinRT)
             {

@@ -425,6 +425,7 @@ namespace GarreLix.Code.Globalization
         {
             try
             {
+                Errors.Clear();
                 StoreID = store.StoreID;
                 commitOld();
                 StorageType = (ResStorageType)store.StoreID;
@@ -466,7 +467,7 @@ namespace GarreLix.Code.Globalization
                     default:
                         throw new Exception("The storage type: <<" + StorageType + ">> does not has a handler at present");
                 }
-                // The database is recorded as loaded only when Errors holds no error. Name and
+                // The database is recorded as loaded only when this call added no error. Name and
                 // open state are set even after errors.
                 if (!HasErrors()) _loadedDb[dbname + ":" + _stype] = 1;
                 _dbname = dbname;
@@ -584,6 +585,7 @@ namespace GarreLix.Code.Globalization
         {
             try
             {
+                Errors.Clear();
                 commitOld();
                 StoreID = store.StoreID;
                 StorageType = (ResStorageType)store.StoreID;
@@ -1746,9 +1748,10 @@ namespace GarreLix.Code.Globalization
         public override Boolean HasString(string str, string page)
         {
             if (currList == null) return false;
-            // DotNetFile and DotNetDll keep one table per page in currList. The other storage
+            // The .NET storage types keep one table per page in currList. The other storage
             // types keep one flat table, matching how Process fills it.
-            if (StorageType != ResStorageType.DotNetFile && StorageType != ResStorageType.DotNetDll)
+            if (StorageType != ResStorageType.DotNetFile && StorageType != ResStorageType.DotNetDll
+              && StorageType != ResStorageType.DotNetX && StorageType != ResStorageType.DotNetDllX)
                 return currList[str] != null;
             Hashtable t = currList[page] as Hashtable;
             if (t == null) return false;

@@ -50,7 +50,7 @@ namespace GarreLix.Resources.Shared
             return Path.GetDirectoryName(typeof(UniResStoreBase).Assembly.Location);
         }
 
-        private static Regex _treg = new Regex("_T\\s*\\(\\s*\"|'");
+        private static Regex _treg = new Regex("_T\\s*\\(\\s*[\"']");
         /// <summary>
         /// Strips a _T("...") wrapper or surrounding double quotes. For example, "  _T(\"abc\") "
         /// becomes abc: the match ends after the opening quote, the trailing ) and spaces are
