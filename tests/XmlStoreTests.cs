@@ -82,6 +82,36 @@ namespace ResourceStorage.Tests
         }
 
         [Fact]
+        public void AbortBeforeTheFirstCommitLeavesAnEmptyStore()
+        {
+            UniStrResBuilder b = f.Builder(ResStorageType.Xml);
+            b.CreateDatabase(f.Path_("draft.xunires"));
+            b.UpdateText(new ResStrItem { ID = StoreFixture.TextID("Draft"), LocID = f.En, Seed = true, Text = "Draft" });
+            f.NoErrors(b);
+            b.StorageAbort();
+            Assert.Equal(0, b.ItemCount(-1));
+            b.Shutdown();
+        }
+
+        [Fact]
+        public void APageListedBeforeAnAbortGivesTheCommittedTexts()
+        {
+            UniStrResBuilder b = f.Builder(ResStorageType.Xml);
+            b.CreateDatabase(f.Path_("listed.xunires"));
+            f.Process(b, "a(\"One\", \"Two\");");
+            b.StorageCommit();
+            StoreMatchState state;
+            string page = b.GetPages("en-US", null, out state).Single();
+            b.UpdateText(new ResStrItem { ID = StoreFixture.TextID("One"), LocID = f.En, Seed = true, Text = "One CHANGED", Update = true });
+            f.NoErrors(b);
+            b.StorageAbort();
+            Hashtable table = null, m;
+            b.LoadPageItems("en-US", page, ref table, null, out m);
+            Assert.Equal(new[] { "One", "Two" }, table.Values.Cast<ResStrItem>().Select(i => i.Text).OrderBy(t => t));
+            b.Shutdown();
+        }
+
+        [Fact]
         public void ANameWithoutTheExtensionOpensTheSameStore()
         {
             string path = f.Path_("noext");

@@ -1981,10 +1981,15 @@ namespace GarreLix.Resources.Storage
 		}
 		private void abort()
 		{
-			// Throws away all changes in memory by reloading the file last saved.
+			// Throws away all changes in memory by reloading the file last saved, or by starting
+			// empty when none was saved yet. The cached page list held the discarded nodes.
 			xdb = new XmlDocument();
 			xdb.XmlResolver = null;
-			xdb.Load(filename);
+			ItemNodeList = null;
+			if (File.Exists(filename))
+				xdb.Load(filename);
+			else
+				xdb.LoadXml("<dbroot><indices></indices><texts></texts></dbroot>");
 		}
 
 		private void backUp()
