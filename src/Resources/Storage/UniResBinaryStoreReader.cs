@@ -913,12 +913,12 @@ namespace GarreLix.Resources.Storage
 				int tlcid;
 				//test for working through the prv key range
 				int seedLCID = -1;
-				// ok becomes true once the current range reaches the page's upper prefix, so this
-				// pass is the last. A null highid means the page runs to the end of the map.
 				// Without a query the keys come in order, so a family past highid ends the page
 				// when the page's last family was removed.
 				if(enumer==null && page.highid!=null && string.CompareOrdinal(IndexTTree.HexEncode(prv, 0, 15), IndexTTree.HexEncode(page.highid, 0, 15))>0)
 					break;
+				// ok becomes true once the current range reaches the page's upper prefix, so this
+				// pass is the last. A null highid means the page runs to the end of the map.
 				if(page.highid!=null)
 					ok = IsMatch(prv, page.highid, 16, ref seedLCID);
 				//get seed language item
