@@ -164,10 +164,10 @@ namespace GarreLix.Code.Globalization
         /// </summary>
         protected virtual void OnProgress(string Task, string Unit, decimal Total, decimal Per)
         {
-            // Reads the field twice, once to test and once to call, so a remove on another thread
-            // in between can leave it null at the call.
-            if (h != null)
-                h(Task, Unit, Total, Per);
+            // Reads the field once, so a remove on another thread cannot leave it null at the call.
+            IOProgressHandler handler = h;
+            if (handler != null)
+                handler(Task, Unit, Total, Per);
         }
 
         public string ContextInfo = "";

@@ -993,13 +993,13 @@ namespace GarreLix.Code.Globalization
             catch (Exception x)
             {
                 // On failure, the texts of the pending batch are written as UTF-8 to __tmp.dat in
-                // the directory of in_dbname. The exception is then rethrown wrapped. The foreach
-                // casts every pending item to ResStrItem.
+                // the directory of in_dbname. The exception is then rethrown wrapped. Binary items are
+                // passed over.
                 if (l.Count > 0)
                 {
                     string fpath = in_dbname.Substring(0, in_dbname.LastIndexOf('\\') + 1);
                     StreamWriter sw = new StreamWriter(fpath + "__tmp.dat", false, Encoding.UTF8);
-                    foreach (ResStrItem s in l)
+                    foreach (ResStrItem s in l.OfType<ResStrItem>())
                         sw.WriteLine(s.Text);
                     sw.Close();
                 }
@@ -1117,7 +1117,7 @@ namespace GarreLix.Code.Globalization
                 {
                     string fpath = out_dbname.Substring(0, out_dbname.LastIndexOf('\\') + 1);
                     StreamWriter sw = new StreamWriter(fpath + "__tmp.dat", false, Encoding.UTF8);
-                    foreach (ResStrItem s in l)
+                    foreach (ResStrItem s in l.OfType<ResStrItem>())
                         sw.WriteLine(s.Text);
                     sw.Close();
                 }
