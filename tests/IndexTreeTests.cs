@@ -74,6 +74,8 @@ namespace ResourceStorage.Tests
                 Assert.Equal(2, t.SearchLink(b24).LocIndex);
                 Assert.Equal(3, t.SearchLink(a24).LocIndex);
                 Assert.Equal(3, Count(t));
+                // Keys of another length are passed over, the last one too.
+                Assert.False(t.Search(a01.Concat(new byte[] { 0 }).ToArray()));
             }
         }
 
@@ -119,6 +121,46 @@ namespace ResourceStorage.Tests
                     foreach (byte[] k in keys) t.Add(new LinkBase { ID = k });
                     t.Delete(keys[19]);
                     Assert.Equal(19, Count(t));
+                }
+            }
+            finally
+            {
+                IndexTTree.Init(-1, 100);
+                IndexTreeRoot<PlainNodeSetProvider>.Init(-1, 100);
+            }
+        }
+
+        [Fact]
+        public void FirstKeyAfterGivesTheNextKeyInOrderAfterSplits()
+        {
+            IndexTTree.Init(3, 8);
+            IndexTreeRoot<PlainNodeSetProvider>.Init(3, 8);
+            try
+            {
+                Random rnd = new Random(7);
+                List<byte[]> keys = new List<byte[]>();
+                for (int i = 0; i < 300; i++)
+                {
+                    byte[] k = new byte[6];
+                    rnd.NextBytes(k);
+                    k[0] = (byte)(k[0] % 3);
+                    k[1] = (byte)(k[1] % 3);
+                    keys.Add(k);
+                }
+                List<string> sorted = keys.Select(k => IndexTTree.HexEncode(k, 0)).Distinct().OrderBy(h => h, StringComparer.Ordinal).ToList();
+                foreach (dynamic t in BothTrees())
+                {
+                    foreach (byte[] k in keys) t.Add(new LinkBase { ID = k });
+                    for (int i = 0; i < 300; i++)
+                    {
+                        byte[] probe = new byte[6];
+                        rnd.NextBytes(probe);
+                        probe[0] = (byte)(probe[0] % 3);
+                        probe[1] = (byte)(probe[1] % 3);
+                        string hex = IndexTTree.HexEncode(probe, 0);
+                        byte[] next = t.FirstKeyAfter(probe);
+                        Assert.Equal(sorted.FirstOrDefault(h => string.CompareOrdinal(h, hex) > 0), next == null ? null : IndexTTree.HexEncode(next, 0));
+                    }
                 }
             }
             finally

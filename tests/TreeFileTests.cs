@@ -202,6 +202,50 @@ namespace ResourceStorage.Tests
         }
 
         [Fact]
+        public void ARecordTooLargeToStoreStopsTheCommitWithItsReason()
+        {
+            foreach (bool root in new[] { false, true })
+            {
+                dynamic t = Open(root, Path.Combine(dir, "large" + root + ".idx"), true);
+                t.Add(new LinkBase { ID = Enumerable.Repeat((byte)1, 40000).ToArray() });
+                Exception e = Assert.ThrowsAny<Exception>((Action)(() => t.Commit()));
+                Assert.Contains("not stored", e.Message);
+                t.Shutdown();
+            }
+        }
+
+        [Fact]
+        public void APageWhoseFirstByteIsNotZeroIsPassedOverOnLoad()
+        {
+            foreach (bool root in new[] { false, true })
+            {
+                string path = Path.Combine(dir, "marked" + root + ".idx");
+                dynamic t = Open(root, path, true);
+                for (byte i = 1; i <= 3; i++) t.Add(new LinkBase { ID = new byte[] { i, 0xab, 0xcd, 0xef }, LocIndex = i });
+                t.Commit();
+                t.Shutdown();
+                // The record of the second key starts with its size (4 bytes) and ID length, after the
+                // page's first byte.
+                byte[] file = File.ReadAllBytes(path);
+                int at = Enumerable.Range(0, file.Length - 4).First(i => file[i] == 2 && file[i + 1] == 0xab && file[i + 2] == 0xcd && file[i + 3] == 0xef);
+                file[at - 6] = 1;
+                File.WriteAllBytes(path, file);
+                foreach (bool lazy in new[] { false, true })
+                {
+                    System.Threading.Tasks.Task<List<string>> load = System.Threading.Tasks.Task.Run(() =>
+                    {
+                        dynamic r = Open(root, path, false, lazy);
+                        List<string> keys = All(r);
+                        r.Shutdown();
+                        return keys;
+                    });
+                    Assert.True(load.Wait(10000));
+                    Assert.Equal(new[] { "01abcdef", "03abcdef" }, load.Result.Select(s => s.Split(' ')[0]));
+                }
+            }
+        }
+
+        [Fact]
         public void IndexTreeRootSavesAndReopensToo()
         {
             string path = Path.Combine(dir, "root.idx");
@@ -248,6 +292,13 @@ namespace ResourceStorage.Tests
             List<string> keys = new List<string>();
             for (byte[] k = t.GetFirstKey(); k != null; k = t.NextKey()) keys.Add(IndexTTree.HexEncode(k, 0) + " " + t.SearchLink(k).LocIndex);
             Assert.Equal(new[] { "020202 -1000", "04040404 -1000" }, keys);
+
+            // Each tree syncs by the time of its own file.
+            string older = Raw("raw3.idx", new byte[] { 6, 6, 6 });
+            File.SetLastWriteTimeUtc(older, DateTime.UtcNow.AddDays(-1));
+            IndexTTree other = new IndexTTree();
+            other.PopulateTree(older, false, true, false);
+            Assert.True(other.Search(new byte[] { 6, 6, 6 }));
         }
 
         [Fact]
@@ -285,6 +336,7 @@ namespace ResourceStorage.Tests
             back.Deserialize(buf, 1, out err);
             Assert.Equal(h.RelatedIds, back.RelatedIds);
             Assert.Equal(4, back.LocIndex);
+            Assert.IsType<LargeLinkHub>(LinkBase.GetInstance(buf, 0));
         }
     }
 }

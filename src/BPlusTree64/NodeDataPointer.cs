@@ -61,7 +61,7 @@ namespace GarreLix.BPlusTree64
         }
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return nbuf.GetHashCode();
         }
         public override string ToString()
         {

@@ -7,7 +7,7 @@ namespace GarreLix.FileSystem.Indexing
     }
 
     /// <summary>
-    /// Implicit values follow declared order: BasicLink 0, ResMetaLink 1, LinkHub 2.
+    /// Implicit values follow declared order: BasicLink 0, ResMetaLink 1, LinkHub 2, LargeLinkHub 3.
     /// </summary>
-    public enum LinkType { BasicLink, ResMetaLink, LinkHub }
+    public enum LinkType { BasicLink, ResMetaLink, LinkHub, LargeLinkHub }
 }

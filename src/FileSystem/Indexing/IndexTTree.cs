@@ -15,7 +15,7 @@ namespace GarreLix.FileSystem.Indexing
         public const int EmptySlot = -1000;
         public const int MaxByte = 256;
 
-        public static DateTime TimeStamp;
+        public DateTime TimeStamp;
 
         public bool Idempotence = false;
         public bool ReadOnly = false;
@@ -132,8 +132,7 @@ namespace GarreLix.FileSystem.Indexing
             // update only if the file has been updated
             if (Sync)
             {
-                // TimeStamp is static, so every tree in the process shares it. A sync on one file
-                // can therefore be skipped because a different file was loaded more recently.
+                // TimeStamp is this tree's own: the time of the file it last loaded.
                 if (TimeStamp >= finfo.LastWriteTimeUtc)
                 {
                     // nothing to do
@@ -145,10 +144,11 @@ namespace GarreLix.FileSystem.Indexing
                 this.Clear();
 
             FileStream strm = new FileStream(rawfile, FileMode.Open, FileAccess.Read);
-            bool retval = PopulateTree(strm, initialize);
+            bool retval;
+            try { retval = PopulateTree(strm, initialize); }
+            finally { strm.Close(); }
             // The timestamp is recorded only after the whole file has been added.
             TimeStamp = finfo.LastWriteTimeUtc;
-            strm.Close();
             strm = null;
 
             return retval;
@@ -447,9 +447,6 @@ namespace GarreLix.FileSystem.Indexing
                 else
                     this.DeletedLocKeys.Clear();
             }
-            // Buffers released in the first loop are forgotten here, so a page can be released
-            // again in the second loop.
-            CommittedBuffer.Clear();
             foreach (KeyValuePair<LinkBase, bool> kv in this.RecoverOnAbort)
             {
                 LinkBase n = kv.Key;
@@ -567,17 +564,12 @@ namespace GarreLix.FileSystem.Indexing
                     change = true;
                     edit.Dirty = false;
                     buf = edit.Serialize(1, 8, out val);
+                    // buffer is empty: the item cannot be stored, and the save stops with the reason
+                    if (val != "" && buf == null)
+                        throw new Exception(val);
                     // The first byte of a serialized page is set to 0. Load and LazyLoad skip any
                     // page whose first byte is not 0.
                     buf[0] = (byte)0;
-                    
-                    // buffer is empty
-                    if (val != "" && buf == null)
-                    {
-                        // Here the loop starts again without moving the cursor. Since Dirty has
-                        // already been cleared, the next pass goes on to the following key.
-                        continue;
-                    }
                 
                     if (movedBuff)
                         ChangedBuffer.Remove(edit.buf_num);
@@ -637,8 +629,8 @@ namespace GarreLix.FileSystem.Indexing
         
         /// <summary>
         /// Load follows the chain from FirstItemSeek, adding each item with its own page and the
-        /// page that links to it. The loop ends on the -1 trailer. If a page's first byte is not 0,
-        /// c is never advanced, so the loop does not end.
+        /// page that links to it. The loop ends on the -1 trailer. A page whose first byte is not 0
+        /// is passed over.
         /// </summary>
         protected virtual void Load()
         {
@@ -667,13 +659,15 @@ namespace GarreLix.FileSystem.Indexing
                     p = c;
                     c = BufferFileBase.RetrieveLong(buf, buf.Length - 8);
                 }
+                else
+                    c = BufferFileBase.RetrieveLong(buf, buf.Length - 8);
             }
         }
         
         /// <summary>
         /// Like Load, but each entry is stored as a LinkPtr bound to the stream and is only
-        /// materialized on access. The same rule applies: a page whose first byte is not 0 keeps
-        /// the loop from advancing.
+        /// materialized on access. The same rule applies: a page whose first byte is not 0 is
+        /// passed over.
         /// </summary>
         protected virtual void LazyLoad()
         {
@@ -697,6 +691,8 @@ namespace GarreLix.FileSystem.Indexing
                     p = c;
                     c = BufferFileBase.RetrieveLong(buf, buf.Length - 8);
                 }
+                else
+                    c = BufferFileBase.RetrieveLong(buf, buf.Length - 8);
             }
         }
 
@@ -794,13 +790,16 @@ namespace GarreLix.FileSystem.Indexing
                     if (list.Count < Threshold)
                     {
                         list.Insert(0, distindx);
-                        ILinkData lnk1 = list[1];
-                        if (lnk1 is LinkPtr)
-                            lnk1 = (lnk1 as LinkPtr).Materialize();
-                        // The new item becomes the first in this list. The page that linked to the
-                        // old first item has to be rewritten.
-                        if ((lnk1 as LinkBase).prev_buf_num != -1)
-                            ChangedBuffer[(lnk1 as LinkBase).prev_buf_num] = true;
+                        if (!IsInitializing)
+                        {
+                            ILinkData lnk1 = list[1];
+                            if (lnk1 is LinkPtr)
+                                lnk1 = (lnk1 as LinkPtr).Materialize();
+                            // The new item becomes the first in this list. The page that linked to
+                            // the old first item has to be rewritten.
+                            if ((lnk1 as LinkBase).prev_buf_num != -1)
+                                ChangedBuffer[(lnk1 as LinkBase).prev_buf_num] = true;
+                        }
                     }
                     else
                         this._add(distindx);
@@ -927,16 +926,16 @@ namespace GarreLix.FileSystem.Indexing
                     else if (!Idempotence)
                     {
                         ILinkData lnk1 = null;
-                        // Only during initialization is the old entry read. In normal use lnk1
-                        // stays null here.
-                        if (IsInitializing)
+                        // As in Add, the old entry is read, and a committed one kept for abort,
+                        // only when not initializing.
+                        if (!IsInitializing)
                         {
                             lnk1 = ilist[pos];
                             if (lnk1 is LinkPtr)
                                 lnk1 = (lnk1 as LinkPtr).Materialize();
                         }
                         ilist[pos] = distindx;
-                        if (!IsInitializing)
+                        if (!IsInitializing && lnk1.buf_num != -1 && lnk1.buf_num != distindx.buf_num)
                             this.RecoverOnAbort[lnk1 as LinkBase] = true;
                     }
                 }
@@ -1331,12 +1330,14 @@ namespace GarreLix.FileSystem.Indexing
             {
                 if (nodes[i] != null)
                 {
-                    // Track curr_key for how ever you wish to iterate the tree
+                    // Track curr_key for how ever you wish to iterate the tree; a slot with
+                    // nothing after id leaves the search to the next slot.
                     if (pos == i)
                         curr_key = nodes[i]._firstKeyAfter(id, out lnk);
                     else
                         curr_key = nodes[i]._firstKey(out lnk);
-                    return curr_key;
+                    if (curr_key != null)
+                        return curr_key;
                 }
             }
 
@@ -1354,10 +1355,10 @@ namespace GarreLix.FileSystem.Indexing
                 {
                     if (nodes[i] != null)
                     {
-                        if (pos == i)
-                            return nodes[i]._firstKeyAfter(id, out lnk);
-                        else
-                            return nodes[i]._firstKey(out lnk);
+                        byte[] key = (pos == i) ? nodes[i]._firstKeyAfter(id, out lnk) : nodes[i]._firstKey(out lnk);
+                        // a slot with nothing after id leaves the search to the next slot
+                        if (key != null)
+                            return key;
                     }
                 }
 
@@ -1731,6 +1732,7 @@ namespace GarreLix.FileSystem.Indexing
                 if (id[level] < lnk.ID[level])
                 {
                     pos = -1;
+                    next = true;
                     return false;
                 }
                 if (id[level] > lnk1.ID[level])

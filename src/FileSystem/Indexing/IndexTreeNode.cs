@@ -185,11 +185,14 @@ namespace GarreLix.FileSystem.Indexing
                             // Inserted at the front, so the link that was first moves to index 1,
                             // and its previous page is marked changed.
                             curr_list.Insert(0, distindx);
-                            var temp = curr_list[1];
-                            if (temp is LinkPtr)
-                                temp = (temp as LinkPtr).Materialize();
-                            if ((temp as LinkBase).prev_buf_num != -1)
-                                root.ChangedBuffer[(temp as LinkBase).prev_buf_num] = true;
+                            if (!root.IsInitializing)
+                            {
+                                var temp = curr_list[1];
+                                if (temp is LinkPtr)
+                                    temp = (temp as LinkPtr).Materialize();
+                                if ((temp as LinkBase).prev_buf_num != -1)
+                                    root.ChangedBuffer[(temp as LinkBase).prev_buf_num] = true;
+                            }
                         }
                         else
                             _add(distindx);
@@ -343,9 +346,9 @@ namespace GarreLix.FileSystem.Indexing
                         if (!root.Idempotence)
                         {
                             ILinkData deleted_item = null;
-                            // deleted_item is read only while initializing, but RecoverOnAbort is
-                            // written only when not initializing.
-                            if (root.IsInitializing)
+                            // as in Add: the replaced link is read, and a committed one is kept for
+                            // abort, only when not initializing.
+                            if (!root.IsInitializing)
                             {
                                 deleted_item = ilist[pos];
                                 if (deleted_item is LinkPtr)
@@ -353,7 +356,7 @@ namespace GarreLix.FileSystem.Indexing
                             }
                             ilist[pos] = distindx;
 
-                            if (!root.IsInitializing)
+                            if (!root.IsInitializing && deleted_item.buf_num != -1 && deleted_item.buf_num != distindx.buf_num)
                                 root.RecoverOnAbort[deleted_item as LinkBase] = true;
                         }
                     }
@@ -752,7 +755,9 @@ namespace GarreLix.FileSystem.Indexing
 
                 root.curr_key = (unit == i) ?
                     node._firstKeyAfter(id, out lnk) : node._firstKey(out lnk);
-                return root.curr_key;
+                // a slot with nothing after id leaves the search to the next slot
+                if (root.curr_key != null)
+                    return root.curr_key;
             }
 
             return null;
@@ -772,8 +777,10 @@ namespace GarreLix.FileSystem.Indexing
                     var node = setProvider.Get_Node(i);
                     if (node == null) continue;
 
-                    return (unit == i) ?
+                    var key = (unit == i) ?
                         node._firstKeyAfter(id, out lnk) : node._firstKey(out lnk);
+                    // a slot with nothing after id leaves the search to the next slot
+                    if (key != null) return key;
                 }
 
                 return null;
@@ -1089,6 +1096,7 @@ namespace GarreLix.FileSystem.Indexing
                 if (id[unit] < lnk1.ID[unit])
                 {
                     pos = -1;// previous node holds greater than or equal to the ilist
+                    next = true;
                     return false;
                 }
                 if (id[unit] > lnk2.ID[unit])
@@ -1105,7 +1113,7 @@ namespace GarreLix.FileSystem.Indexing
                 //compared elements differ by length, but originated from the same entry (ex. 52 and 0x5234, etc)
                 if (id.Length != lnk.ID.Length)
                 {
-                    lnk = ilist[++i];
+                    ++i;
                     continue;
                 }
 

@@ -189,8 +189,7 @@ namespace GarreLix.FileSystem.Indexing
                 byte[] serio = stream.GetChunk(cur_buf_num);
                 LinkBase l = LinkBase.GetInstance(serio, 0);
                 if (l == null) { throw new Exception("Either the file is corrupted or the data type is nto registered"); }
-                // A chunk is taken in only when its first byte is 0; any other value leaves
-                // cur_buf_num unchanged, so the loop does not advance.
+                // A chunk is taken in only when its first byte is 0; any other is passed over.
                 if (serio[0] == 0)
                 {                  
                     l.Deserialize(serio, 1, out string parsed);
@@ -203,6 +202,8 @@ namespace GarreLix.FileSystem.Indexing
                     last_buf_num = cur_buf_num;
                     cur_buf_num = BufferFileBase.RetrieveLong(serio, serio.Length - 8);
                 }
+                else
+                    cur_buf_num = BufferFileBase.RetrieveLong(serio, serio.Length - 8);
 
             }
         }
@@ -230,6 +231,8 @@ namespace GarreLix.FileSystem.Indexing
                     last_buf_num = cur_buf_num;
                     cur_buf_num = BufferFileBase.RetrieveLong(serio, serio.Length - 8);
                 }
+                else
+                    cur_buf_num = BufferFileBase.RetrieveLong(serio, serio.Length - 8);
             }
         }
 
@@ -279,11 +282,12 @@ namespace GarreLix.FileSystem.Indexing
                     to_be_saved = true;
                     l.Dirty = false;
                     serio = l.Serialize(1, 8, out string parsed);
+                    // a record that cannot be serialized stops the save with the reason
+                    if (parsed != "" && serio == null)
+                        throw new Exception(parsed);
                     // Byte 0 marks the chunk as a live record, which is what Load and LazyLoad
                     // look for.
                     serio[0] = 0;
-                    if (parsed != "" && serio == null)
-                        continue;
                     if (changed) ChangedBuffer.Remove(l.buf_num);
                 }
 
@@ -407,7 +411,6 @@ namespace GarreLix.FileSystem.Indexing
                 if (DeletedLocKeys is null) DeletedLocKeys = new Dictionary<long, bool>();
                 else DeletedLocKeys.Clear();
             }
-            localToDeleteBufKeys.Clear();
             foreach (KeyValuePair<LinkBase, bool> pair in RecoverOnAbort)
             {
                 kv = (KeyValuePair<LinkBase, bool>)pair;

@@ -55,6 +55,8 @@ namespace GarreLix.FileSystem.Indexing
 					return new ResMetaLink();
 				case LinkType.LinkHub:
 					return new LinkHub();
+				case LinkType.LargeLinkHub:
+					return new LargeLinkHub();
 				default: return null;
 			}
 		}

@@ -101,6 +101,7 @@ namespace GarreLix.FileSystem.Indexing
 			Buffer.BlockCopy(pt1, 0, buf, 0, pt1.Length - tail);
 			for (int m = head; m < head + 2; m++) buf[m] = 0;
 			BufferFileBase.Store(i, buf, head);
+			buf[head + sizeof(int) - 1] = (byte)LinkType.LargeLinkHub;
 
 			i = current_pos;
 			// Each ID length still takes one byte, so each ID holds at most 255 bytes.

@@ -134,8 +134,8 @@ namespace GarreLix.FileSystem.Indexing
                 return result;
             } catch
             {
-                // Any failure yields null instead of throwing.
-                return null;
+                // A failure reaches the caller.
+                throw;
             } finally
             {
                 // Releases the write lock only if an exception left it held.
