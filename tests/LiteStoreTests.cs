@@ -284,6 +284,47 @@ namespace ResourceStorage.Tests
         }
 
         [Fact]
+        public void AWriteThatFailsIsReportedAndStoresNothing()
+        {
+            UniStrResBuilder b = f.Builder(ResStorageType.UniResLite);
+            b.CreateDatabase(f.Path_("failed"));
+            Assert.ThrowsAny<Exception>(() => b.UpdateText(new ResStrItem { ID = StoreFixture.TextID("x"), LocID = f.En, Seed = true, Text = null }));
+            Assert.ThrowsAny<Exception>(() => b.UpdateData(new ResBinItem { ID = StoreFixture.TextID("y"), LocID = f.En, Seed = true, RawData = null }));
+            Assert.Equal(0, b.ItemCount(-1));
+            b.Shutdown();
+        }
+
+        [Fact]
+        public void AnAbsentItemHasNoSeedCulture()
+        {
+            UniResStoreLiteWriter w = UniResStoreLiteWriter.Initialize(f.Path_("absent"), null);
+            DBMessages msg;
+            w.AddTextRes(new ResStrItem { ID = StoreFixture.TextID("Hello"), LocID = f.En, Seed = true, Text = "Hello" }, out msg);
+            Assert.Equal(f.En, w.GetDefaultCultureID(Utils.HexDecode(StoreFixture.TextID("Hello"))));
+            Assert.Equal(-1, w.GetDefaultCultureID(new byte[16]));
+            w.ShutDown();
+        }
+
+        [Theory]
+        [InlineData(ResStorageType.UniResLite)]
+        [InlineData(ResStorageType.Xml)]
+        public void AListWithoutACultureGivesTheSeedTexts(ResStorageType type)
+        {
+            dynamic s = type == ResStorageType.Xml ? (dynamic)UniResXmlStore.Initialize(f.Path_("seeds.xunires"), null) : UniResStoreLiteWriter.Initialize(f.Path_("seeds"), null);
+            DBMessages msg;
+            string hello = StoreFixture.TextID("Hello");
+            s.AddTextRes(new ResStrItem { ID = hello, LocID = f.En, Seed = true, Text = "Hello" }, out msg);
+            s.InitPageFrames(null);
+            ResPageFrame frame;
+            string name;
+            Hashtable m;
+            s.GetNextPageFrame(100, out frame, out name);
+            ResStrItem item = (ResStrItem)s.GetTextList(frame, out m)[hello];
+            Assert.Equal("Hello en-US", item.Text + " " + item.Culture);
+            s.ShutDown();
+        }
+
+        [Fact]
         public void AbortBringsBackChangedAndRemovedItems()
         {
             string path = f.Path_("undo");

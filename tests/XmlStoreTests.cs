@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using GarreLix.Code.Globalization;
 using GarreLix.Resources.Shared;
+using GarreLix.Resources.Storage;
 using Xunit;
 
 namespace ResourceStorage.Tests
@@ -108,6 +109,35 @@ namespace ResourceStorage.Tests
             Hashtable table = null, m;
             b.LoadPageItems("en-US", page, ref table, null, out m);
             Assert.Equal(new[] { "One", "Two" }, table.Values.Cast<ResStrItem>().Select(i => i.Text).OrderBy(t => t));
+            b.Shutdown();
+        }
+
+        [Fact]
+        public void RemovingTheOnlyItemOfABlockRemovesItsKey()
+        {
+            UniResXmlStore x = UniResXmlStore.Initialize(f.Path_("only.xunires"), null);
+            DBMessages msg;
+            foreach (string t in new[] { "One", "Two" })
+                x.AddTextRes(new ResStrItem { ID = StoreFixture.TextID(t), LocID = f.En, Seed = true, Text = t, Note = "note of " + t }, out msg);
+            x.RemoveItem(x.GetText(new ResStrItem { ID = StoreFixture.TextID("One"), LocID = f.En }), false, out msg);
+            Assert.Null(msg);
+            Assert.Empty(x.GetTextResComments(1));
+            Assert.Equal("note of Two", x.GetTextResComments(2).Single().CmtText);
+            x.ShutDown();
+        }
+
+        [Fact]
+        public void APageOfAQueryHoldsEachFoundItemUnderItsID()
+        {
+            UniStrResBuilder b = f.Builder(ResStorageType.Xml);
+            b.CreateDatabase(f.Path_("query.xunires"));
+            f.Process(b, "a(\"One\", \"Two\");");
+            string[] ids = { StoreFixture.TextID("One"), StoreFixture.TextID("Two") };
+            StoreMatchState state;
+            string page = b.GetPages("en-US", new IdList(ids), out state).Single();
+            Hashtable table = null, m;
+            b.LoadPageItems("en-US", page, ref table, null, out m);
+            Assert.Equal(new[] { "One", "Two" }, ids.Select(id => ((ResStrItem)table[id]).Text));
             b.Shutdown();
         }
 

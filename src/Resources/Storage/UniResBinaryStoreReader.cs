@@ -54,11 +54,11 @@ namespace GarreLix.Resources.Storage
 				// concurrent iterations on separate threads do not share a buffer. A thread that
 				// has never iterated gets a fresh empty block.
 				int tid = Thread.CurrentThread.GetHashCode();
-				// The table is created lazily, and the first caller stores its block here. Later
-				// lookups and inserts go through SyncRoot.
+				// The table is created lazily, once even when threads race, and the first caller
+				// stores its block here. Later lookups and inserts go through SyncRoot.
 				if(currBlocks==null)
 				{
-					currBlocks=new System.Collections.Hashtable();
+					Interlocked.CompareExchange(ref currBlocks, new System.Collections.Hashtable(), null);
 					cb = new BinResBlock();
 					lock(currBlocks.SyncRoot)
 						currBlocks[tid]=cb;
@@ -81,7 +81,7 @@ namespace GarreLix.Resources.Storage
 				// Assigning a block replaces this thread's entry only. Blocks of other threads are
 				// kept.
 				if(currBlocks==null)
-					currBlocks=new System.Collections.Hashtable();
+					Interlocked.CompareExchange(ref currBlocks, new System.Collections.Hashtable(), null);
 				int tid = Thread.CurrentThread.GetHashCode();
 				lock(currBlocks.SyncRoot)
 					currBlocks[tid]=value;
@@ -416,11 +416,17 @@ namespace GarreLix.Resources.Storage
 				IdMap.StartCategIter(resid, true);
 				// IsMatch compares only the first 16 bytes, so this steps past every key of the
 				// prefix held in prvkey.
-				while(IsMatch(prvkey, 0, resid, 0, 16, ref curlcid))
+				while(resid!=null && IsMatch(prvkey, 0, resid, 0, 16, ref curlcid))
 				{
 					resid = IdMap.NextKey(out item);
 				}
 				prvkey = resid;
+			}
+			if(resid==null)
+			{
+				currBlock = new BinResBlock();
+				currBlock.IsLast = true;
+				return;
 			}
 			mitemv = item;
 			while(true)
@@ -529,11 +535,16 @@ namespace GarreLix.Resources.Storage
 				{
 					curlcid = -1;
 					IdMap.StartCategIter(resid, true);
-					while(IsMatch(prvkey, 0, resid, 0, 16, ref curlcid))
+					while(resid!=null && IsMatch(prvkey, 0, resid, 0, 16, ref curlcid))
 					{
 						resid = IdMap.NextKey(out item);
 					}
 					prvkey = resid;
+				}
+				if(resid==null)
+				{
+					currBlock.IsLast = true;
+					return;
 				}
 				mitemv = item;
 
@@ -561,14 +572,14 @@ namespace GarreLix.Resources.Storage
 			if(lnk.StorageUri==null || lnk.StorageUri.Trim()=="")
 				return "text/plain";
 
-			// When there is a ';' the substring keeps the ';' itself. Trim removes only spaces,
-			// tabs and commas, so in that case the result starts with ';'.
+			// When there is a ';' the content type is what follows it. Trim removes only spaces,
+			// tabs and commas.
 			int idx = lnk.StorageUri.IndexOf(";");
 			string ctype;
 			if(idx==-1)
 				ctype=lnk.StorageUri.ToLower().Trim(new char[] {' ', '\t', ','});
 			else
-				ctype=lnk.StorageUri.ToLower().Substring(idx).Trim(new char[] {' ', '\t', ','});
+				ctype=lnk.StorageUri.ToLower().Substring(idx + 1).Trim(new char[] {' ', '\t', ','});
 			if(full)
 				return ctype;
 			// Without full, only the first comma-separated part is returned. For example,
@@ -784,7 +795,7 @@ namespace GarreLix.Resources.Storage
 		/// <returns>The segmented text.</returns>
 		public Hashtable GetItemList(ResPageFrame page, out Hashtable multiples)
 		{
-			return GetTextList(page, 0, out multiples);
+			return GetItemList(page, 0, out multiples);
 		}
 
 		/// <summary>
@@ -946,7 +957,8 @@ namespace GarreLix.Resources.Storage
 								itm = new ResBinItem();
 								(itm as ResBinItem).Seed = dfltlang;
 							}
-							System.Globalization.CultureInfo ci = new System.Globalization.CultureInfo(tlcid);
+							// Culture 0 holds the family defaults, which are the seed texts.
+							System.Globalization.CultureInfo ci = new System.Globalization.CultureInfo(tlcid == 0 ? SeedLCID : tlcid);
 							itm.Culture = ci.Name;
 							itm.Editable = true;
 							itm.Modified = false;
@@ -1448,6 +1460,10 @@ namespace GarreLix.Resources.Storage
 				}
 				else if(item!=null)
 				{
+					// Past the item's own keys there is no seed of it.
+					int none = 0;
+					if(!IsMatch(guid, 0, item, 0, 16, ref none))
+						break;
 					byte c = item[19];
 					// This is true only when bit 7 of byte 19 is set, meaning this culture entry
 					// is the seed. Bit 7 is masked off before the lcid is read and restored
@@ -1461,8 +1477,8 @@ namespace GarreLix.Resources.Storage
 					}
 				}
 			} while(item!=null);
-			// This returns -1 when no later entry with the same 28-byte length carries the seed
-			// bit.
+			// This returns -1 when no entry of the item with the same 28-byte length carries the
+			// seed bit, including when the item does not exist.
 			return -1;
 		}
 

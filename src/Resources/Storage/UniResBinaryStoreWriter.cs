@@ -717,10 +717,10 @@ namespace GarreLix.Resources.Storage
 			lock (SyncRoot)
 			{
 				commit();
+				backedUp = false;
 			}
 
 			System.Threading.Thread.Sleep(200);
-			backedUp = false;
 		}
 
 		private void commit()
@@ -755,9 +755,9 @@ namespace GarreLix.Resources.Storage
 			lock (SyncRoot)
 			{
 				abort();
+				backedUp = false;
 			}
 			System.Threading.Thread.Sleep(200);
-			backedUp = false;
 		}
 
 		private void abort()

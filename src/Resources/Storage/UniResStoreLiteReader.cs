@@ -26,8 +26,8 @@ namespace GarreLix.Resources.Storage
 		protected override string GetArchiveAt(long key)
 		{
 			// Without concurrency control the archive is read directly on each call and nothing is
-			// cached.
-			if (!control_concurrency) return _getArchiveAt(key);
+			// cached; nor is the null of a key of -1.
+			if (!control_concurrency || key == -1) return _getArchiveAt(key);
 
 			bool locked = false;
 
@@ -65,7 +65,7 @@ namespace GarreLix.Resources.Storage
 			}
 			catch
 			{
-				return "";
+				throw;
 			}
 			finally
 			{
@@ -83,7 +83,7 @@ namespace GarreLix.Resources.Storage
 
 		protected override byte[] GetArchiveDataAt(long key)
 		{
-			if (!control_concurrency) return _getArchiveDataAt(key);
+			if (!control_concurrency || key == -1) return _getArchiveDataAt(key);
 
 			bool locked = false;
 
@@ -118,7 +118,7 @@ namespace GarreLix.Resources.Storage
 			}
 			catch
 			{
-				return null;
+				throw;
 			}
 			finally
 			{
@@ -166,7 +166,9 @@ namespace GarreLix.Resources.Storage
 			// FileShare.ReadWrite lets a writer keep the same files open while this reader reads
 			// them.
 			FileStream dfs = new FileStream(db_name + rs.FileExtensions[0], FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-			FileStream bfs = new FileStream(db_name + rs.FileExtensions[1], FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+			FileStream bfs;
+			try { bfs = new FileStream(db_name + rs.FileExtensions[1], FileMode.Open, FileAccess.Read, FileShare.ReadWrite); }
+			catch { dfs.Close(); throw; }
 			
 			rs.IdMap = IndexTTree.SetupFromExistingStream(dfs, false);
 			rs.IdMap.ReadOnly = true;

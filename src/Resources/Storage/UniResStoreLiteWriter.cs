@@ -26,7 +26,7 @@ namespace GarreLix.Resources.Storage
         /// <returns></returns>
         override protected string GetArchiveAt(long key)
         {
-            if (!control_concurrency) return _getArchiveAt(key);
+            if (!control_concurrency || key == -1) return _getArchiveAt(key);
             bool wr = false;
             try
             {
@@ -61,7 +61,7 @@ namespace GarreLix.Resources.Storage
             }
             catch (Exception)
             {
-                return "";
+                throw;
             }
             finally
             {
@@ -81,7 +81,7 @@ namespace GarreLix.Resources.Storage
         /// <returns></returns>
         protected override byte[] GetArchiveDataAt(long key)
         {
-            if (!control_concurrency) return _getArchiveDataAt(key);
+            if (!control_concurrency || key == -1) return _getArchiveDataAt(key);
             bool wr = false;
             try
             {
@@ -118,7 +118,7 @@ namespace GarreLix.Resources.Storage
             }
             catch (Exception)
             {
-                return null;
+                throw;
             }
             finally
             {
@@ -149,7 +149,7 @@ namespace GarreLix.Resources.Storage
             }
             catch (Exception)
             {
-
+                throw;
             }
             finally
             {
@@ -175,7 +175,7 @@ namespace GarreLix.Resources.Storage
             }
             catch (Exception)
             {
-
+                throw;
             }
             finally
             {
@@ -262,7 +262,9 @@ namespace GarreLix.Resources.Storage
             if (!File.Exists(db_name + joint.FileExtensions[0])) return Initialize(db_name, cultureOps, blocksize, concurrency_control);
 
             FileStream didx = new FileStream(db_name + joint.FileExtensions[0], FileMode.Open, FileAccess.ReadWrite);
-            FileStream docs = new FileStream(db_name + joint.FileExtensions[1], FileMode.Open, FileAccess.ReadWrite);
+            FileStream docs;
+            try { docs = new FileStream(db_name + joint.FileExtensions[1], FileMode.Open, FileAccess.ReadWrite); }
+            catch { didx.Close(); throw; }
             joint.IdMap = IndexTTree.SetupFromExistingStream(didx, false);
             joint.IdMap.SetMaskedByte(19, 127);
 

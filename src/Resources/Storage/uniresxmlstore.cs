@@ -330,9 +330,8 @@ namespace GarreLix.Resources.Storage
 		}
 		
 		/// <summary>
-		/// Returns the first item at or after ni whose data is text, moving on to the following
-		/// blocks as needed. It returns null when none is left, and it assumes each item has a data
-		/// child.
+		/// Returns the first item at or after ni whose block's content type is text, moving on to
+		/// the following blocks as needed. It returns null when none is left.
 		/// </summary>
 		private XmlNode nextTextNode(XmlNode ni)
 		{
@@ -344,7 +343,7 @@ namespace GarreLix.Resources.Storage
 			block = ni.ParentNode;
 			while (true)
 			{
-				ct_attr = ni.SelectSingleNode("data").Attributes["content-type"];
+				ct_attr = ni.ParentNode.Attributes["content-type"];
 				// A missing content-type counts as text.
 				if (ct_attr == null || ct_attr.Value.ToLower().StartsWith("text/"))
 				{
@@ -644,7 +643,7 @@ namespace GarreLix.Resources.Storage
 
 		public Hashtable GetItemList(ResPageFrame page, out Hashtable multiples)
 		{
-			return GetTextList(page, 0, out multiples);
+			return GetItemList(page, 0, out multiples);
 		}
 		public Hashtable GetItemList(ResPageFrame page, int lcid, out Hashtable multiples)
 		{
@@ -785,7 +784,7 @@ namespace GarreLix.Resources.Storage
 						continue;
 					byte[] resid;
 					ResStrItem ri = getResItem(item_node, out resid) as ResStrItem;
-					System.Globalization.CultureInfo Culture = new System.Globalization.CultureInfo(lcid);
+					System.Globalization.CultureInfo Culture = new System.Globalization.CultureInfo(ri.LocID);
 					ri.Culture = Culture.Name;
 					ri.Editable = true;
 					ri.Modified = false;
@@ -806,7 +805,7 @@ namespace GarreLix.Resources.Storage
 					XmlNode item_node = nlist[0].SelectSingleNode("block[@guid='" + guid + "']/item[@lcid='" + lcid + "']/data");
 					if (item_node == null)
 						continue;
-					XmlAttribute ct_attr = item_node.Attributes["content-type"];
+					XmlAttribute ct_attr = item_node.ParentNode.ParentNode.Attributes["content-type"];
 					if (ct_attr != null && !ct_attr.Value.StartsWith("text/"))
 						continue;
 
@@ -820,6 +819,7 @@ namespace GarreLix.Resources.Storage
 						seed = seed_attr != null && seed_attr.Value == "true" ? true : false;
 					}
 					ResStrItem ri2 = new ResStrItem();
+					ri2.ID = guid;
 					System.Globalization.CultureInfo Culture = new System.Globalization.CultureInfo(lcid);
 					ri2.InitText(getNodeText(item_node));
 					XmlNode noteNode = item_node.ParentNode.SelectSingleNode("note");
@@ -897,7 +897,7 @@ namespace GarreLix.Resources.Storage
 				XmlNode n = xj.node.SelectSingleNode("item[1]");
 				do
 				{
-					XmlAttribute ct_attr = n.SelectSingleNode("data").Attributes["content-type"];
+					XmlAttribute ct_attr = xj.node.Attributes["content-type"];
 					if (ct_attr == null || ct_attr.Value.ToLower().StartsWith("text/"))
 					{
 						return;
@@ -1827,6 +1827,7 @@ namespace GarreLix.Resources.Storage
 					else
 					{
 						block.RemoveChild(item_node);
+						parent.RemoveChild(key_node);
 
 						XmlNodeList itm_list = block.SelectNodes("item");
 						XmlNode blocks = block.ParentNode;
