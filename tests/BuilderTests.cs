@@ -22,6 +22,8 @@ namespace ResourceStorage.Tests
             b.SetWriter(ResStorageType.DotNetDllX);
             e = Assert.Throws<Exception>(() => b.CreateDatabase(Path.Combine(Path.GetTempPath(), "none")));
             Assert.EndsWith("is unknown!", e.Message);
+            e = Assert.Throws<Exception>(() => b.LoadDatabase(Path.Combine(Path.GetTempPath(), "none")));
+            Assert.EndsWith("is unknown!", e.Message);
         }
 
         [Theory]
