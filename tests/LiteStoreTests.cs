@@ -399,6 +399,22 @@ namespace ResourceStorage.Tests
         }
 
         [Fact]
+        public void ACachingWriterReportsATextItCannotRead()
+        {
+            string path = f.Path_("cut");
+            UniResStoreLiteWriter w = UniResStoreLiteWriter.Initialize(path, null);
+            DBMessages msg;
+            ResStrItem item = new ResStrItem { ID = StoreFixture.TextID("long"), LocID = f.En, Seed = true, Text = new string('a', 400) };
+            w.AddTextRes(item, out msg);
+            w.Commit();
+            w.ShutDown();
+            using (FileStream fs = new FileStream(path + ".datal", FileMode.Open)) fs.SetLength(fs.Length - 200);
+            w = UniResStoreLiteWriter.LoadExisting(path, null, 50, true);
+            Assert.ThrowsAny<Exception>(() => w.GetText(item));
+            w.ShutDown();
+        }
+
+        [Fact]
         public void AReaderSeesWhatTheOpenWriterCommitted()
         {
             string path = f.Path_("shared");
