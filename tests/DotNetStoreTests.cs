@@ -83,7 +83,13 @@ namespace ResourceStorage.Tests
         {
             string path = f.Path_("last"), ext = ".resources";
             ResStorageType type = ResStorageType.DotNetFile;
+            // A store whose name extends this one's by a dot keeps its own set.
             UniStrResBuilder b = f.Builder(type);
+            b.CreateDatabase(path + ".v2");
+            f.Process(b, "a(\"Two\");");
+            b.StorageCommit();
+            b.Shutdown();
+            b = f.Builder(type);
             b.CreateDatabase(path);
             f.Process(b, "a(\"One\");");
             f.Translate(b, "One", "Eins");
@@ -98,6 +104,7 @@ namespace ResourceStorage.Tests
             Assert.Null(b.FindText("de-DE", "p", StoreFixture.TextID("One")));
             Assert.Equal(1, b.ItemCount(-1));
             b.Shutdown();
+            Assert.True(File.Exists(path + ".v2" + ext));
         }
 
         [Fact]

@@ -105,8 +105,10 @@ namespace GarreLix.Resources.Storage
             if (fileBased)
             {
                 string dir = Path.GetDirectoryName(Path.GetFullPath(basePath));
+                // The sets of another store whose name starts with this one and a dot are not this
+                // store's: only the seed set and culture names are taken.
                 foreach (string f in Directory.GetFiles(dir, name + ".*"))
-                    if (f.EndsWith(SetExtension))
+                    if (f.EndsWith(SetExtension) && isCulture(cultureOf(Path.GetFileName(f), name)))
                         sets[cultureOf(Path.GetFileName(f), name)] = File.ReadAllBytes(f);
             }
             else if (File.Exists(basePath + ".dll"))
@@ -120,6 +122,13 @@ namespace GarreLix.Resources.Storage
                 }
             }
             return sets;
+        }
+
+        private static bool isCulture(string culture)
+        {
+            foreach (CultureInfo c in CultureInfo.GetCultures(CultureTypes.AllCultures))
+                if (culture == c.Name) return true;
+            return false;
         }
 
         private string cultureOf(string setName, string name)
