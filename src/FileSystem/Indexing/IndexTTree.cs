@@ -35,7 +35,7 @@ namespace GarreLix.FileSystem.Indexing
         private string unit_tab = "   ";
 
         private bool _isInitializing = false;
-        private WeakReference _parent_ = null;
+        private WeakReference _parent = null;
 
         protected Dictionary<LinkBase, bool> _RecoverOnAbort = null;
         protected Dictionary<long, bool> _ChangedBuffer = null;
@@ -233,16 +233,16 @@ namespace GarreLix.FileSystem.Indexing
             }
         }
 
-        public IndexTTree Parent_
+        public IndexTTree Parent
         {
             get 
             {
-                if (this._parent_ != null)
+                if (this._parent != null)
                 {
                     // The parent is held through a WeakReference. Once the parent has been
                     // collected, this returns null, and upward traversal in nextBlockFirstKey
                     // stops there.
-                    return this._parent_.Target as IndexTTree;
+                    return this._parent.Target as IndexTTree;
                 }
                 else
                 {
@@ -252,9 +252,9 @@ namespace GarreLix.FileSystem.Indexing
             set 
             {
                 if (value == null)
-                    this._parent_ = null;
+                    this._parent = null;
                 else
-                    this._parent_ = new WeakReference(value); 
+                    this._parent = new WeakReference(value); 
             }
         }
 
@@ -548,7 +548,7 @@ namespace GarreLix.FileSystem.Indexing
                 return;
 			}
 
-            string val = "";
+            string err = "";
                         
             while (true)
             {
@@ -563,10 +563,10 @@ namespace GarreLix.FileSystem.Indexing
                 {
                     change = true;
                     edit.Dirty = false;
-                    buf = edit.Serialize(1, 8, out val);
+                    buf = edit.Serialize(1, 8, out err);
                     // buffer is empty: the item cannot be stored, and the save stops with the reason
-                    if (val != "" && buf == null)
-                        throw new Exception(val);
+                    if (err != "" && buf == null)
+                        throw new Exception(err);
                     // The first byte of a serialized page is set to 0. Load and LazyLoad skip any
                     // page whose first byte is not 0.
                     buf[0] = (byte)0;
@@ -607,7 +607,7 @@ namespace GarreLix.FileSystem.Indexing
 
 					if (buf == null)
 					{
-						buf = edit.Serialize(1, 8, out val);
+						buf = edit.Serialize(1, 8, out err);
 						buf[0] = (byte)0;
 					}
                 }
@@ -650,8 +650,8 @@ namespace GarreLix.FileSystem.Indexing
                 // we do not load PseudoNode
                 if (buf[0] == 0)
                 {
-                    string val = "";
-                    l.Deserialize(buf, 1, out val);
+                    string err = "";
+                    l.Deserialize(buf, 1, out err);
                     l.buf_num = c;
                     l.prev_buf_num = p;
                     l.Dirty = false;
@@ -683,8 +683,8 @@ namespace GarreLix.FileSystem.Indexing
                 // we do not load PseudoNode
                 if (buf[0] == 0)
                 {
-                    string val = "";
-                    lptr.Deserialize(buf, 1, out val);
+                    string err = "";
+                    lptr.Deserialize(buf, 1, out err);
                     lptr.buf_num = c;
                     lptr.prev_buf_num = p;
                     this.Add(lptr);
@@ -740,18 +740,18 @@ namespace GarreLix.FileSystem.Indexing
             {
                 if (!Idempotence)
                 {
-                    ILinkData lnk1 = null;
+                    ILinkData replaced = null;
                     if (!IsInitializing)
                     {
-                        lnk1 = list[pos];
-                        if (lnk1 is LinkPtr)
-                            lnk1 = (lnk1 as LinkPtr).Materialize();
+                        replaced = list[pos];
+                        if (replaced is LinkPtr)
+                            replaced = (replaced as LinkPtr).Materialize();
                     }
                     list[pos] = distindx;
                     // it's an update: a committed entry (one that has a page of its own) is
                     // queued, so Abort puts it back and Commit releases its page.
-                    if (!IsInitializing && lnk1.buf_num != -1 && lnk1.buf_num != distindx.buf_num)
-                        this.RecoverOnAbort[lnk1 as LinkBase] = true;
+                    if (!IsInitializing && replaced.buf_num != -1 && replaced.buf_num != distindx.buf_num)
+                        this.RecoverOnAbort[replaced as LinkBase] = true;
                 }
             }
             else if (pos != -1)
@@ -838,7 +838,7 @@ namespace GarreLix.FileSystem.Indexing
                         node = new IndexTTree(level + 1, this);
                     else
                         node = new IndexTTree(level + 1, this.root);
-                    node.Parent_ = this;
+                    node.Parent = this;
 
                     if (nodes == null)
                         nodes = new IndexTTree[IndexTTree.MaxByte];
@@ -925,18 +925,18 @@ namespace GarreLix.FileSystem.Indexing
                     }
                     else if (!Idempotence)
                     {
-                        ILinkData lnk1 = null;
+                        ILinkData replaced = null;
                         // As in Add, the old entry is read, and a committed one kept for abort,
                         // only when not initializing.
                         if (!IsInitializing)
                         {
-                            lnk1 = ilist[pos];
-                            if (lnk1 is LinkPtr)
-                                lnk1 = (lnk1 as LinkPtr).Materialize();
+                            replaced = ilist[pos];
+                            if (replaced is LinkPtr)
+                                replaced = (replaced as LinkPtr).Materialize();
                         }
                         ilist[pos] = distindx;
-                        if (!IsInitializing && lnk1.buf_num != -1 && lnk1.buf_num != distindx.buf_num)
-                            this.RecoverOnAbort[lnk1 as LinkBase] = true;
+                        if (!IsInitializing && replaced.buf_num != -1 && replaced.buf_num != distindx.buf_num)
+                            this.RecoverOnAbort[replaced as LinkBase] = true;
                     }
                 }
 
@@ -954,7 +954,7 @@ namespace GarreLix.FileSystem.Indexing
                         if (nodes[pos] == null)
                         {
                             IndexTTree node = new IndexTTree(this.level + 1, this.root);
-                            node.Parent_ = this;
+                            node.Parent = this;
                             nodes[pos] = node;
                             node_count++;
                             // node_count is raised for a moment so the new child's _add takes the
@@ -1542,8 +1542,8 @@ namespace GarreLix.FileSystem.Indexing
             {
                 int pos = -1;
                 bool near;
-                bool unfound = this._linearScan(id, ref pos, out near);
-                if (!unfound)
+                bool matched = this._linearScan(id, ref pos, out near);
+                if (!matched)
                 {
                     if (!near)
                     {
@@ -1587,7 +1587,7 @@ namespace GarreLix.FileSystem.Indexing
         private byte[] nextBlockFirstKey(byte[] id, out ILinkData lnk)
         {
             lnk = null;
-            IndexTTree cur = this.Parent_;
+            IndexTTree cur = this.Parent;
             while (cur != null)
             {                
                 int pos = -1;
@@ -1603,8 +1603,8 @@ namespace GarreLix.FileSystem.Indexing
                     return cur.nodes[pos]._firstKey(out lnk);
                 else
                 {
-                    if (cur.Parent_ != null)
-                        cur = cur.Parent_;
+                    if (cur.Parent != null)
+                        cur = cur.Parent;
                     else
                         return null;
                 }
@@ -1723,7 +1723,7 @@ namespace GarreLix.FileSystem.Indexing
             }
 
             ILinkData lnk = ilist[0];
-            ILinkData lnk1 = ilist[count - 1];
+            ILinkData last = ilist[count - 1];
 
             // A quick range check on the level byte against the first and last entries avoids
             // scanning when id falls outside the leaf.
@@ -1735,7 +1735,7 @@ namespace GarreLix.FileSystem.Indexing
                     next = true;
                     return false;
                 }
-                if (id[level] > lnk1.ID[level])
+                if (id[level] > last.ID[level])
                 {
                     pos = count - 1;
                     return false;

@@ -15,10 +15,10 @@ namespace GarreLix.FileSystem.Indexing
         /// </summary>
         private WeakReference _root = null;
         /// <summary>
-        /// The parent link is weak, so a child never keeps its parent alive; Parent_ returns null
+        /// The parent link is weak, so a child never keeps its parent alive; Parent returns null
         /// once the parent has been collected.
         /// </summary>
-        private WeakReference _parent_ = null;
+        private WeakReference _parent = null;
 
         private NodeSetProvider _setProvider = null;
         private int node_count = 0; //focus
@@ -27,34 +27,34 @@ namespace GarreLix.FileSystem.Indexing
 
         private int level;
 
-        public IndexTreeRoot<NodeSetProvider> Root_
+        public IndexTreeRoot<NodeSetProvider> Root
         {
             get
             {
                 // A node with no reachable parent is treated as the top node and reads its own
                 // root reference; others walk up one level per call.
-                return (Parent_ == null) ?
-                    (_root.Target as IndexTreeRoot<NodeSetProvider>) : Parent_.Root_;
+                return (Parent == null) ?
+                    (_root.Target as IndexTreeRoot<NodeSetProvider>) : Parent.Root;
             }
             set
             {
                 // The setter has no effect on a node that has a parent, because the getter never
                 // reads _root for such a node.
-                if (Parent_ == null)
+                if (Parent == null)
                     _root = (value == null) ? null : (new WeakReference(value));
             }
         }
 
-        internal IndexTreeNode<NodeSetProvider> Parent_
+        internal IndexTreeNode<NodeSetProvider> Parent
         {
             get
             {
-                return (_parent_ == null) ?
-                    null : (_parent_.Target as IndexTreeNode<NodeSetProvider>);
+                return (_parent == null) ?
+                    null : (_parent.Target as IndexTreeNode<NodeSetProvider>);
             }
             set
             {
-                _parent_ = (value == null) ? null : (new WeakReference(value));
+                _parent = (value == null) ? null : (new WeakReference(value));
             }
         }
 
@@ -63,9 +63,9 @@ namespace GarreLix.FileSystem.Indexing
             get
             {
                 // The node set is created lazily from the root on first access and cached, so
-                // Root_ must be reachable the first time SetProvider is read.
+                // Root must be reachable the first time SetProvider is read.
                 if (_setProvider == null)
-                    _setProvider = Root_.CreateNodeSet() as NodeSetProvider;
+                    _setProvider = Root.CreateNodeSet() as NodeSetProvider;
                 return _setProvider;
             }
         }
@@ -77,7 +77,7 @@ namespace GarreLix.FileSystem.Indexing
 
         public IndexTreeNode(IndexTreeRoot<NodeSetProvider> root)
         {
-            Root_ = root;
+            Root = root;
             level = 0;
 
             var setProvider = SetProvider;
@@ -86,8 +86,8 @@ namespace GarreLix.FileSystem.Indexing
 
         public IndexTreeNode(IndexTreeNode<NodeSetProvider> parent, int lev)
         {
-            Parent_ = parent;
-            Root_ = parent.Root_;
+            Parent = parent;
+            Root = parent.Root;
             level = lev;
 
             // Nodes below TermLev always branch through a node set; a node at TermLev or deeper
@@ -102,7 +102,7 @@ namespace GarreLix.FileSystem.Indexing
 
         public void Add(ILinkData distindx)
         {
-            var root = Root_;
+            var root = Root;
 
             // A read-only tree still accepts items while it is initializing, so it can be loaded.
             if (root.ReadOnly && !root.IsInitializing)
@@ -126,20 +126,20 @@ namespace GarreLix.FileSystem.Indexing
                 if (!root.Idempotence) //not all indexes may need to be idempotent (in case of frame tree), but the container does
                 {
                     //note that the strong identity (ID) should never be gotten changed
-                    ILinkData deleted_item = null;
+                    ILinkData replaced = null;
                     if (!root.IsInitializing)
                     {
-                        deleted_item = curr_list[pos];
-                        if (deleted_item is LinkPtr)
-                            deleted_item = (deleted_item as LinkPtr).Materialize();
+                        replaced = curr_list[pos];
+                        if (replaced is LinkPtr)
+                            replaced = (replaced as LinkPtr).Materialize();
                     }
 
                     curr_list[pos] = distindx;
 
                     //changing state info to recover when aborted: a committed link (one that has
                     // a buffer of its own) is restored on abort, and its buffer released on commit
-                    if (!root.IsInitializing && deleted_item.buf_num != -1 && deleted_item.buf_num != distindx.buf_num)
-                        root.RecoverOnAbort[deleted_item as LinkBase] = true;
+                    if (!root.IsInitializing && replaced.buf_num != -1 && replaced.buf_num != distindx.buf_num)
+                        root.RecoverOnAbort[replaced as LinkBase] = true;
                 }
             }
             //never be equal to null
@@ -215,7 +215,7 @@ namespace GarreLix.FileSystem.Indexing
         // this.level == distindx.ID[this.level] --> this.level + 1 == distindx.ID[this.level + 1]
         private void _add(ILinkData distindx)
         {
-            var root = Root_;
+            var root = Root;
 
             // Descend while this node branches: either above TermLev, or a terminal-level node
             // that has already been split into children, which node_count > 0 shows.
@@ -345,19 +345,19 @@ namespace GarreLix.FileSystem.Indexing
                     {
                         if (!root.Idempotence)
                         {
-                            ILinkData deleted_item = null;
+                            ILinkData replaced = null;
                             // as in Add: the replaced link is read, and a committed one is kept for
                             // abort, only when not initializing.
                             if (!root.IsInitializing)
                             {
-                                deleted_item = ilist[pos];
-                                if (deleted_item is LinkPtr)
-                                    deleted_item = (deleted_item as LinkPtr).Materialize();
+                                replaced = ilist[pos];
+                                if (replaced is LinkPtr)
+                                    replaced = (replaced as LinkPtr).Materialize();
                             }
                             ilist[pos] = distindx;
 
-                            if (!root.IsInitializing && deleted_item.buf_num != -1 && deleted_item.buf_num != distindx.buf_num)
-                                root.RecoverOnAbort[deleted_item as LinkBase] = true;
+                            if (!root.IsInitializing && replaced.buf_num != -1 && replaced.buf_num != distindx.buf_num)
+                                root.RecoverOnAbort[replaced as LinkBase] = true;
                         }
                     }
 
@@ -413,7 +413,7 @@ namespace GarreLix.FileSystem.Indexing
 
         public void Delete(byte[] id)
         {
-            var root = Root_;
+            var root = Root;
             if (root.ReadOnly)
                 throw (new Exception("Items can not be deleted from the read only tree!"));
 
@@ -544,7 +544,7 @@ namespace GarreLix.FileSystem.Indexing
                     // The page referenced by the removed link's prev_buf_num is marked changed
                     // before the link is removed.
                     if ((lnk as LinkBase).prev_buf_num != -1)
-                        Root_.ChangedBuffer[(lnk as LinkBase).prev_buf_num] = true;
+                        Root.ChangedBuffer[(lnk as LinkBase).prev_buf_num] = true;
 
                     ilist.RemoveAt(pos);
                 }
@@ -692,7 +692,7 @@ namespace GarreLix.FileSystem.Indexing
         /// </summary>
         public byte[] GetFirstKey(out ILinkData lnk)
         {
-            var root = Root_;
+            var root = Root;
 
             for (int i = 0; i < 256; i++)
             {
@@ -745,7 +745,7 @@ namespace GarreLix.FileSystem.Indexing
             // The scan starts at the first byte of id; a slot after it holds only larger keys, so
             // its smallest key is taken.
             int unit = id[level];
-            var root = Root_;
+            var root = Root;
 
             for (int i = unit; i < 256; i++)
             {
@@ -792,15 +792,15 @@ namespace GarreLix.FileSystem.Indexing
 
 
                 var origin = -1;
-                bool abort_scan;
+                bool next;
                 bool found = false;
 
-                // A key found with state1 true is skipped, and the next entry of the same length
-                // is returned. When the scan stops early (abort_scan), the entry right after
+                // A matched key is skipped, and the next entry of the same length is returned.
+                // When the scan stops before a larger entry (next), the entry right after
                 // origin is the answer.
-                var state1 = _linearScan(id, ref origin, out abort_scan);
+                var matched = _linearScan(id, ref origin, out next);
 
-                if (state1)
+                if (matched)
                 {
                     while (origin < ilist.Count - 1)
                     {
@@ -822,7 +822,7 @@ namespace GarreLix.FileSystem.Indexing
 
                 else
                 {
-                    if (abort_scan)
+                    if (next)
                     {
                         lnk = ilist[origin + 1];
                         return lnk.ID;
@@ -905,7 +905,7 @@ namespace GarreLix.FileSystem.Indexing
                     throw (new Exception("The starting key does not exist!"));
             }
 
-            Root_.curr_key = existing_frame;
+            Root.curr_key = existing_frame;
         }
 
         public byte[] NextKey()
@@ -916,7 +916,7 @@ namespace GarreLix.FileSystem.Indexing
 
         public byte[] NextKey(out ILinkData lnk)
         {
-            var root = Root_;
+            var root = Root;
             var key = root.curr_key;
 
             // A cursor past the last key stays there.
@@ -931,7 +931,7 @@ namespace GarreLix.FileSystem.Indexing
         {
             lnk = null;
 
-            IndexTreeNode<NodeSetProvider> parentNode = Parent_;
+            IndexTreeNode<NodeSetProvider> parentNode = Parent;
 
             while (parentNode != null)
             {
@@ -958,8 +958,8 @@ namespace GarreLix.FileSystem.Indexing
                 else
                 {
                     //the current node is done, therefore, move to the parent node level above
-                    if (parentNode.Parent_ != null)
-                        parentNode = parentNode.Parent_;
+                    if (parentNode.Parent != null)
+                        parentNode = parentNode.Parent;
                     else
                         return null;
                 }
@@ -1068,8 +1068,8 @@ namespace GarreLix.FileSystem.Indexing
 
         private bool _linearSearch(byte[] id, ref int pos)
         {
-            bool dummy_abort;
-            return _linearScan(id, ref pos, out dummy_abort);
+            bool next;
+            return _linearScan(id, ref pos, out next);
         }
 
         private bool _linearScan(byte[] id, ref int pos, out bool next)
@@ -1085,21 +1085,21 @@ namespace GarreLix.FileSystem.Indexing
                 pos = -1; return false;
             }
 
-            var lnk1 = ilist[0];
-            var lnk2 = ilist[len - 1];
+            var first = ilist[0];
+            var last = ilist[len - 1];
 
             //matching part of the indexes is omitted (early-returns)
             if (level < id.Length)
             {
                 // A quick range check on the first and last links at this level's byte, before the
                 // full scan.
-                if (id[unit] < lnk1.ID[unit])
+                if (id[unit] < first.ID[unit])
                 {
                     pos = -1;// previous node holds greater than or equal to the ilist
                     next = true;
                     return false;
                 }
-                if (id[unit] > lnk2.ID[unit])
+                if (id[unit] > last.ID[unit])
                 {
                     pos = len - 1; // next node holds less than the ilist
                     return false;
@@ -1176,7 +1176,7 @@ namespace GarreLix.FileSystem.Indexing
         /// </summary>
         private byte _getMaskedByte(int pos, byte[] bf)
         {
-            var root = Root_;
+            var root = Root;
             if (root.id_mask == null || !root.id_mask.ContainsKey(pos))
                 return bf[pos];
             else

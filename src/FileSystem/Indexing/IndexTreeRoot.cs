@@ -98,17 +98,17 @@ namespace GarreLix.FileSystem.Indexing
         {
             get
             {
-                int tty = System.Threading.Thread.CurrentThread.ManagedThreadId;
+                int thrid = Thread.CurrentThread.ManagedThreadId;
                 // Reading before this thread has set a key throws, because the dictionary has no
                 // entry for it.
                 lock(this)
-                    return cur_key_store[tty];
+                    return cur_key_store[thrid];
             }
             set
             {
-                int tty = System.Threading.Thread.CurrentThread.ManagedThreadId;
+                int thrid = Thread.CurrentThread.ManagedThreadId;
                 lock(this)
-                    cur_key_store[tty] = value;
+                    cur_key_store[thrid] = value;
             }
         }
 
@@ -186,13 +186,13 @@ namespace GarreLix.FileSystem.Indexing
             Int64 last_buf_num = -1;
             while (cur_buf_num != BplusIndexTreeDef.NULLBUFFERNUMBER)
             {
-                byte[] serio = stream.GetChunk(cur_buf_num);
-                LinkBase l = LinkBase.GetInstance(serio, 0);
+                byte[] chunk = stream.GetChunk(cur_buf_num);
+                LinkBase l = LinkBase.GetInstance(chunk, 0);
                 if (l == null) { throw new Exception("Either the file is corrupted or the data type is nto registered"); }
                 // A chunk is taken in only when its first byte is 0; any other is passed over.
-                if (serio[0] == 0)
+                if (chunk[0] == 0)
                 {                  
-                    l.Deserialize(serio, 1, out string parsed);
+                    l.Deserialize(chunk, 1, out string err);
                     l.buf_num = cur_buf_num;
                     l.prev_buf_num = last_buf_num;
                     // Records read from disk start out clean, so Save rewrites them only after
@@ -200,10 +200,10 @@ namespace GarreLix.FileSystem.Indexing
                     l.Dirty = false;
                     EntryEntity.Add(l);
                     last_buf_num = cur_buf_num;
-                    cur_buf_num = BufferFileBase.RetrieveLong(serio, serio.Length - 8);
+                    cur_buf_num = BufferFileBase.RetrieveLong(chunk, chunk.Length - 8);
                 }
                 else
-                    cur_buf_num = BufferFileBase.RetrieveLong(serio, serio.Length - 8);
+                    cur_buf_num = BufferFileBase.RetrieveLong(chunk, chunk.Length - 8);
 
             }
         }
@@ -217,22 +217,22 @@ namespace GarreLix.FileSystem.Indexing
             Int64 last_buf_num = -1;
             while (cur_buf_num != BplusIndexTreeDef.NULLBUFFERNUMBER)
             {
-                byte[] serio = stream.GetChunk(cur_buf_num);
+                byte[] chunk = stream.GetChunk(cur_buf_num);
                 // Adds a placeholder that holds the stream, so the record is built from storage
                 // when it is needed.
                 LinkPtr l = new LinkPtr();
                 l.store = this.stream;
-                if (serio[0] == 0)
+                if (chunk[0] == 0)
                 {                  
-                    l.Deserialize(serio, 1, out string parsed);
+                    l.Deserialize(chunk, 1, out string err);
                     l.buf_num = cur_buf_num;
                     l.prev_buf_num = last_buf_num;
                     this.Add(l);
                     last_buf_num = cur_buf_num;
-                    cur_buf_num = BufferFileBase.RetrieveLong(serio, serio.Length - 8);
+                    cur_buf_num = BufferFileBase.RetrieveLong(chunk, chunk.Length - 8);
                 }
                 else
-                    cur_buf_num = BufferFileBase.RetrieveLong(serio, serio.Length - 8);
+                    cur_buf_num = BufferFileBase.RetrieveLong(chunk, chunk.Length - 8);
             }
         }
 
@@ -275,19 +275,19 @@ namespace GarreLix.FileSystem.Indexing
                 l.prev_buf_num = last_buf_num;
                 last_buf_num = l.buf_num;
                 bool to_be_saved = false;
-                byte[] serio = null;
+                byte[] chunk = null;
                 bool changed = l.buf_num != BplusIndexTreeDef.NULLBUFFERNUMBER && ChangedBuffer.ContainsKey(l.buf_num);
                 if (l.Dirty || changed)
                 {
                     to_be_saved = true;
                     l.Dirty = false;
-                    serio = l.Serialize(1, 8, out string parsed);
+                    chunk = l.Serialize(1, 8, out string err);
                     // a record that cannot be serialized stops the save with the reason
-                    if (parsed != "" && serio == null)
-                        throw new Exception(parsed);
+                    if (err != "" && chunk == null)
+                        throw new Exception(err);
                     // Byte 0 marks the chunk as a live record, which is what Load and LazyLoad
                     // look for.
-                    serio[0] = 0;
+                    chunk[0] = 0;
                     if (changed) ChangedBuffer.Remove(l.buf_num);
                 }
 
@@ -296,10 +296,10 @@ namespace GarreLix.FileSystem.Indexing
                     if (to_be_saved)
                     {
                         long next_buf = BplusIndexTreeDef.NULLBUFFERNUMBER;
-                        Array.Clear(serio, serio.Length - 8, 8);
+                        Array.Clear(chunk, chunk.Length - 8, 8);
                         // The last record's link slot ends the chain with the null buffer number.
-                        BufferFileBase.Store(next_buf, serio, serio.Length - 8);
-                        stream.StoreNewChunk(last_buf_num, serio, 0, serio.Length);
+                        BufferFileBase.Store(next_buf, chunk, chunk.Length - 8);
+                        stream.StoreNewChunk(last_buf_num, chunk, 0, chunk.Length);
                     }
                     break;
                 }                
@@ -316,22 +316,22 @@ namespace GarreLix.FileSystem.Indexing
                     ldata.buf_num = stream.AllocateBuffer();
                     (ldata as LinkBase).Dirty = true;//link is placed at the end - it too is DIRTY
                     to_be_saved = true;
-                    if (serio == null)
+                    if (chunk == null)
                     {
-                        serio = l.Serialize(1, 8, out string parsed);
-                        serio[0] = 0;
+                        chunk = l.Serialize(1, 8, out string err);
+                        chunk[0] = 0;
                     }
 
                 }
 
                 if (to_be_saved)
                 {
-                    Array.Clear(serio, serio.Length - 8, 8);
+                    Array.Clear(chunk, chunk.Length - 8, 8);
                     // The trailing 8 bytes of the current chunk hold the next record's buffer
                     // number.
-                    BufferFileBase.Store(ldata.buf_num, serio, serio.Length - 8);
+                    BufferFileBase.Store(ldata.buf_num, chunk, chunk.Length - 8);
 
-                    stream.StoreNewChunk(last_buf_num, serio, 0, serio.Length);                                    
+                    stream.StoreNewChunk(last_buf_num, chunk, 0, chunk.Length);                                    
                 }
                 l = list[index] as LinkBase;
             }

@@ -22,9 +22,9 @@ namespace GarreLix.FileSystem.Indexing
 		/// </summary>
 		public override byte[] Serialize(int head, int tail, out string err)
 		{
-			byte[] pt1 = base.Serialize(head, tail, out err);
-			if (pt1 == null) return null;
-			int i = pt1.Length + sizeof(byte) /* for related ID counter */;
+			byte[] baseRecord = base.Serialize(head, tail, out err);
+			if (baseRecord == null) return null;
+			int i = baseRecord.Length + sizeof(byte) /* for related ID counter */;
 			foreach (byte[] ba in RelatedIds)
 			{
 				byte[] relId = ba;
@@ -32,7 +32,7 @@ namespace GarreLix.FileSystem.Indexing
 			}
 
 			byte[] buf = new byte[i];
-			Buffer.BlockCopy(pt1, 0, buf, 0, pt1.Length - tail);
+			Buffer.BlockCopy(baseRecord, 0, buf, 0, baseRecord.Length - tail);
 			// The size field is rewritten to cover the appended IDs, because the base wrote only
 			// its own length.
 			for (int m = head; m < head + 2; m++) buf[m] = 0;
@@ -88,9 +88,9 @@ namespace GarreLix.FileSystem.Indexing
 
 		public override byte[] Serialize(int head, int tail, out string err)
 		{
-			byte[] pt1 = base.Serialize(head, tail, out err);
-			if (pt1 == null) return null;
-			int i = pt1.Length + sizeof(Int16) /* for related ID counter */;
+			byte[] baseRecord = base.Serialize(head, tail, out err);
+			if (baseRecord == null) return null;
+			int i = baseRecord.Length + sizeof(Int16) /* for related ID counter */;
 			foreach (byte[] ba in RelatedIds)
 			{
 				byte[] relId = ba;
@@ -98,7 +98,7 @@ namespace GarreLix.FileSystem.Indexing
 			}
 
 			byte[] buf = new byte[i];
-			Buffer.BlockCopy(pt1, 0, buf, 0, pt1.Length - tail);
+			Buffer.BlockCopy(baseRecord, 0, buf, 0, baseRecord.Length - tail);
 			for (int m = head; m < head + 2; m++) buf[m] = 0;
 			BufferFileBase.Store(i, buf, head);
 			buf[head + sizeof(int) - 1] = (byte)LinkType.LargeLinkHub;

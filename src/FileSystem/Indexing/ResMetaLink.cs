@@ -17,15 +17,15 @@ namespace GarreLix.FileSystem.Indexing
 
         public override byte[] Serialize(int head, int tail, out string err)
         {
-            byte[] pt1 = base.Serialize(head, tail, out err);
-            if (pt1 == null) return null;
+            byte[] baseRecord = base.Serialize(head, tail, out err);
+            if (baseRecord == null) return null;
             byte[] ctype = ContentType == null ? null : Encoding.UTF8.GetBytes(ContentType);
             byte[] eseq = EncodingSeq == null ? null : Encoding.UTF8.GetBytes(EncodingSeq);
-            int i = pt1.Length + 3 * sizeof(long) + 2 * sizeof(short)
+            int i = baseRecord.Length + 3 * sizeof(long) + 2 * sizeof(short)
                 + (ctype == null ? 0 : ctype.Length) + (eseq == null ? 0 : eseq.Length);
 
             byte[] buf = new byte[i];
-            Buffer.BlockCopy(pt1, 0, buf, 0, pt1.Length - tail);
+            Buffer.BlockCopy(baseRecord, 0, buf, 0, baseRecord.Length - tail);
             BufferFileBase.Store(i, buf, head);
             buf[head + sizeof(int) - 1] = (byte)LinkType.ResMetaLink;
 
