@@ -62,7 +62,7 @@ namespace GarreLix.BPlusTree64
             this.fromfile = fromfile;
             DataSize = dataSize;
             NodeSize = nodeSize;
-            freeBlocks = new System.Collections.ArrayList();
+            freeBlocks = new ArrayList();
         }
 
         public BufferFile(Stream fromfile, int dataSize, int nodeSize): this(fromfile, 0, dataSize, nodeSize) { }
@@ -190,7 +190,7 @@ namespace GarreLix.BPlusTree64
                 else
                 {
                     dptr.data = new byte[buffersize];
-                    System.Buffer.BlockCopy(buf, 0, dptr.data, 0, buffersize);
+                    Buffer.BlockCopy(buf, 0, dptr.data, 0, buffersize);
                 }
             }
         }
@@ -208,17 +208,17 @@ namespace GarreLix.BPlusTree64
             long pos = bufferSeek(dptr.nbuf);
             dptr.data = new byte[buffersize];
             dptr.data[0] = LEAF;
-            System.Array.Copy(b, 0, dptr.data, 1, DataSize);
+            Array.Copy(b, 0, dptr.data, 1, DataSize);
             byte[] negBuf = new byte[8];
             int currOffset = 1 + DataSize;
             // Every node slot pair is filled with NullKeyValue so unused slots read as empty keys.
             for (int i = 0; i < NodeSize; i++)
             {
                 Store(BplusIndexTreeDef.NullKeyValue, negBuf, 0);  
-                System.Array.Copy(negBuf, 0, dptr.data, currOffset, 8); currOffset += 8;
+                Array.Copy(negBuf, 0, dptr.data, currOffset, 8); currOffset += 8;
             
                 Store(BplusIndexTreeDef.NullKeyValue, negBuf, 0);
-                System.Array.Copy(negBuf, 0, dptr.data, currOffset, 8); currOffset += 8;
+                Array.Copy(negBuf, 0, dptr.data, currOffset, 8); currOffset += 8;
             }
 
             long file_length = fromfile.Length;

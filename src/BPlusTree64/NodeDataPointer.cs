@@ -54,7 +54,7 @@ namespace GarreLix.BPlusTree64
                 if (dataObj == null)
                     return (nbuf == n.nbuf);
                 else
-                    return (object)this.dataObj == n.dataObj;
+                    return this.dataObj == n.dataObj;
             }
             else
                 return false;

@@ -43,7 +43,7 @@ namespace GarreLix.FileSystem.Indexing
 
         Dictionary<int, byte[]> cur_key_store = new Dictionary<int, byte[]>();
 
-        private BPlusTree64.JointFile stream = null;
+        private JointFile stream = null;
 
 		public enum NodeType
 		{
@@ -75,9 +75,9 @@ namespace GarreLix.FileSystem.Indexing
                     }
                 }
                 else
-                    return IndexTTree._termlev; 
+                    return _termlev; 
             }
-            set { IndexTTree._termlev = value; }
+            set { _termlev = value; }
         }
               
 		public IndexTTree(): this(0, null)
@@ -569,7 +569,7 @@ namespace GarreLix.FileSystem.Indexing
                         throw new Exception(err);
                     // The first byte of a serialized page is set to 0. Load and LazyLoad skip any
                     // page whose first byte is not 0.
-                    buf[0] = (byte)0;
+                    buf[0] = 0;
                 
                     if (movedBuff)
                         ChangedBuffer.Remove(edit.buf_num);
@@ -579,10 +579,9 @@ namespace GarreLix.FileSystem.Indexing
                 {
                     if (change)
                     {
-                        long pnext = -1;
                         // The final page in the chain links to -1.
                         Array.Clear(buf, buf.Length - 8, 8);
-                        BufferFileBase.Store(pnext, buf, buf.Length - 8);
+                        BufferFileBase.Store(BplusIndexTreeDef.NULLBUFFERNUMBER, buf, buf.Length - 8);
                         stream.StoreNewChunk(prev, buf, 0, buf.Length);
                     }
                     
@@ -608,7 +607,7 @@ namespace GarreLix.FileSystem.Indexing
 					if (buf == null)
 					{
 						buf = edit.Serialize(1, 8, out err);
-						buf[0] = (byte)0;
+						buf[0] = 0;
 					}
                 }
                 
@@ -1810,8 +1809,7 @@ namespace GarreLix.FileSystem.Indexing
                 return bf[pos];
             else
             {
-                Byte b = (Byte)(bf[pos] & id_mask[pos]);
-                return b;
+                return (Byte)(bf[pos] & id_mask[pos]);
             }
         }
 

@@ -21,7 +21,7 @@ namespace GarreLix.FileSystem.Indexing
         private WeakReference _parent = null;
 
         private NodeSetProvider _setProvider = null;
-        private int node_count = 0; //focus
+        private int node_count = 0;
 
         private List<ILinkData> ilist = null;
 
@@ -80,8 +80,7 @@ namespace GarreLix.FileSystem.Indexing
             Root = root;
             level = 0;
 
-            var setProvider = SetProvider;
-            setProvider.CreateSet();
+            SetProvider.CreateSet();
         }
 
         public IndexTreeNode(IndexTreeNode<NodeSetProvider> parent, int lev)
@@ -94,8 +93,7 @@ namespace GarreLix.FileSystem.Indexing
             // starts as a flat list of links in ilist.
             if (lev < IndexTreeRoot<NodeSetProvider>.TermLev)
             {
-                var setProvider = SetProvider;
-                setProvider.CreateSet();
+                SetProvider.CreateSet();
             }
             else ilist = new List<ILinkData>();
         }
@@ -106,14 +104,14 @@ namespace GarreLix.FileSystem.Indexing
 
             // A read-only tree still accepts items while it is initializing, so it can be loaded.
             if (root.ReadOnly && !root.IsInitializing)
-                throw (new Exception("Items can not be added to the read only tree!"));
+                throw new Exception("Items can not be added to the read only tree!");
 
             // Link pointers may only be added during initialization, and only after they have a
             // storage position.
             if (!root.IsInitializing && (distindx is LinkPtr))
-                throw (new Exception("Adding a link pointer is not allowed!"));
+                throw new Exception("Adding a link pointer is not allowed!");
             if ((distindx is LinkPtr) && (distindx as LinkPtr).Pos == null)
-                throw (new Exception("The added link pointer is not persisted yet."));
+                throw new Exception("The added link pointer is not persisted yet.");
 
             int pos = -1;
             List<ILinkData> curr_list = null;
@@ -225,7 +223,7 @@ namespace GarreLix.FileSystem.Indexing
                 var unit = id[level];
 
                 var node = SetProvider.IsCreated ?
-                    (IndexTreeNode<NodeSetProvider>)SetProvider.Get_Node(unit) : null;
+                    SetProvider.Get_Node(unit) : null;
 
                 if (node == null)
                 {
@@ -238,7 +236,7 @@ namespace GarreLix.FileSystem.Indexing
 
                     // node_count counts the child slots in use. At terminal levels it is the only
                     // sign that the node branches instead of holding an ilist.
-                    node_count++; //focus
+                    node_count++;
 
                     //changing of curr-page (when container) if needed
                     if (!root.IsInitializing)
@@ -381,12 +379,12 @@ namespace GarreLix.FileSystem.Indexing
 
                             // The child's node_count is raised for the duration of its first _add,
                             // so that call descends instead of opening its own ilist.
-                            node_count++; //focus 
-                            node.node_count++; //focus
+                            node_count++;
+                            node.node_count++;
 
                             node._add(item);
 
-                            node.node_count--; //focus
+                            node.node_count--;
                         }
                         else
                             node._add(item);
@@ -415,11 +413,11 @@ namespace GarreLix.FileSystem.Indexing
         {
             var root = Root;
             if (root.ReadOnly)
-                throw (new Exception("Items can not be deleted from the read only tree!"));
+                throw new Exception("Items can not be deleted from the read only tree!");
 
             // Delete must begin at level 0 so that the merge state and page tracking start from
             // the top.
-            if (level != 0) throw (new Exception("Delete an item through the root node!"));
+            if (level != 0) throw new Exception("Delete an item through the root node!");
 
             bool merge = false;
 
@@ -432,7 +430,7 @@ namespace GarreLix.FileSystem.Indexing
             if (_search(id, ref curr_list, ref pos))
             {
                 var lnk = curr_list[pos];
-                if (lnk == null) throw (new Exception("Something is wrong"));
+                if (lnk == null) throw new Exception("Something is wrong");
 
                 //why not before _delete: in case of deferred deletion, lnk.--rm_LinkTable returns false and do abnormal behavior.
                 _delete(id, ref merge);
@@ -451,8 +449,7 @@ namespace GarreLix.FileSystem.Indexing
             {
                 var unit = id[level];
 
-                var setProvider = SetProvider;
-                var node = setProvider.Get_Node(unit);
+                var node = SetProvider.Get_Node(unit);
                 if (node == null)
                     return;
 
@@ -461,9 +458,8 @@ namespace GarreLix.FileSystem.Indexing
                 //for only root node in which node == null after adding the first item
                 if (!node.HasChildren())
                 {
-                    setProvider = SetProvider;
-                    setProvider.Delete_Node(unit);
-                    node_count--;//focus
+                    SetProvider.Delete_Node(unit);
+                    node_count--;
                 }
 
                 //merge: determinded by the merge of the child node
@@ -476,10 +472,9 @@ namespace GarreLix.FileSystem.Indexing
                     int list_num = 0;
                     bool all_merge = true;
 
-                    for (int i = 0; i < 256 && all_merge; i++)
+                    for (int i = 0; i < IndexTTree.MaxByte && all_merge; i++)
                     {
-                        setProvider = SetProvider;
-                        node = setProvider.Get_Node(i);
+                        node = SetProvider.Get_Node(i);
 
                         //'node' is a not nodes more than and equal to threshold yet.
                         //therefore, these nodes functions as a 1st level index set for
@@ -489,7 +484,7 @@ namespace GarreLix.FileSystem.Indexing
 
                         // All children must be plain lists, with a node_count of 0, for a merge to
                         // happen.
-                        all_merge = all_merge && node.node_count == 0;//focus
+                        all_merge = all_merge && node.node_count == 0;
                         // a child that has split since has no ilist, and all_merge stops the merge
                         if (node.ilist != null) list_num += node.ilist.Count;
                     }
@@ -507,21 +502,18 @@ namespace GarreLix.FileSystem.Indexing
                             ilist.Clear();
                         }
 
-                        for (int i = 0; i < 256; i++)
+                        for (int i = 0; i < IndexTTree.MaxByte; i++)
                         {
-                            setProvider = SetProvider;
-                            node = setProvider.Get_Node(i);
+                            node = SetProvider.Get_Node(i);
 
                             if (node != null)
                                 for (int j = 0; j < node.ilist.Count; j++)
                                     ilist.Add(node.ilist[j]);
 
-                            setProvider = SetProvider;
-                            setProvider.Delete_Node(i);
+                            SetProvider.Delete_Node(i);
                         }
 
-                        setProvider = SetProvider;
-                        setProvider.DestroySet();
+                        SetProvider.DestroySet();
                         node_count = 0;
                     }
 
@@ -556,7 +548,7 @@ namespace GarreLix.FileSystem.Indexing
 
         public void Clear()
         {
-            if (level != 0) throw (new Exception("Clear the tree through the root node!"));
+            if (level != 0) throw new Exception("Clear the tree through the root node!");
 
             _clear();
         }
@@ -565,7 +557,7 @@ namespace GarreLix.FileSystem.Indexing
         {
             if (level < IndexTreeRoot<NodeSetProvider>.TermLev || node_count > 0)
             {
-                for (int i = 0; i < 256; i++)
+                for (int i = 0; i < IndexTTree.MaxByte; i++)
                     SetProvider.Delete_Node(i);
                 node_count = 0;
 
@@ -575,8 +567,7 @@ namespace GarreLix.FileSystem.Indexing
                 {
                     ilist = new List<ILinkData>();
 
-                    var setProvider = SetProvider;
-                    setProvider.DestroySet();
+                    SetProvider.DestroySet();
                     node_count = 0;
                 }
             }
@@ -590,20 +581,17 @@ namespace GarreLix.FileSystem.Indexing
         {
             if (level < IndexTreeRoot<NodeSetProvider>.TermLev || node_count > 0)
             {
-                for (int i = 0; i < 256; i++)
+                for (int i = 0; i < IndexTTree.MaxByte; i++)
                 {
-                    var setProvider = SetProvider;
-                    var node = setProvider.Get_Node(i);
+                    var node = SetProvider.Get_Node(i);
                     if (node != null)
                     {
                         node.DeleteAll();
-                        setProvider = SetProvider;
-                        setProvider.Delete_Node(i);
+                        SetProvider.Delete_Node(i);
                     }
                 }
 
-                var last_setProvider = SetProvider;
-                last_setProvider.DestroySet();
+                SetProvider.DestroySet();
             }
             else
             {
@@ -627,7 +615,7 @@ namespace GarreLix.FileSystem.Indexing
 
         public LinkBase SearchLink(byte[] id)
         {
-            if (level != 0) throw (new Exception("Search an item through the root node!"));
+            if (level != 0) throw new Exception("Search an item through the root node!");
 
             var pos = -1;
             List<ILinkData> list = null;
@@ -694,10 +682,9 @@ namespace GarreLix.FileSystem.Indexing
         {
             var root = Root;
 
-            for (int i = 0; i < 256; i++)
+            for (int i = 0; i < IndexTTree.MaxByte; i++)
             {
-                var setProvider = SetProvider;
-                var node = setProvider.Get_Node(i);
+                var node = SetProvider.Get_Node(i);
                 if (node != null)
                 {
                     root.curr_key = node._firstKey(out lnk);
@@ -715,10 +702,9 @@ namespace GarreLix.FileSystem.Indexing
 
             if (level < IndexTreeRoot<NodeSetProvider>.TermLev || node_count > 0)
             {
-                for (int i = 0; i < 256; i++)
+                for (int i = 0; i < IndexTTree.MaxByte; i++)
                 {
-                    var setProvider = SetProvider;
-                    var node = setProvider.Get_Node(i);
+                    var node = SetProvider.Get_Node(i);
                     if (node != null)
                         return node._firstKey(out lnk);
                 }
@@ -740,17 +726,16 @@ namespace GarreLix.FileSystem.Indexing
         {
             lnk = null;
 
-            if (level != 0) throw (new Exception("Search an item through the root node!"));
+            if (level != 0) throw new Exception("Search an item through the root node!");
 
             // The scan starts at the first byte of id; a slot after it holds only larger keys, so
             // its smallest key is taken.
             int unit = id[level];
             var root = Root;
 
-            for (int i = unit; i < 256; i++)
+            for (int i = unit; i < IndexTTree.MaxByte; i++)
             {
-                var setProvider = SetProvider;
-                var node = setProvider.Get_Node(i);
+                var node = SetProvider.Get_Node(i);
                 if (node == null) continue;
 
                 root.curr_key = (unit == i) ?
@@ -771,10 +756,9 @@ namespace GarreLix.FileSystem.Indexing
             {
                 int unit = id[level];
 
-                for (int i = unit; i < 256; i++)
+                for (int i = unit; i < IndexTTree.MaxByte; i++)
                 {
-                    var setProvider = SetProvider;
-                    var node = setProvider.Get_Node(i);
+                    var node = SetProvider.Get_Node(i);
                     if (node == null) continue;
 
                     var key = (unit == i) ?
@@ -874,7 +858,7 @@ namespace GarreLix.FileSystem.Indexing
             {
                 var lnk = list[pos];
                 if (lnk is LinkPtr)
-                    list[pos] = (ILinkData)(lnk as LinkPtr).Materialize();
+                    list[pos] = (lnk as LinkPtr).Materialize();
                 addr = (list[pos] as LinkBase).LocIndex;
             }
             if (addr != -1)
@@ -902,7 +886,7 @@ namespace GarreLix.FileSystem.Indexing
                         existing_frame = FirstKeyAfter(cat_id);
                 }
                 else
-                    throw (new Exception("The starting key does not exist!"));
+                    throw new Exception("The starting key does not exist!");
             }
 
             Root.curr_key = existing_frame;
@@ -939,10 +923,9 @@ namespace GarreLix.FileSystem.Indexing
 
                 //the current node link scan is over, therefore, we should lookup the index link from the parent node,
                 //beginning with the parent id
-                for (int i = id[parentNode.level] + 1; i < 256; i++)
+                for (int i = id[parentNode.level] + 1; i < IndexTTree.MaxByte; i++)
                 {
-                    var setProvider = parentNode.SetProvider;
-                    var node = setProvider.Get_Node(i);
+                    var node = parentNode.SetProvider.Get_Node(i);
                     if (node != null)
                     {
                         index = i;
@@ -952,8 +935,7 @@ namespace GarreLix.FileSystem.Indexing
 
                 if (index != -1)
                 {
-                    var setProvider = parentNode.SetProvider;
-                    return setProvider.Get_Node(index)._firstKey(out lnk);
+                    return parentNode.SetProvider.Get_Node(index)._firstKey(out lnk);
                 }
                 else
                 {
@@ -988,8 +970,7 @@ namespace GarreLix.FileSystem.Indexing
                 // branching level.
                 bool first_search = (pos == -2);//this is called from LowerBound
 
-                var setProvider = SetProvider;
-                var node = setProvider.Get_Node(unit);
+                var node = SetProvider.Get_Node(unit);
 
                 //LowerBound (return subordinates of the prev node)
                 if (node == null)
@@ -999,8 +980,7 @@ namespace GarreLix.FileSystem.Indexing
                     return false;
                 }
 
-                setProvider = SetProvider;
-                bool found = setProvider.Get_Node(unit)._search(id, ref list, ref pos);
+                bool found = SetProvider.Get_Node(unit)._search(id, ref list, ref pos);
 
                 // A miss with no smaller entry inside the subtree falls back to the previous
                 // sibling slots of this node.
@@ -1026,8 +1006,7 @@ namespace GarreLix.FileSystem.Indexing
             // non-empty subtree.
             for (; ipos > 0; ipos--)
             {
-                var setProvider = SetProvider;
-                var node = setProvider.Get_Node(ipos - 1);
+                var node = SetProvider.Get_Node(ipos - 1);
                 if (node != null)
                 {
                     var list = node._followLast(ref pos);
@@ -1045,10 +1024,9 @@ namespace GarreLix.FileSystem.Indexing
         {
             if (level < IndexTreeRoot<NodeSetProvider>.TermLev || node_count > 0)
             {
-                for (int i = 256; i > 0; i--)
+                for (int i = IndexTTree.MaxByte; i > 0; i--)
                 {
-                    var setProvider = SetProvider;
-                    var node = setProvider.Get_Node(i - 1);
+                    var node = SetProvider.Get_Node(i - 1);
                     if (node != null)
                     {
                         var list = node._followLast(ref pos);
@@ -1181,8 +1159,7 @@ namespace GarreLix.FileSystem.Indexing
                 return bf[pos];
             else
             {
-                byte masked = ((byte)(bf[pos] & (root.id_mask[pos])));
-                return masked;
+                return (byte)(bf[pos] & root.id_mask[pos]);
             }
         }
 
@@ -1204,10 +1181,9 @@ namespace GarreLix.FileSystem.Indexing
             {
                 bool first_align = true;
                 
-                for (int i = 0; i < 256; i++)
+                for (int i = 0; i < IndexTTree.MaxByte; i++)
                 {
-                    var setProvider = SetProvider;
-                    var node = setProvider.Get_Node(i);
+                    var node = SetProvider.Get_Node(i);
                     if (node == null)
                     {
                         if (first_align)

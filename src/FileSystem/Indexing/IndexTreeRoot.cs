@@ -295,10 +295,9 @@ namespace GarreLix.FileSystem.Indexing
                 {
                     if (to_be_saved)
                     {
-                        long next_buf = BplusIndexTreeDef.NULLBUFFERNUMBER;
                         Array.Clear(chunk, chunk.Length - 8, 8);
                         // The last record's link slot ends the chain with the null buffer number.
-                        BufferFileBase.Store(next_buf, chunk, chunk.Length - 8);
+                        BufferFileBase.Store(BplusIndexTreeDef.NULLBUFFERNUMBER, chunk, chunk.Length - 8);
                         stream.StoreNewChunk(last_buf_num, chunk, 0, chunk.Length);
                     }
                     break;
@@ -393,17 +392,14 @@ namespace GarreLix.FileSystem.Indexing
         private void Commit_Actions()
         {
             Dictionary<long, bool> localToDeleteBufKeys = new Dictionary<long, bool>();
-            KeyValuePair<LinkBase, bool> kv;
-           
             foreach (KeyValuePair<LinkBase, bool> pair in FreeOnCommit)
             {
-                kv = (KeyValuePair<LinkBase, bool>)pair;
-                LinkBase lnk = kv.Key;
+                LinkBase lnk = pair.Key;
                 if (lnk.prev_buf_num != BplusIndexTreeDef.NULLBUFFERNUMBER)
-                    ChangedBuffer[(long)lnk.prev_buf_num] = true;//we cannot have the clean buffer key in both dictionaries
+                    ChangedBuffer[lnk.prev_buf_num] = true;//we cannot have the clean buffer key in both dictionaries
                 // A buffer is released only once even when several records share the same buffer
                 // number.
-                if (localToDeleteBufKeys.ContainsKey((long)lnk.buf_num)) continue; else if (lnk.buf_num != BplusIndexTreeDef.NULLBUFFERNUMBER) { stream.ReleaseBuffers(lnk.buf_num); localToDeleteBufKeys.Add((long)lnk.buf_num, true); }
+                if (localToDeleteBufKeys.ContainsKey(lnk.buf_num)) continue; else if (lnk.buf_num != BplusIndexTreeDef.NULLBUFFERNUMBER) { stream.ReleaseBuffers(lnk.buf_num); localToDeleteBufKeys.Add(lnk.buf_num, true); }
             }
             // DeletedLocKeys is reset only when there are deletes to record.
             if (RecoverOnAbort.Count > 0)
@@ -413,14 +409,13 @@ namespace GarreLix.FileSystem.Indexing
             }
             foreach (KeyValuePair<LinkBase, bool> pair in RecoverOnAbort)
             {
-                kv = (KeyValuePair<LinkBase, bool>)pair;
-                LinkBase lnk = kv.Key;
+                LinkBase lnk = pair.Key;
                 if(lnk.prev_buf_num != BplusIndexTreeDef.NULLBUFFERNUMBER)
-                    ChangedBuffer[(long)lnk.prev_buf_num] = true;//we cannot have the clean buffer key in both dictionaries
-                if (localToDeleteBufKeys.ContainsKey((long)lnk.buf_num)) continue; 
+                    ChangedBuffer[lnk.prev_buf_num] = true;//we cannot have the clean buffer key in both dictionaries
+                if (localToDeleteBufKeys.ContainsKey(lnk.buf_num)) continue; 
                 else
                 {
-                    if(lnk.buf_num != BplusIndexTreeDef.NULLBUFFERNUMBER) { stream.ReleaseBuffers(lnk.buf_num); localToDeleteBufKeys.Add((long)lnk.buf_num, true); }
+                    if(lnk.buf_num != BplusIndexTreeDef.NULLBUFFERNUMBER) { stream.ReleaseBuffers(lnk.buf_num); localToDeleteBufKeys.Add(lnk.buf_num, true); }
                     if (lnk.LocIndex != -1) DeletedLocKeys[lnk.LocIndex] = true;
                 }
 
@@ -433,7 +428,6 @@ namespace GarreLix.FileSystem.Indexing
         /// </summary>
         private void Abort_Actions()//undo the effect of FreeOnAbort
         {
-            KeyValuePair<LinkBase, bool> kv;
             // The deletes below queue what they remove in FreeOnCommit, and an addition that was
             // deleted again stays gone, so the records to add back are taken first.
             List<LinkBase> deleted = new List<LinkBase>();
@@ -441,8 +435,7 @@ namespace GarreLix.FileSystem.Indexing
                 if (!FreeOnAbort.ContainsKey(link)) deleted.Add(link);
             foreach (KeyValuePair<LinkBase, bool> pair in FreeOnAbort)
             {
-                kv = (KeyValuePair<LinkBase, bool>)pair;
-                LinkBase link = kv.Key;
+                LinkBase link = pair.Key;
                 Delete(link.ID);//delete the additions on Add
             }
             foreach (LinkBase link in deleted)//undo the effect of the deletes in adjustevent on trees
@@ -451,8 +444,7 @@ namespace GarreLix.FileSystem.Indexing
             //undo the effect of replacements
             foreach (KeyValuePair<LinkBase, bool> pair in RecoverOnAbort)
             {
-                kv = (KeyValuePair<LinkBase, bool>)pair;
-                LinkBase link = kv.Key;
+                LinkBase link = pair.Key;
                 int index = -1;
                 List<ILinkData> list = null;
                 _search(link.ID, ref  list, ref  index);

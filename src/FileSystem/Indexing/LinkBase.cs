@@ -76,7 +76,7 @@ namespace GarreLix.FileSystem.Indexing
 			Int16 uri_len = 0;
 			if (StorageUri != "")
 			{
-				uri_bytes = System.Text.Encoding.UTF8.GetBytes(StorageUri);
+				uri_bytes = Encoding.UTF8.GetBytes(StorageUri);
 				uri_len = (Int16)uri_bytes.Length;
 				// Capping at 127 keeps bit 7 of the length field free for the Weak flag.
 				if (uri_len >= 127) { uri_len = 127; err = "The StorageUri is truncated since its too long"; }
@@ -104,8 +104,7 @@ namespace GarreLix.FileSystem.Indexing
 			BufferFileBase.StoreInt64(LocIndex, ba, i);
 			i += sizeof(Int64);
 			{
-				int len = (int)Weight;
-				BufferFileBase.Store(len, ba, i);
+				BufferFileBase.Store((int)Weight, ba, i);
 				i += sizeof(int);
 				// The sort order shares the top bit of the weight's last byte, so weights must
 				// leave that bit clear.
@@ -136,7 +135,7 @@ namespace GarreLix.FileSystem.Indexing
 		/// </summary>
 		public virtual void Deserialize(byte[] inbuf, int skip, out string err)
 		{
-			byte x = (inbuf[skip + sizeof(int) - 1]);
+			byte x = inbuf[skip + sizeof(int) - 1];
 			if (GetType() == typeof(LinkBase))
 			{
 				if (x != (byte)LinkType.BasicLink)
@@ -152,7 +151,7 @@ namespace GarreLix.FileSystem.Indexing
 
 			int i = skip, len;
 			len = BufferFileBase.RetrieveShort(inbuf, i);
-			if (len > (inbuf.Length)) {
+			if (len > inbuf.Length) {
 				err = "Incoming buffer is not large enough for the size read from the storage: " + len;
 				return;
 			}
@@ -160,26 +159,26 @@ namespace GarreLix.FileSystem.Indexing
 			err = "";
 			i += sizeof(Int32);
 
-			int sz = (int)inbuf[i];
+			int sz = inbuf[i];
 			ID = new byte[sz]; i++;
 			Buffer.BlockCopy(inbuf, i, ID, 0, sz); i += sz;
 			LocIndex = BufferFileBase.RetrieveInt64(inbuf, i);
 			i += sizeof(long);
 
 			// This sets the static order, so reading one record changes how every LinkBase sorts.
-			if (inbuf[i + sizeof(int) - 1] == ((inbuf[i + sizeof(int) - 1]) | ((byte)(((byte)128)))))
+			if (inbuf[i + sizeof(int) - 1] == (inbuf[i + sizeof(int) - 1] | 128))
 			{
-				inbuf[i + sizeof(int) - 1] = (byte)(inbuf[i + sizeof(int) - 1] & ((byte)127));
+				inbuf[i + sizeof(int) - 1] = (byte)(inbuf[i + sizeof(int) - 1] & 127);
 				order = 1;
 			}
 			else order = 0;
-			Weight = (uint) BufferFileBase.Retrieve(inbuf, i); 
+			Weight = (uint)BufferFileBase.Retrieve(inbuf, i);
 			i += sizeof(int);
 
-			if (inbuf[i+2-1] == ((inbuf[i+2-1]) | ((byte)(((byte)128)))))
+			if (inbuf[i+2-1] == (inbuf[i+2-1] | 128))
 			{
 				Weak = true;
-				inbuf[i + 2 - 1] = (byte)(inbuf[i + 2 - 1] & ((byte)127));
+				inbuf[i + 2 - 1] = (byte)(inbuf[i + 2 - 1] & 127);
 			}
 			else Weak = false;
 			int sz2 = BufferFileBase.RetrieveShort(inbuf, i);
@@ -205,13 +204,13 @@ namespace GarreLix.FileSystem.Indexing
 			if (this._weight != link.Weight)
 			{
 				if (this._weight > link.Weight) return order;
-				else return -1*order;
+				else return -order;
 			}
 
 			for (int i = 0; i < l && i < link.ID.Length; i++)
 			{
-				if ((ID)[i] > (link.ID)[i]) return order;
-				if ((ID)[i] < (link.ID)[i]) return -1*order;
+				if (ID[i] > link.ID[i]) return order;
+				if (ID[i] < link.ID[i]) return -order;
 			}
 			return 0;
 		}

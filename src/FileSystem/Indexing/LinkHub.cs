@@ -25,9 +25,8 @@ namespace GarreLix.FileSystem.Indexing
 			byte[] baseRecord = base.Serialize(head, tail, out err);
 			if (baseRecord == null) return null;
 			int i = baseRecord.Length + sizeof(byte) /* for related ID counter */;
-			foreach (byte[] ba in RelatedIds)
+			foreach (byte[] relId in RelatedIds)
 			{
-				byte[] relId = ba;
 				i += sizeof(byte) /* for bytes of related ID */ + relId.Length;
 			}
 
@@ -42,9 +41,8 @@ namespace GarreLix.FileSystem.Indexing
 
 			// Count and lengths are single bytes, so at most 255 IDs of at most 255 bytes each.
 			i = current_pos; buf[i] = (byte)RelatedIds.Count; i++;
-			foreach (byte[] ba in RelatedIds)
+			foreach (byte[] relId in RelatedIds)
 			{
-				byte[] relId = ba;
 				buf[i] = (byte) relId.Length; i++;
 				Buffer.BlockCopy(relId, 0, buf, i, relId.Length);
 				i += relId.Length;
@@ -91,9 +89,8 @@ namespace GarreLix.FileSystem.Indexing
 			byte[] baseRecord = base.Serialize(head, tail, out err);
 			if (baseRecord == null) return null;
 			int i = baseRecord.Length + sizeof(Int16) /* for related ID counter */;
-			foreach (byte[] ba in RelatedIds)
+			foreach (byte[] relId in RelatedIds)
 			{
-				byte[] relId = ba;
 				i += sizeof(Int16) /* for bytes of related ID */ + relId.Length;
 			}
 
@@ -106,9 +103,8 @@ namespace GarreLix.FileSystem.Indexing
 			i = current_pos;
 			// Each ID length still takes one byte, so each ID holds at most 255 bytes.
 			BufferFileBase.Store((Int16)RelatedIds.Count, buf, i); i += sizeof(Int16);
-			foreach (byte[] ba in RelatedIds)
+			foreach (byte[] relId in RelatedIds)
 			{
-				byte[] relId = ba;
 				buf[i] = (byte)relId.Length; i++;
 				Buffer.BlockCopy(relId, 0, buf, i, relId.Length);
 				i += relId.Length;

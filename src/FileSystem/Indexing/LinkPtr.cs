@@ -49,12 +49,12 @@ namespace GarreLix.FileSystem.Indexing
                 // Low bytes are pushed first, so ToArray puts the most significant byte first.
                 // Zeros wait in stk_z and are kept only below a higher nonzero byte: 256 gives
                 // {0x01, 0x00}, 0 gives an empty array.
-                System.Collections.Generic.Stack<byte> stk = new System.Collections.Generic.Stack<byte>();
-                System.Collections.Generic.Stack<byte> stk_z = new System.Collections.Generic.Stack<byte>();
+                Stack<byte> stk = new Stack<byte>();
+                Stack<byte> stk_z = new Stack<byte>();
                 long val = value;
                 for (int j = 0; j < 8; j++)
                 {
-                    byte b = (byte)(val & 0x00000000000000ff);
+                    byte b = (byte)(val & 0xff);
                     if (b != 0)
                     {
                         while (stk_z.Count > 0) stk.Push(stk_z.Pop());
@@ -89,7 +89,7 @@ namespace GarreLix.FileSystem.Indexing
 
             offset += 4;
             // The ID is a length byte followed by that many bytes.
-            int idsize = (int)inbuf[offset]; offset++;
+            int idsize = inbuf[offset]; offset++;
             ID = new byte[idsize];
             Buffer.BlockCopy(inbuf, offset, ID, 0, idsize);
         }
@@ -132,10 +132,6 @@ namespace GarreLix.FileSystem.Indexing
                 } 
 
                 return result;
-            } catch
-            {
-                // A failure reaches the caller.
-                throw;
             } finally
             {
                 // Releases the write lock only if an exception left it held.
