@@ -58,7 +58,7 @@ namespace GarreLix.Resources.Storage
 				// stores its block here. Later lookups and inserts go through SyncRoot.
 				if(currBlocks==null)
 				{
-					Interlocked.CompareExchange(ref currBlocks, new System.Collections.Hashtable(), null);
+					Interlocked.CompareExchange(ref currBlocks, new Hashtable(), null);
 					cb = new BinResBlock();
 					lock(currBlocks.SyncRoot)
 						currBlocks[tid]=cb;
@@ -81,7 +81,7 @@ namespace GarreLix.Resources.Storage
 				// Assigning a block replaces this thread's entry only. Blocks of other threads are
 				// kept.
 				if(currBlocks==null)
-					Interlocked.CompareExchange(ref currBlocks, new System.Collections.Hashtable(), null);
+					Interlocked.CompareExchange(ref currBlocks, new Hashtable(), null);
 				int tid = Thread.CurrentThread.GetHashCode();
 				lock(currBlocks.SyncRoot)
 					currBlocks[tid]=value;
@@ -268,7 +268,7 @@ namespace GarreLix.Resources.Storage
 		/// <param name="lcid">The culture identifier.</param>
 		/// <param name="ResID">The language item's unique resource identifier.</param>
 		/// <returns>TRUE, the item exists.</returns>
-		public new bool ItemExists(int lcid, string ResID, string page)
+		public bool ItemExists(int lcid, string ResID, string page)
 		{
 			byte[] buf;
 			// The hex id is decoded to bytes, and the key is built without the seed bit, so this
@@ -305,7 +305,7 @@ namespace GarreLix.Resources.Storage
 				bool seed;
 				// The culture field is read at offset 16 with the seed bit masked, so a seed entry
 				// counts under its plain lcid.
-				int nlcid = GetCultureID(key, 16, out seed);
+				int nlcid = GetCultureID(key, UniResIDLen, out seed);
 				if(nlcid>0)
 				{
 					if(lcid==-1)
@@ -404,7 +404,7 @@ namespace GarreLix.Resources.Storage
 		private void getItemBlock(byte[] resid)
 		{
 			ILinkData item = IdMap.SearchLink(resid);
-			ILinkData mitemv;
+			ILinkData groupItem;
 			int slen = 28;
 			byte[] prvkey=resid;
 			int curlcid;
@@ -416,7 +416,7 @@ namespace GarreLix.Resources.Storage
 				IdMap.StartCategIter(resid, true);
 				// IsMatch compares only the first 16 bytes, so this steps past every key of the
 				// prefix held in prvkey.
-				while(resid!=null && IsMatch(prvkey, 0, resid, 0, 16, ref curlcid))
+				while(resid!=null && IsMatch(prvkey, 0, resid, 0, UniResIDLen, ref curlcid))
 				{
 					resid = IdMap.NextKey(out item);
 				}
@@ -428,7 +428,7 @@ namespace GarreLix.Resources.Storage
 				currBlock.IsLast = true;
 				return;
 			}
-			mitemv = item;
+			groupItem = item;
 			while(true)
 			{
 				IdMap.StartCategIter(resid, true);
@@ -443,7 +443,7 @@ namespace GarreLix.Resources.Storage
 					return;
 				}
 				bool reOpen=false;
-				while(IsMatch(prvkey, 0, resid, 0, 16, ref curlcid))
+				while(IsMatch(prvkey, 0, resid, 0, UniResIDLen, ref curlcid))
 				{
 					// A key of a different length inside the group means the group still needs its
 					// storage location copied onto the meta link found before it. After that, the
@@ -453,13 +453,13 @@ namespace GarreLix.Resources.Storage
 						//execute only on fresh stores, that have not seen a compress operation
 						if(item is LinkPtr )
 							item = (item as LinkPtr).Materialize();
-						if(mitemv is LinkPtr)
-							mitemv = (mitemv as LinkPtr).Materialize();
-						(mitemv as LinkBase).StorageUri = (item as LinkBase).StorageUri;
-						if(mitemv is ResMetaLink)
+						if(groupItem is LinkPtr)
+							groupItem = (groupItem as LinkPtr).Materialize();
+						(groupItem as LinkBase).StorageUri = (item as LinkBase).StorageUri;
+						if(groupItem is ResMetaLink)
 						{
-							UpdateState(mitemv as ResMetaLink, item as ResMetaLink);
-							(mitemv as ResMetaLink).ContentType = (item as ResMetaLink).ContentType;
+							UpdateState(groupItem as ResMetaLink, item as ResMetaLink);
+							(groupItem as ResMetaLink).ContentType = (item as ResMetaLink).ContentType;
 						}
 						while(resid!=null && resid.Length!=slen) 
 							resid = IdMap.NextKey(out item);
@@ -535,7 +535,7 @@ namespace GarreLix.Resources.Storage
 				{
 					curlcid = -1;
 					IdMap.StartCategIter(resid, true);
-					while(resid!=null && IsMatch(prvkey, 0, resid, 0, 16, ref curlcid))
+					while(resid!=null && IsMatch(prvkey, 0, resid, 0, UniResIDLen, ref curlcid))
 					{
 						resid = IdMap.NextKey(out item);
 					}
@@ -546,7 +546,7 @@ namespace GarreLix.Resources.Storage
 					currBlock.IsLast = true;
 					return;
 				}
-				mitemv = item;
+				groupItem = item;
 
 			}
 		}
@@ -584,8 +584,8 @@ namespace GarreLix.Resources.Storage
 				return ctype;
 			// Without full, only the first comma-separated part is returned. For example,
 			// "text/plain,utf-8" gives "text/plain".
-			string[] fcts = ctype.Split(new char[] {','});
-			return fcts[0];
+			string[] parts = ctype.Split(new char[] {','});
+			return parts[0];
 		}
 
 
@@ -657,7 +657,7 @@ namespace GarreLix.Resources.Storage
 			ResStrItem itm = new ResStrItem();
 			itm.ID = IndexTTree.HexEncode(key, 0, 15);
 			// itm.Seed receives the stored key's seed flag: the search key never has it set.
-			itm.LocID = GetCultureID(lnk.ID, 16, out itm.Seed);
+			itm.LocID = GetCultureID(lnk.ID, UniResIDLen, out itm.Seed);
 			itm.InitText(GetArchiveAt(lnk.LocIndex));
 			if(lnk is ResMetaLink)
 			{
@@ -724,7 +724,7 @@ namespace GarreLix.Resources.Storage
 				return null;
 			ResBinItem itm = new ResBinItem();
 			itm.ID = IndexTTree.HexEncode(key, 0, 15);
-			itm.LocID = GetCultureID(lnk.ID, 16, out itm.Seed);
+			itm.LocID = GetCultureID(lnk.ID, UniResIDLen, out itm.Seed);
 			itm.InitData(GetArchiveDataAt(lnk.LocIndex));
 			if(lnk is ResMetaLink)
 			{
@@ -931,23 +931,23 @@ namespace GarreLix.Resources.Storage
 				// ok becomes true once the current range reaches the page's upper prefix, so this
 				// pass is the last. A null highid means the page runs to the end of the map.
 				if(page.highid!=null)
-					ok = IsMatch(prv, page.highid, 16, ref seedLCID);
+					ok = IsMatch(prv, page.highid, UniResIDLen, ref seedLCID);
 				//get seed language item
 				ResItemBase itm = null;
-				while(IsMatch(prv, curr, 16, ref seedLCID))
+				while(IsMatch(prv, curr, UniResIDLen, ref seedLCID))
 				{
 					if(curr.Length==ilen)
 					{
 						// tlcid is read from the current key, and dfltlang is reused to receive
 						// that key's seed flag. From here on it no longer means the page default.
-						tlcid = GetCultureID(curr, 16, out dfltlang);
+						tlcid = GetCultureID(curr, UniResIDLen, out dfltlang);
 						if(tlcid==lcid && item !=null)
 						{
 							if(item is LinkPtr)
 								item = (item as LinkPtr).Materialize();
 
-							string encData= getContentType(item as LinkBase, true);
-							if(encData.StartsWith("text/"))
+							string contentType= getContentType(item as LinkBase, true);
+							if(contentType.StartsWith("text/"))
 							{
 								itm = new ResStrItem();
 								(itm as ResStrItem).Seed = dfltlang;
@@ -965,7 +965,7 @@ namespace GarreLix.Resources.Storage
 							itm.ArchiveKey = (item as LinkBase).LocIndex;
 							itm.ID = IndexTTree.HexEncode(curr, 0, 15);
 							itm.LocID = tlcid;
-							itm.ContentType = encData;
+							itm.ContentType = contentType;
 							itm.ContentTypeChanged = false;
 							if(itm.ContentType.StartsWith("text/"))
 								(itm as ResStrItem).InitText(GetArchiveAt((item as LinkBase).LocIndex));
@@ -1065,9 +1065,8 @@ namespace GarreLix.Resources.Storage
 		{
 			if(ia+len>bufa.Length || ib+len>bufb.Length)
 				return false;
-			// The culture is read from offset ib+UniResIDLen, so this side effect assumes
-			// UniResIDLen is 16. The 16-byte comparison below uses the same layout.
-			if(seedId==-1 && bufb.Length>16+ib+UniResConnectionStringHandler.UniResLCIDLen)
+			// The culture is read from offset ib+UniResIDLen, the layout of the id comparison below.
+			if(seedId==-1 && bufb.Length>UniResIDLen+ib+UniResConnectionStringHandler.UniResLCIDLen)
 			{   //if we expect a language id on buf[0] and buf has one, we get the lcid of the GUID.
 				//but we have to check whether the search on buf can include seed GUIDs or whether it shouldnt
 				bool seed;
@@ -1077,7 +1076,7 @@ namespace GarreLix.Resources.Storage
 			}
 			for(int i=0; i<len; i++)
 			{
-				if(!(bufa[ia+i] == bufb[ib+i]))
+				if(bufa[ia+i] != bufb[ib+i])
 					return false;
 			}
 			return true;
@@ -1102,7 +1101,7 @@ namespace GarreLix.Resources.Storage
 			}
 			else
 			{
-				ResItemIndex k = iter.GetFirst();
+				iter.GetFirst();
 			}
 			IsEnd = false;
 			return StoreMatchState.MatchOK;
@@ -1148,8 +1147,8 @@ namespace GarreLix.Resources.Storage
 			int slen = 28;
 			byte[] curr;
 			int ctr=0;
-			page.lowid = new byte[16];
-			byte[] prevKey = new byte[16];
+			page.lowid = new byte[UniResIDLen];
+			byte[] prevKey = new byte[UniResIDLen];
 			if(enumer==null)
 				curr = IdMap.curr_key;
 			else
@@ -1183,8 +1182,8 @@ namespace GarreLix.Resources.Storage
 			}
 
 			ctr++;
-			Buffer.BlockCopy(curr, 0, page.lowid, 0, 16);
-			Buffer.BlockCopy(curr, 0, prevKey, 0, 16);
+			Buffer.BlockCopy(curr, 0, page.lowid, 0, UniResIDLen);
+			Buffer.BlockCopy(curr, 0, prevKey, 0, UniResIDLen);
 
 			while (ctr <= MaxItems)
 			{
@@ -1245,7 +1244,7 @@ namespace GarreLix.Resources.Storage
 				// when the count reaches 3.
 				if(ctr==MaxItems)
 				{
-					page.highid = new byte[16];
+					page.highid = new byte[UniResIDLen];
 					Buffer.BlockCopy(curr, 0, page.highid, 0, UniResIDLen);
 				}
 
@@ -1272,54 +1271,54 @@ namespace GarreLix.Resources.Storage
 			int bufLen = guid.Length;
 			IdMap.StartCategIter(guid, true);
 
-			ILinkData iref;
+			ILinkData lnk;
 
 			List<ResItemBase> cl = new List<ResItemBase>();
 
 			int tlcid = -1;
 			while(true)
 			{
-				guid = IdMap.NextKey(out iref);
+				guid = IdMap.NextKey(out lnk);
 				// Keys of other lengths are skipped and do not end the scan. The scan ends at the
 				// first 28-byte key of another item, or at the end of the map.
 				if(guid!=null && guid.Length!=bufLen)
 				{
 					continue;
 				}
-				else if(guid!=null && IsMatch(buf, guid, 16, ref tlcid))
+				else if(guid!=null && IsMatch(buf, guid, UniResIDLen, ref tlcid))
 				{
-					if(iref is LinkPtr)
-						iref = (iref as LinkPtr).Materialize();
-					string typ = getContentType(iref as LinkBase);
-					ResItemBase tbase;
+					if(lnk is LinkPtr)
+						lnk = (lnk as LinkPtr).Materialize();
+					string typ = getContentType(lnk as LinkBase);
+					ResItemBase ritem;
 					if(typ.StartsWith("text/"))
-						tbase = new ResStrItem();
+						ritem = new ResStrItem();
 					else
-						tbase = new ResBinItem();
-					long lLenTranslated = (iref as LinkBase).LocIndex;
+						ritem = new ResBinItem();
+					long archiveKey = (lnk as LinkBase).LocIndex;
 					bool seed;
-					int mLCID = GetCultureID(guid, 16, out seed);
-					System.Globalization.CultureInfo ci = new System.Globalization.CultureInfo(mLCID);
-					if(tbase is ResStrItem)
-						(tbase as ResStrItem).Seed = seed;
+					int lcid = GetCultureID(guid, UniResIDLen, out seed);
+					System.Globalization.CultureInfo ci = new System.Globalization.CultureInfo(lcid);
+					if(ritem is ResStrItem)
+						(ritem as ResStrItem).Seed = seed;
 					else
-						(tbase as ResBinItem).Seed = seed;
-					tbase.ID = IndexTTree.HexEncode(guid, 0, 15);
-					tbase.LocID = mLCID;
-					tbase.ContentType = getContentType(iref as LinkBase, true);
-					tbase.ContentTypeChanged = false;
-					tbase.Culture = ci.Name;
-					tbase.Editable = true;
-					tbase.Modified = false;
-					tbase.ArchiveKey = lLenTranslated;
+						(ritem as ResBinItem).Seed = seed;
+					ritem.ID = IndexTTree.HexEncode(guid, 0, 15);
+					ritem.LocID = lcid;
+					ritem.ContentType = getContentType(lnk as LinkBase, true);
+					ritem.ContentTypeChanged = false;
+					ritem.Culture = ci.Name;
+					ritem.Editable = true;
+					ritem.Modified = false;
+					ritem.ArchiveKey = archiveKey;
 
-					if(tbase is ResStrItem)
-						(tbase as ResStrItem).InitText(GetArchiveAt(lLenTranslated));
+					if(ritem is ResStrItem)
+						(ritem as ResStrItem).InitText(GetArchiveAt(archiveKey));
 					else
-						(tbase as ResBinItem).InitData(GetArchiveDataAt(lLenTranslated));
-					cl.Add(tbase);
-					if(iref is ResMetaLink)
-						UpdateState(tbase, iref as ResMetaLink);
+						(ritem as ResBinItem).InitData(GetArchiveDataAt(archiveKey));
+					cl.Add(ritem);
+					if(lnk is ResMetaLink)
+						UpdateState(ritem, lnk as ResMetaLink);
 				}
 				else
 				{
@@ -1341,8 +1340,8 @@ namespace GarreLix.Resources.Storage
 		{
 			// This is the same all-zero culture key as GetDefaultDistID.
 			byte[] buf = new byte[28];
-			Buffer.BlockCopy(guid, 0, buf, 0, 16);
-			Array.Clear(buf, 16, 12);
+			Buffer.BlockCopy(guid, 0, buf, 0, UniResIDLen);
+			Array.Clear(buf, UniResIDLen, 12);
 			return IdMap.SearchLink(buf);
 		}
 
@@ -1417,8 +1416,8 @@ namespace GarreLix.Resources.Storage
 			// by BufferFileBase.Store, then 8 zero bytes. A 16-byte guid is required, because only
 			// bytes 0..15 are copied.
 			byte[] buf = new byte[28];
-			Buffer.BlockCopy(guid, 0, buf, 0, 16);
-			BufferFileBase.Store(lcid, buf, 16);
+			Buffer.BlockCopy(guid, 0, buf, 0, UniResIDLen);
+			BufferFileBase.Store(lcid, buf, UniResIDLen);
 			Array.Clear(buf, 20, 8);
 			if(seed)
 				buf[19]|=(byte)128;
@@ -1448,10 +1447,10 @@ namespace GarreLix.Resources.Storage
 			// A missing item starts the scan at the next key.
 			IdMap.StartCategIter(item, true);
 
-			ILinkData mitemv;
+			ILinkData lnk;
 			do
 			{
-				item = IdMap.NextKey(out mitemv);
+				item = IdMap.NextKey(out lnk);
 				// Keys of a length other than 28 are not culture entries of an item and are
 				// skipped without being checked.
 				if(item!=null && item.Length!=iLen)
@@ -1462,16 +1461,16 @@ namespace GarreLix.Resources.Storage
 				{
 					// Past the item's own keys there is no seed of it.
 					int none = 0;
-					if(!IsMatch(guid, 0, item, 0, 16, ref none))
+					if(!IsMatch(guid, 0, item, 0, UniResIDLen, ref none))
 						break;
 					byte c = item[19];
 					// This is true only when bit 7 of byte 19 is set, meaning this culture entry
 					// is the seed. Bit 7 is masked off before the lcid is read and restored
 					// afterwards, because item is the key returned by the map.
-					if(((byte)(c | 128)) == c)
+					if((c | 128) == c)
 					{
 						item[19] = (byte)(item[19]&127);
-						int lcid = BufferFileBase.Retrieve(item, 16);
+						int lcid = BufferFileBase.Retrieve(item, UniResIDLen);
 						item[19] = (byte)(item[19]|128);
 						return lcid;
 					}
@@ -1485,8 +1484,8 @@ namespace GarreLix.Resources.Storage
 		protected byte[] GetDefaultDistID(byte[] guid)
 		{
 			byte[] buf = new byte[28];
-			Buffer.BlockCopy(guid, 0, buf, 0, 16);
-			Array.Clear(buf, 16, 12);
+			Buffer.BlockCopy(guid, 0, buf, 0, UniResIDLen);
+			Array.Clear(buf, UniResIDLen, 12);
 			return buf;
 		}
 
@@ -1533,7 +1532,7 @@ namespace GarreLix.Resources.Storage
 
 		public decimal GetVoterScore(long TextID)
 		{
-			return (decimal)-1;
+			return -1;
 		}
 
 		public TextMonitor[] ListTextResMonitors()

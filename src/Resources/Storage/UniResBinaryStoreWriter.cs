@@ -41,7 +41,7 @@ namespace GarreLix.Resources.Storage
 			StringBuilder buf = new StringBuilder(oldstring);
 			int delta = 0;
 			int start = pos + m.Groups["str"].Captures[0].Index - m.Index;
-			string strx = "";
+			string blockText = "";
 
 			ArrayList matchStrs = new ArrayList();
 			// True when the text-block group is absent or empty; each literal is then handled
@@ -74,7 +74,7 @@ namespace GarreLix.Resources.Storage
 
 				// Position within oldstring: pos is where the match starts, capture indexes are
 				// relative to the whole input.
-				ms.ipos = pos + m.Groups["str"].Captures[i].Index - m.Index; ;
+				ms.ipos = pos + m.Groups["str"].Captures[i].Index - m.Index;
 				ms.oldstr = m.Groups["str"].Captures[i].Value;
 
 				if (hasTextBlock)
@@ -82,13 +82,13 @@ namespace GarreLix.Resources.Storage
 					matchStrs.Add(ms);
 				}
 				else
-					strx += ms.str;
+					blockText += ms.str;
 			}
 
 			if (!hasTextBlock)
 			{
 				match_str ms = new match_str();
-				ms.str = strx;
+				ms.str = blockText;
 				ms.ipos = start;
 				// Length from the first literal to the end of the match, e.g. a match at 10 of
 				// length 30 whose first literal is at 14 gives 26.
@@ -224,41 +224,41 @@ namespace GarreLix.Resources.Storage
 		{
 			Msg = null;
 
-            byte[] vnh;
+            byte[] guid;
 
-			IndexTTree.HexDecode(Item.ID, out vnh);
+			IndexTTree.HexDecode(Item.ID, out guid);
 
-			byte[] dist_id = GetDistID(vnh, Item.LocID, Item.Seed);
-			LinkBase data_buf = (LinkBase)IdMap.SearchLink(dist_id);
-			bool existed = data_buf != null;
+			byte[] dist_id = GetDistID(guid, Item.LocID, Item.Seed);
+			LinkBase link = IdMap.SearchLink(dist_id);
+			bool existed = link != null;
 
 			// A missing entry, or one whose archive slot was freed (LocIndex -1), gets fresh
 			// archive space; an existing entry is only rewritten when Update is set.
-			if (!existed || data_buf.LocIndex == -1)
+			if (!existed || link.LocIndex == -1)
 			{
 				long nkey = ArchiveNextKey();
 				SetArchiveAt(nkey, Item.RawText, true);
 
 				if (!existed)
-					data_buf = new ResMetaLink();
+					link = new ResMetaLink();
 				else
-					data_buf.Dirty = true;
+					link.Dirty = true;
 
-				data_buf.ID = dist_id;
-				data_buf.LocIndex = nkey;
-				((ResMetaLink)data_buf).EncodingSeq = Item.EncodingSeq;
+				link.ID = dist_id;
+				link.LocIndex = nkey;
+				((ResMetaLink)link).EncodingSeq = Item.EncodingSeq;
 
-				UpdateState((ResMetaLink)data_buf, Item);
+				UpdateState((ResMetaLink)link, Item);
 
 				if (!existed)
-					IdMap.Add(data_buf);
+					IdMap.Add(link);
 
 				// A seed item also becomes the family default under culture 0; a family that
 				// already has a default cannot be seeded again.
 				if (Item.Seed) // register new root family
 				{
-					data_buf = GetDefault(vnh);
-					if (data_buf == null)
+					link = GetDefault(guid);
+					if (link == null)
 						addTextResLink(dist_id, 0, nkey, Item, out Msg);
 					else
 						throw new Exception("Changing seeding text culture is not allowed");
@@ -267,19 +267,19 @@ namespace GarreLix.Resources.Storage
 			}
 			else if (Item.Update)
 			{
-				SetArchiveAt(data_buf.LocIndex, Item.RawText, false);
+				SetArchiveAt(link.LocIndex, Item.RawText, false);
 
-				if (data_buf is ResMetaLink)
-					UpdateState((ResMetaLink)data_buf, Item);
+				if (link is ResMetaLink)
+					UpdateState((ResMetaLink)link, Item);
 				else
-					data_buf.StorageUri = Item.ContentType;
+					link.StorageUri = Item.ContentType;
 
 				if (Item.Seed)
 				{
-					int si = GetDefaultCultureID(vnh);
+					int si = GetDefaultCultureID(guid);
 					// On update, the seed must keep the culture it was first seeded with.
 					if(si == Item.LocID)
-						addTextResLink(dist_id, 0, data_buf.LocIndex, Item, out Msg);
+						addTextResLink(dist_id, 0, link.LocIndex, Item, out Msg);
 					else
 						throw new Exception("Changing seeding text culture is not allowed");
 				}
@@ -331,39 +331,39 @@ namespace GarreLix.Resources.Storage
 		{
 			Msg = null;
 
-            byte[] vnh;
+            byte[] guid;
             
-            IndexTTree.HexDecode(Item.ID, out vnh);
+            IndexTTree.HexDecode(Item.ID, out guid);
 			
             // Only ResBinItem carries a seed flag; other binary items are never seeds.
-            bool ss = Item is ResBinItem ? ((ResBinItem)Item).Seed : false;
-			byte[] dist_id = GetDistID(vnh, Item.LocID, ss);
-			LinkBase data_buf = (LinkBase)IdMap.SearchLink(dist_id);
-			bool existed = data_buf != null;
+            bool seed = Item is ResBinItem ? ((ResBinItem)Item).Seed : false;
+			byte[] dist_id = GetDistID(guid, Item.LocID, seed);
+			LinkBase link = IdMap.SearchLink(dist_id);
+			bool existed = link != null;
 
-			if (!existed || data_buf.LocIndex == -1)
+			if (!existed || link.LocIndex == -1)
 			{
 				long nkey = ArchiveNextKey();
 				SetArchiveDataAt(nkey, Item.RawData, true);
 
 				if (!existed)
-					data_buf = new ResMetaLink();
+					link = new ResMetaLink();
 				else
-					data_buf.Dirty = true;
+					link.Dirty = true;
 
-				data_buf.ID = dist_id;
-				data_buf.LocIndex = nkey;
-				((ResMetaLink)data_buf).EncodingSeq = Item.EncodingSeq; ;
+				link.ID = dist_id;
+				link.LocIndex = nkey;
+				((ResMetaLink)link).EncodingSeq = Item.EncodingSeq;
 
-				UpdateState((ResMetaLink)data_buf, Item);
+				UpdateState((ResMetaLink)link, Item);
 
 				if (!existed)
-					IdMap.Add(data_buf);
+					IdMap.Add(link);
 
-				if (ss) // register new root family
+				if (seed) // register new root family
 				{
-					data_buf = GetDefault(vnh);
-					if (data_buf == null)
+					link = GetDefault(guid);
+					if (link == null)
 						addTextResLink(dist_id, 0, nkey, Item, out Msg);
 					else
 						throw new Exception("Changing seeding text culture is not allowed");
@@ -372,18 +372,18 @@ namespace GarreLix.Resources.Storage
 			}
 			else if (Item.Update)
 			{
-				SetArchiveDataAt(data_buf.LocIndex, Item.RawData, false);
+				SetArchiveDataAt(link.LocIndex, Item.RawData, false);
 
-				if (data_buf is ResMetaLink)
-					UpdateState((ResMetaLink)data_buf, Item);
+				if (link is ResMetaLink)
+					UpdateState((ResMetaLink)link, Item);
 				else
-					data_buf.StorageUri = Item.ContentType;
+					link.StorageUri = Item.ContentType;
 
-				if (ss)
+				if (seed)
 				{
-					int si = GetDefaultCultureID(vnh);
+					int si = GetDefaultCultureID(guid);
 					if (si == Item.LocID)
-						addTextResLink(dist_id, 0, data_buf.LocIndex, Item, out Msg);
+						addTextResLink(dist_id, 0, link.LocIndex, Item, out Msg);
 					else
 						throw new Exception("Changing seeding text culture is not allowed");
 				}
@@ -419,18 +419,18 @@ namespace GarreLix.Resources.Storage
 
 		private void insertResItem(ResItemBase Item, out DBMessages Msg)
 		{
-			byte[] vnh = Utils.HexDecode(Item.ID);
+			byte[] guid = Utils.HexDecode(Item.ID);
 
 			// Any item that is not a ResStrItem is cast to ResBinItem and throws if it is neither.
-			bool ss = Item is ResStrItem ? ((ResStrItem)Item).Seed : ((ResBinItem)Item).Seed;
-            byte[] dist_id = GetDistID(vnh, Item.LocID, ss);
+			bool seed = Item is ResStrItem ? ((ResStrItem)Item).Seed : ((ResBinItem)Item).Seed;
+            byte[] dist_id = GetDistID(guid, Item.LocID, seed);
 
 			Msg = null;
 
-			LinkBase data_buf = (LinkBase)IdMap.SearchLink(dist_id);
-			bool existed = data_buf != null;
+			LinkBase link = IdMap.SearchLink(dist_id);
+			bool existed = link != null;
 
-			if (!existed || data_buf.LocIndex == -1)
+			if (!existed || link.LocIndex == -1)
 			{
 				long nkey = ArchiveNextKey();
 				if (Item is ResStrItem)
@@ -439,23 +439,23 @@ namespace GarreLix.Resources.Storage
 					SetArchiveDataAt(nkey, ((ResBinItem)Item).RawData, true);
 
 				if (!existed)
-					data_buf = new ResMetaLink();
+					link = new ResMetaLink();
 				else
-					data_buf.Dirty = true;
+					link.Dirty = true;
 
-				data_buf.ID = dist_id;
-				data_buf.LocIndex = nkey;
+				link.ID = dist_id;
+				link.LocIndex = nkey;
 
-				UpdateState(data_buf as ResMetaLink, Item);
+				UpdateState(link as ResMetaLink, Item);
 
 				if (!existed)
-                    IdMap.Add(data_buf);
+                    IdMap.Add(link);
 
 				// Register families
-				if (ss)
+				if (seed)
 				{
-					data_buf = GetDefault(vnh);
-					if (data_buf == null)
+					link = GetDefault(guid);
+					if (link == null)
 						addTextResLink(dist_id, 0, nkey, Item, out Msg);
 					else
 						throw new Exception("Changing seeding text culture is not allowed");
@@ -464,20 +464,20 @@ namespace GarreLix.Resources.Storage
 			else if (Item.Update)
 			{
 				if (Item is ResStrItem)
-					SetArchiveAt(data_buf.LocIndex, ((ResStrItem)Item).RawText, false);
+					SetArchiveAt(link.LocIndex, ((ResStrItem)Item).RawText, false);
 				else
-					SetArchiveDataAt(data_buf.LocIndex, ((ResBinItem)Item).RawData, false);
+					SetArchiveDataAt(link.LocIndex, ((ResBinItem)Item).RawData, false);
 
-				if (data_buf is ResMetaLink)
-					UpdateState(data_buf as ResMetaLink, Item);
+				if (link is ResMetaLink)
+					UpdateState(link as ResMetaLink, Item);
 				else
-					data_buf.StorageUri = Item.ContentType;
+					link.StorageUri = Item.ContentType;
 
-				if (ss)
+				if (seed)
 				{
-					int si = GetDefaultCultureID(vnh);
+					int si = GetDefaultCultureID(guid);
 					if (si == Item.LocID)
-						addTextResLink(dist_id, 0, data_buf.LocIndex, Item, out Msg);
+						addTextResLink(dist_id, 0, link.LocIndex, Item, out Msg);
 					else
 						throw new Exception("Changing seeding text culture is not allowed");
 				}
@@ -502,7 +502,7 @@ namespace GarreLix.Resources.Storage
 			// The link record for a culture, including culture 0 for the default, points at an
 			// existing archive key instead of its own copy.
 			byte[] value_key = GetDistID(guid, lcid, false);
-			LinkBase lb = (LinkBase)IdMap.SearchLink(value_key);
+			LinkBase lb = IdMap.SearchLink(value_key);
 			if (lb == null)
 			{
 				lb = new ResMetaLink();
@@ -550,8 +550,8 @@ namespace GarreLix.Resources.Storage
 
 			ILinkData next;
 
-			ILinkData data_buf = IdMap.SearchLink(dist_id);
-			while (data_buf != null)
+			ILinkData link = IdMap.SearchLink(dist_id);
+			while (link != null)
 			{
 				currid = IdMap.NextKey(out next);
 
@@ -562,7 +562,7 @@ namespace GarreLix.Resources.Storage
 
 				// Iteration ends at the first key whose leading 16 bytes differ from the family
 				// id.
-				if (currid == null || next == null || !IsMatch(dist_id, currid, 16, ref si))
+				if (currid == null || next == null || !IsMatch(dist_id, currid, UniResIDLen, ref si))
 					return;
 
 				if (next is LinkPtr) next = ((LinkPtr)next).Materialize();
@@ -584,18 +584,18 @@ namespace GarreLix.Resources.Storage
 			{
 				// StorageUri holds ';'-separated content types; a new type replaces the last one
 				// when both share the primary type before '/'.
-				int six = lnk.StorageUri.LastIndexOf(';');
-				if (six == -1)
+				int idx = lnk.StorageUri.LastIndexOf(';');
+				if (idx == -1)
 					lnk.StorageUri = lnk.StorageUri + ";" + ctype;
 				else
 				{
-					string ss = lnk.StorageUri.Substring(six + 1).Trim();
-					string[] comps = ss.Split('/'), comps2 = ctype.Split('/');
+					string last = lnk.StorageUri.Substring(idx + 1).Trim();
+					string[] comps = last.Split('/'), comps2 = ctype.Split('/');
 
 					if (comps.Length > 1)
 					{
 						if (comps[0].ToLower().Trim() == comps2[0].ToLower().Trim()) // primary content type=> replace remainder
-							lnk.StorageUri = lnk.StorageUri.Substring(0, six);
+							lnk.StorageUri = lnk.StorageUri.Substring(0, idx);
 					}
 					lnk.StorageUri = lnk.StorageUri + ";" + ctype;
 				}
@@ -609,12 +609,12 @@ namespace GarreLix.Resources.Storage
 		/// </summary>
 		public override string UpdateResID(ResItemBase Member)
 		{
-			bool ss = Member is ResStrItem ? ((ResStrItem)Member).Seed : ((ResBinItem)Member).Seed;
-			if (!ss) throw new Exception("Familly ids should be generated using seed resource strings");
+			bool seed = Member is ResStrItem ? ((ResStrItem)Member).Seed : ((ResBinItem)Member).Seed;
+			if (!seed) throw new Exception("Familly ids should be generated using seed resource strings");
 
-            byte[] vnh;
-			IndexTTree.HexDecode(Member.ID, out vnh);
-			byte[] dist_id = GetDistID(vnh, Member.LocID, ss);
+            byte[] guid;
+			IndexTTree.HexDecode(Member.ID, out guid);
+			byte[] dist_id = GetDistID(guid, Member.LocID, seed);
 
 			if (!IdMap.Search(dist_id))
 				return Member.ID;
@@ -630,8 +630,8 @@ namespace GarreLix.Resources.Storage
 					dist_id[15] = (byte)((ch1 + lo) % 256);
 
 					LinkBase lnk = IdMap.SearchLink(dist_id);
-					long wsu = lnk == null ? -1 : lnk.LocIndex;
-					if (wsu == -1)
+					long loc = lnk == null ? -1 : lnk.LocIndex;
+					if (loc == -1)
 						return IndexTTree.HexEncode(dist_id, 0, 15);
 				}
 				dinc = 0;
@@ -655,9 +655,9 @@ namespace GarreLix.Resources.Storage
 		{
 			Msg = null;
 
-            byte[] vnh;
+            byte[] guid;
             
-            IndexTTree.HexDecode(item.ID, out vnh);
+            IndexTTree.HexDecode(item.ID, out guid);
 			// all ignores the item's culture and removes every culture entry of the family.
 			int li = all ? 0 : item.LocID;
 			byte[] dist_id;
@@ -666,8 +666,8 @@ namespace GarreLix.Resources.Storage
 
 			if (li != 0)
 			{
-				dist_id = GetDistID(vnh, li);
-				lb = (LinkBase)IdMap.SearchLink(dist_id);
+				dist_id = GetDistID(guid, li);
+				lb = IdMap.SearchLink(dist_id);
 				lk = lb == null ? -1 : lb.LocIndex;
 
 				if (lk == -1)
@@ -681,7 +681,7 @@ namespace GarreLix.Resources.Storage
 			}
 			else
 			{
-				byte[] dist_id2 = GetDefaultDistID(vnh);
+				byte[] dist_id2 = GetDefaultDistID(guid);
 				int length = dist_id2.Length;
 				dist_id = dist_id2;
 				if (!IdMap.Search(dist_id))
@@ -690,11 +690,11 @@ namespace GarreLix.Resources.Storage
 				IdMap.StartCategIter(dist_id);
 
 				int lsi = -1;
-				while (dist_id != null && IsMatch(dist_id2, dist_id, 16, ref lsi))
+				while (dist_id != null && IsMatch(dist_id2, dist_id, UniResIDLen, ref lsi))
 				{
 					if (dist_id.Length == length)
 					{
-						lb = (LinkBase)IdMap.SearchLink(dist_id);
+						lb = IdMap.SearchLink(dist_id);
 
 						lk = lb == null ? -1 : lb.LocIndex;
 
@@ -739,12 +739,8 @@ namespace GarreLix.Resources.Storage
 			// succeeds.
 			if (IdMap.DeletedLocKeys != null && IdMap.DeletedLocKeys.Count > 0)
 			{
-				long key;
 				foreach (KeyValuePair<long, bool> p in IdMap.DeletedLocKeys)
-				{
-					key = (long)p.Key;
-					ArchiveRemoveAt(key);
-				}
+					ArchiveRemoveAt(p.Key);
 			}
 
 			ArchiveCommit();

@@ -1160,8 +1160,8 @@ namespace GarreLix.Resources.Storage
 		protected byte[] GetDistID(byte[] guid, int lcid, bool seed)
 		{
 			byte[] buf = new byte[28];
-			Buffer.BlockCopy(guid, 0, buf, 0, 16);
-			Utils.StoreInt(lcid, buf, 16);
+			Buffer.BlockCopy(guid, 0, buf, 0, UniResIDLen);
+			Utils.StoreInt(lcid, buf, UniResIDLen);
 			Array.Clear(buf, 20, 8);
 			if (seed)
 				buf[19] |= 0x80;
@@ -1194,8 +1194,8 @@ namespace GarreLix.Resources.Storage
 		{
 			byte[] buf = new byte[28];
 
-			Buffer.BlockCopy(guid, 0, buf, 0, 16);
-			Array.Clear(buf, 16, 12);
+			Buffer.BlockCopy(guid, 0, buf, 0, UniResIDLen);
+			Array.Clear(buf, UniResIDLen, 12);
 
 			return buf;
 		}
