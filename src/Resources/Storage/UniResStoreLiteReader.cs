@@ -63,10 +63,6 @@ namespace GarreLix.Resources.Storage
 
 				return st;
 			}
-			catch
-			{
-				throw;
-			}
 			finally
 			{
 				// Only the write lock is tracked here; an exception while holding the write lock
@@ -115,10 +111,6 @@ namespace GarreLix.Resources.Storage
 				}
 
 				return bs;
-			}
-			catch
-			{
-				throw;
 			}
 			finally
 			{

@@ -59,10 +59,6 @@ namespace GarreLix.Resources.Storage
 
                 return str;
             }
-            catch (Exception)
-            {
-                throw;
-            }
             finally
             {
                 if (wr) text_lock.ExitWriteLock();
@@ -70,8 +66,7 @@ namespace GarreLix.Resources.Storage
         }
         private string _getArchiveAt(long key)
         {
-            String doc = key == -1 ? null : UTF8Encoding.UTF8.GetString(Archive.GetChunk(key));
-            return doc;
+            return key == -1 ? null : Encoding.UTF8.GetString(Archive.GetChunk(key));
         }
 
         /// <summary>
@@ -116,10 +111,6 @@ namespace GarreLix.Resources.Storage
 
                 return dat;
             }
-            catch (Exception)
-            {
-                throw;
-            }
             finally
             {
                 if (wr) data_lock.ExitWriteLock();
@@ -127,8 +118,7 @@ namespace GarreLix.Resources.Storage
         }
         private byte[] _getArchiveDataAt(long key)
         {
-            byte[] doc = key == -1 ? null : Archive.GetChunk(key);
-            return doc;
+            return key == -1 ? null : Archive.GetChunk(key);
         }
 
         /// <summary>
@@ -142,14 +132,10 @@ namespace GarreLix.Resources.Storage
             try
             {
                 if (control_concurrency) { text_lock.EnterWriteLock(); wr = true; text_cache.Remove(key.ToString()); }
-                byte[] data = System.Text.Encoding.UTF8.GetBytes(val);
+                byte[] data = Encoding.UTF8.GetBytes(val);
                 if (!newKey) Archive.StoreNewChunk(key, data, 0, data.Length);
                 else Archive.StoreNewChunk(data, 0, data.Length);
                 if (wr) { text_lock.ExitWriteLock(); wr = false; }
-            }
-            catch (Exception)
-            {
-                throw;
             }
             finally
             {
@@ -172,10 +158,6 @@ namespace GarreLix.Resources.Storage
                 if (!newKey) Archive.StoreNewChunk(key, val, 0, val.Length);
                 else Archive.StoreNewChunk(val, 0, val.Length);
                 if (wr) { data_lock.ExitWriteLock(); wr = false; }
-            }
-            catch (Exception)
-            {
-                throw;
             }
             finally
             {
@@ -228,60 +210,60 @@ namespace GarreLix.Resources.Storage
         // initialize this store for given named files..
         public static UniResStoreLiteWriter Initialize(String db_name, System.Globalization.CultureInfo[] cultureOps, int blocksize = 50, bool concurrency_control = false)
         {
-            UniResStoreLiteWriter joint = new UniResStoreLiteWriter();
-            joint.SetCultures(cultureOps);
-            if (db_name.ToLower().EndsWith(joint.FileExtensions[0].ToLower())) db_name = db_name.Substring(0, db_name.Length - joint.FileExtensions[0].Length);
-            else if (db_name.ToLower().EndsWith(joint.FileExtensions[1].ToLower())) db_name = db_name.Substring(0, db_name.Length - joint.FileExtensions[1].Length);
-            FileStream didx = new FileStream(db_name + joint.FileExtensions[0], FileMode.Create, FileAccess.ReadWrite);
-            FileStream docs = new FileStream(db_name + joint.FileExtensions[1], FileMode.Create, FileAccess.ReadWrite);
-            joint.IdMap = IndexTTree.InitializeInStream(didx);
-            joint.IdMap.SetMaskedByte(19, 127);
+            UniResStoreLiteWriter rs = new UniResStoreLiteWriter();
+            rs.SetCultures(cultureOps);
+            if (db_name.ToLower().EndsWith(rs.FileExtensions[0].ToLower())) db_name = db_name.Substring(0, db_name.Length - rs.FileExtensions[0].Length);
+            else if (db_name.ToLower().EndsWith(rs.FileExtensions[1].ToLower())) db_name = db_name.Substring(0, db_name.Length - rs.FileExtensions[1].Length);
+            FileStream didx = new FileStream(db_name + rs.FileExtensions[0], FileMode.Create, FileAccess.ReadWrite);
+            FileStream docs = new FileStream(db_name + rs.FileExtensions[1], FileMode.Create, FileAccess.ReadWrite);
+            rs.IdMap = IndexTTree.InitializeInStream(didx);
+            rs.IdMap.SetMaskedByte(19, 127);
 
-            joint.Archive = LinkedFile.InitializeLinkedFileInStream(docs, blocksize, 0);
-            joint.Archive.Commit();
+            rs.Archive = LinkedFile.InitializeLinkedFileInStream(docs, blocksize, 0);
+            rs.Archive.Commit();
 
-            joint.didxname = db_name + joint.FileExtensions[0];
-            joint.dataname = db_name + joint.FileExtensions[1];
-            joint.backedUp = false;
+            rs.didxname = db_name + rs.FileExtensions[0];
+            rs.dataname = db_name + rs.FileExtensions[1];
+            rs.backedUp = false;
 
             if (concurrency_control)
             {
-                joint.control_concurrency = true;
-                joint.SetupResourceLocks();
+                rs.control_concurrency = true;
+                rs.SetupResourceLocks();
             }
 
-            return joint;
+            return rs;
         }
         // setup this store from existing existing named file set..
         public static UniResStoreLiteWriter LoadExisting(String db_name, System.Globalization.CultureInfo[] cultureOps, int blocksize = 50, bool concurrency_control = false)
         {
-            UniResStoreLiteWriter joint = new UniResStoreLiteWriter();
-            joint.SetCultures(cultureOps);
-            if (db_name.ToLower().EndsWith(joint.FileExtensions[0].ToLower())) db_name = db_name.Substring(0, db_name.Length - joint.FileExtensions[0].Length);
-            else if (db_name.ToLower().EndsWith(joint.FileExtensions[1].ToLower())) db_name = db_name.Substring(0, db_name.Length - joint.FileExtensions[1].Length);
-            if (!File.Exists(db_name + joint.FileExtensions[0])) return Initialize(db_name, cultureOps, blocksize, concurrency_control);
+            UniResStoreLiteWriter rs = new UniResStoreLiteWriter();
+            rs.SetCultures(cultureOps);
+            if (db_name.ToLower().EndsWith(rs.FileExtensions[0].ToLower())) db_name = db_name.Substring(0, db_name.Length - rs.FileExtensions[0].Length);
+            else if (db_name.ToLower().EndsWith(rs.FileExtensions[1].ToLower())) db_name = db_name.Substring(0, db_name.Length - rs.FileExtensions[1].Length);
+            if (!File.Exists(db_name + rs.FileExtensions[0])) return Initialize(db_name, cultureOps, blocksize, concurrency_control);
 
-            FileStream didx = new FileStream(db_name + joint.FileExtensions[0], FileMode.Open, FileAccess.ReadWrite);
+            FileStream didx = new FileStream(db_name + rs.FileExtensions[0], FileMode.Open, FileAccess.ReadWrite);
             FileStream docs;
-            try { docs = new FileStream(db_name + joint.FileExtensions[1], FileMode.Open, FileAccess.ReadWrite); }
+            try { docs = new FileStream(db_name + rs.FileExtensions[1], FileMode.Open, FileAccess.ReadWrite); }
             catch { didx.Close(); throw; }
-            joint.IdMap = IndexTTree.SetupFromExistingStream(didx, false);
-            joint.IdMap.SetMaskedByte(19, 127);
+            rs.IdMap = IndexTTree.SetupFromExistingStream(didx, false);
+            rs.IdMap.SetMaskedByte(19, 127);
 
-            joint.Archive = LinkedFile.SetupFromExistingStream(docs, 0);
-            joint.Archive.Commit();
+            rs.Archive = LinkedFile.SetupFromExistingStream(docs, 0);
+            rs.Archive.Commit();
 
-            joint.didxname = db_name + joint.FileExtensions[0];
-            joint.dataname = db_name + joint.FileExtensions[1];
-            joint.backedUp = false;
+            rs.didxname = db_name + rs.FileExtensions[0];
+            rs.dataname = db_name + rs.FileExtensions[1];
+            rs.backedUp = false;
 
             if (concurrency_control)
             {
-                joint.control_concurrency = true;
-                joint.SetupResourceLocks();
+                rs.control_concurrency = true;
+                rs.SetupResourceLocks();
             }
 
-            return joint;
+            return rs;
         }
 
         protected override void backUp()
