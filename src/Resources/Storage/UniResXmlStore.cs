@@ -28,7 +28,7 @@ namespace GarreLix.Resources.Storage
 			set { isEnd = value; }
 		}
 		public bool ExternPaging { get { return false; } }
-		public bool AutoIdleCommit { get { return false; } set { ; } }
+		public bool AutoIdleCommit { get { return false; } set { } }
 
 		private string _filename = "";
 		protected string filename
@@ -62,7 +62,7 @@ namespace GarreLix.Resources.Storage
 		protected Hashtable Pages = new Hashtable();
 		private XmlDocument xdb = null;
 		private XmlNode currNode = null;
-		private int currBNodeI = -1;
+		private int currBlockIndex = -1;
 		private List<XmlStorageItemNode> ItemNodeList = null;
 		private Hashtable hiterators = new Hashtable();
 		private ResItemIndex first_ri = null;
@@ -121,22 +121,12 @@ namespace GarreLix.Resources.Storage
 
 		public LoginStatus LoginStore(string LoginStr)
 		{
-			LoginStatus status;
-
-			status = new LoginStatus();
-			status.Err = "";
-
-			return status;
+			return new LoginStatus() { Err = "" };
 		}
 
 		public LoginStatus ResetAccount(string LoginStr)
 		{
-			LoginStatus status;
-
-			status = new LoginStatus();
-			status.Err = "";
-
-			return status;
+			return new LoginStatus() { Err = "" };
 		}
 
 		public void ChangeOnlineStatus(OnlineStatus status)
@@ -283,7 +273,6 @@ namespace GarreLix.Resources.Storage
 		{
 			XmlNode block;
 			XmlNode item_node;
-			ResItemBase bi;
 
 			block = this.xdb.SelectSingleNode("/dbroot/texts/block[1]");
 			item_node = block == null ? null : block.SelectSingleNode("item[1]");
@@ -291,8 +280,7 @@ namespace GarreLix.Resources.Storage
 			resid = null;
 			if (currNode == null)
 				return null;
-				bi = getResItem(currNode, out resid);
-			return bi;
+			return getResItem(currNode, out resid);
 		}
 
 		/// <summary>
@@ -371,7 +359,7 @@ namespace GarreLix.Resources.Storage
 			ResItemBase bi = null;
 			string guid = block.Attributes["guid"].Value;
 			int LocID = Int32.Parse(ni.Attributes["lcid"].Value);
-			bool seed = ni.Attributes["seed"].Value == "true" ? true : false;
+			bool seed = ni.Attributes["seed"].Value == "true";
 			byte[] _guid = Utils.HexDecode(guid);
 
 			resid = GetDistID(_guid, LocID, seed);
@@ -379,13 +367,13 @@ namespace GarreLix.Resources.Storage
 			if (ct_attr == null || ct_attr.Value.ToLower().StartsWith("text/"))
 			{
 				bi = new ResStrItem();
-				((ResStrItem)(bi as ResStrItem)).InitText(getNodeText(data_node));
+				(bi as ResStrItem).InitText(getNodeText(data_node));
 				(bi as ResStrItem).Seed = seed;
 			}
 			else
 			{
 				bi = new ResBinItem();
-				((ResBinItem)(bi as ResBinItem)).InitData(getNodeData(data_node));
+				(bi as ResBinItem).InitData(getNodeData(data_node));
 				(bi as ResBinItem).Seed = seed;
 			}
 			if (ct_attr != null)
@@ -417,18 +405,18 @@ namespace GarreLix.Resources.Storage
 			XmlAttribute ct_attr = ni.ParentNode.Attributes["content-type"];
 			string guid = block.Attributes["guid"].Value;
 			int LocID = Int32.Parse(ni.Attributes["lcid"].Value);
-			bool seed = ni.Attributes["seed"].Value == "true" ? true : false;
+			bool seed = ni.Attributes["seed"].Value == "true";
 			byte[] _guid = Utils.HexDecode(guid);
 			byte[] distID = GetDistID(_guid, LocID, seed);
 
 			if (ct_attr == null || ct_attr.Value.ToLower().StartsWith("text/"))
 			{
-				((ResStrItemBase)(itm as ResStrItem)).InitText(getNodeText(data_node));
+				(itm as ResStrItem).InitText(getNodeText(data_node));
 				(itm as ResStrItem).Seed = seed;
 			}
 			else
 			{
-				((ResBinItemBase)(itm as ResBinItem)).InitData(getNodeData(data_node));
+				(itm as ResBinItem).InitData(getNodeData(data_node));
 				(itm as ResBinItem).Seed = seed;
 			}
 			if (ct_attr != null)
@@ -550,7 +538,7 @@ namespace GarreLix.Resources.Storage
 			if (ni == null)
 				return null;
 			byte[] resid;
-			return ((ResStrItem)getResItem(ni, out resid)) as ResStrItem;
+			return (ResStrItem)getResItem(ni, out resid);
 		}
 
 		private void lookupText(ResStrItem itm)
@@ -733,16 +721,16 @@ namespace GarreLix.Resources.Storage
 					while (block != null)
 					{
 						string guid = block.Attributes["guid"].Value;
-						XmlStorageItemNode xj = new XmlStorageItemNode();
-						xj.guid = guid;
-						xj.node = block;
+						XmlStorageItemNode entry = new XmlStorageItemNode();
+						entry.guid = guid;
+						entry.node = block;
 						// Keeps blocks whose guid falls between the page bounds, both ends
 						// inclusive. The hex strings are compared as strings, and an empty high
 						// bound leaves the range open-ended.
 						if ((string.Compare(lowguid, guid) <= 0) &&
 							(highguid == "" || string.Compare(highguid, guid) >= 0))
-							curNodeList.Add(xj);
-						ItemNodeList.Add(xj);
+							curNodeList.Add(entry);
+						ItemNodeList.Add(entry);
 						block = nextSibling(block);
 					}
 
@@ -755,30 +743,30 @@ namespace GarreLix.Resources.Storage
 					// comparison, so a bound whose block was removed still holds.
 					for (int i = 0; i < ItemNodeList.Count; i++)
 					{
-						XmlStorageItemNode xj = ItemNodeList[i];
-						string guid = xj.node.Attributes["guid"].Value;
+						XmlStorageItemNode entry = ItemNodeList[i];
+						string guid = entry.node.Attributes["guid"].Value;
 						if ((string.Compare(lowguid, guid) <= 0) &&
 							(highguid == "" || string.Compare(highguid, guid) >= 0))
-							curNodeList.Add(xj);
+							curNodeList.Add(entry);
 					}
 				}
 				for (int bi = 0; bi < curNodeList.Count; bi++)
 				{
 					bool seed = false;
 
-					XmlStorageItemNode xj = curNodeList[bi];
+					XmlStorageItemNode entry = curNodeList[bi];
 					XmlNode item_node;
 					if (lcid == 0)
 					{
 						// Culture 0 selects each block's seed item, whatever its actual culture.
-						item_node = xj.node.SelectSingleNode("item[@seed='true']");
+						item_node = entry.node.SelectSingleNode("item[@seed='true']");
 						seed = true;
 					}
 					else
 					{
-						item_node = xj.node.SelectSingleNode("item[@lcid='" + lcid + "']");
+						item_node = entry.node.SelectSingleNode("item[@lcid='" + lcid + "']");
 						if (item_node != null)
-							seed = item_node.Attributes["seed"] != null && item_node.Attributes["seed"].Value == "true" ? true : false;
+							seed = item_node.Attributes["seed"] != null && item_node.Attributes["seed"].Value == "true";
 					}
 					if (item_node == null)
 						continue;
@@ -815,8 +803,8 @@ namespace GarreLix.Resources.Storage
 						seed = true;
 					else
 					{
-						seed_attr = (item_node.ParentNode.Attributes["seed"]);
-						seed = seed_attr != null && seed_attr.Value == "true" ? true : false;
+						seed_attr = item_node.ParentNode.Attributes["seed"];
+						seed = seed_attr != null && seed_attr.Value == "true";
 					}
 					ResStrItem ri2 = new ResStrItem();
 					ri2.ID = guid;
@@ -861,24 +849,24 @@ namespace GarreLix.Resources.Storage
 			// Iterators are stored per thread, keyed by the current thread's hash code, so
 			// getItemList and getNextPageFrame on the same thread pick up this iterator.
 			hiterators[Thread.CurrentThread.GetHashCode()] = iter;
-			currBNodeI = 0;
+			currBlockIndex = 0;
 			ItemNodeList = new List<XmlStorageItemNode>();
-			XmlStorageItemNode xj;
+			XmlStorageItemNode entry;
 			// Only blocks that have a seed item in the seed culture become pages. Blocks without
 			// one are left out of paging.
-			nlist = xdb.SelectNodes("/dbroot/texts/block/item[@lcid='" + GarreLix.Resources.Shared.UniResStoreBase.SeedLCID + "' and @seed='true']/..");
+			nlist = xdb.SelectNodes("/dbroot/texts/block/item[@lcid='" + SeedLCID + "' and @seed='true']/..");
 			foreach (XmlNode bn in nlist)
 			{
-				xj = new XmlStorageItemNode();
-				xj.guid = bn.Attributes["guid"].Value;
-				xj.node = bn;
-				ItemNodeList.Add(xj);
+				entry = new XmlStorageItemNode();
+				entry.guid = bn.Attributes["guid"].Value;
+				entry.node = bn;
+				ItemNodeList.Add(entry);
 			}
 			ItemNodeList.Sort();
 
 			if (ItemNodeList.Count == 0)
 				return StoreMatchState.SM_ITEMEND;
-			nextTextNode(ref currBNodeI);
+			nextTextNode(ref currBlockIndex);
 			if (iter != null)
 				first_ri = iter.GetFirst();
 
@@ -893,11 +881,11 @@ namespace GarreLix.Resources.Storage
 		{
 			while (gidx < ItemNodeList.Count)
 			{
-				XmlStorageItemNode xj = ItemNodeList[gidx];
-				XmlNode n = xj.node.SelectSingleNode("item[1]");
+				XmlStorageItemNode entry = ItemNodeList[gidx];
+				XmlNode n = entry.node.SelectSingleNode("item[1]");
 				do
 				{
-					XmlAttribute ct_attr = xj.node.Attributes["content-type"];
+					XmlAttribute ct_attr = entry.node.Attributes["content-type"];
 					if (ct_attr == null || ct_attr.Value.ToLower().StartsWith("text/"))
 					{
 						return;
@@ -939,30 +927,30 @@ namespace GarreLix.Resources.Storage
 			page.highid = null;
 				// Reaching the end of the list returns false without filling the page, so the
 				// caller has to treat false as "no further frame".
-				if (currBNodeI == ItemNodeList.Count)
+				if (currBlockIndex == ItemNodeList.Count)
 					return false;
 			if (iter == null)
 			{
-				XmlStorageItemNode xj = ItemNodeList[currBNodeI++];
-				nextTextNode(ref currBNodeI);
+				XmlStorageItemNode entry = ItemNodeList[currBlockIndex++];
+				nextTextNode(ref currBlockIndex);
 				itemCount = 1;
-				page.lowid = Utils.HexDecode(xj.node.Attributes["guid"].Value);
+				page.lowid = Utils.HexDecode(entry.node.Attributes["guid"].Value);
 				if (itemCount == MaxItems)
-					page.highid = Utils.HexDecode(xj.node.Attributes["guid"].Value);
-				while (itemCount < MaxItems && currBNodeI < ItemNodeList.Count)
+					page.highid = Utils.HexDecode(entry.node.Attributes["guid"].Value);
+				while (itemCount < MaxItems && currBlockIndex < ItemNodeList.Count)
 				{
-					xj = ItemNodeList[currBNodeI++];
-					nextTextNode(ref currBNodeI);
+					entry = ItemNodeList[currBlockIndex++];
+					nextTextNode(ref currBlockIndex);
 					itemCount++;
 					if (itemCount == MaxItems)
-						page.highid = Utils.HexDecode(xj.node.Attributes["guid"].Value);
+						page.highid = Utils.HexDecode(entry.node.Attributes["guid"].Value);
 				}
 
-				// In list mode false means this frame reached the end. currBNodeI is set to -1 so
+				// In list mode false means this frame reached the end. currBlockIndex is set to -1 so
 				// that the next call does not read past the list.
-				if (currBNodeI == ItemNodeList.Count)
+				if (currBlockIndex == ItemNodeList.Count)
 				{
-					currBNodeI = -1;
+					currBlockIndex = -1;
 					return false;
 				}
 				else
@@ -1204,12 +1192,12 @@ namespace GarreLix.Resources.Storage
 		{
 			// The seed flag is the top bit of the last culture byte. It is masked off only while
 			// the integer is read and then put back, so the caller's buffer ends up unchanged.
-			seed = ((buf[start + 4 - 1] & 0x7F) != buf[start + 4 - 1]);
+			seed = (buf[start + UniResLCIDLen - 1] & 0x7F) != buf[start + UniResLCIDLen - 1];
 			if (seed)
 			{
-				buf[start + 4 - 1] = (byte)(buf[start + 4 - 1] & 0x7f);
+				buf[start + UniResLCIDLen - 1] = (byte)(buf[start + UniResLCIDLen - 1] & 0x7f);
 				int cid = Utils.RetrieveInt(buf, start);
-				buf[start + 4 - 1] = (byte)(buf[start + 4 - 1] | 0x80);
+				buf[start + UniResLCIDLen - 1] = (byte)(buf[start + UniResLCIDLen - 1] | 0x80);
 				return cid;
 			}
 			return Utils.RetrieveInt(buf, start);
@@ -1261,7 +1249,7 @@ namespace GarreLix.Resources.Storage
 			int offset = 0;
 			int sbegin = pos + m.Groups["str"].Captures[0].Index - m.Index;
 			ArrayList strs;
-			string cs = "";
+			string blockText = "";
 			strs = new ArrayList();
 			bool simple = (m.Groups["textblock"] == null) || (m.Groups["textblock"].Captures.Count == 0);
 			ArrayList rilist = new ArrayList();
@@ -1295,12 +1283,12 @@ namespace GarreLix.Resources.Storage
 					strs.Add(x);
 				}
 				else
-					cs += x.str;
+					blockText += x.str;
 			}
 			if (!simple)
 			{
 				match_str x = new match_str();
-				x.str = cs;
+				x.str = blockText;
 				x.ipos = sbegin;
 				// In block mode a single entry covers everything from the first captured string to
 				// the end of the match, and the captured pieces are joined into one text.
@@ -1309,15 +1297,14 @@ namespace GarreLix.Resources.Storage
 				x.global = true;
 				strs.Add(x);
 			}
-			foreach (object osi in strs)
+			foreach (match_str x in strs)
 			{
-				match_str x = (match_str)osi;
 				if (!x.global)
 					continue;
 				// currList maps source literal to text id, so a literal that repeats in the same
 				// run reuses its id and is not stored a second time.
 				bool newitem = currList[x.oldstr] == null;
-				string search = "";
+				string replacement = "";
 				string tid = "";
 				if (!newitem)
 				{
@@ -1330,20 +1317,20 @@ namespace GarreLix.Resources.Storage
 				}
 
 				if (x.start != "")
-					search += x.start + "+";
+					replacement += x.start + "+";
 				// Puts the resource call in place of the literal, keeping any surrounding
 				// concatenation pieces, for example start + Get_UNI_STR_RES(_T("id"),_T("text")) +
 				// end.
-				search += "Get_UNI_STR_RES(_T(\"" + tid + "\"),_T(\"" + x.str + "\"))";
+				replacement += "Get_UNI_STR_RES(_T(\"" + tid + "\"),_T(\"" + x.str + "\"))";
 				if (x.end != "")
-					search += "+" + x.end;
+					replacement += "+" + x.end;
 
 				// offset carries the running length change from earlier replacements, so positions
 				// taken from the original string still line up after the builder has grown or
 				// shrunk.
 				sb.Remove(x.ipos + offset, x.oldstr.Length);
-				sb.Insert(x.ipos + offset, search);
-				offset += search.Length - x.oldstr.Length;
+				sb.Insert(x.ipos + offset, replacement);
+				offset += replacement.Length - x.oldstr.Length;
 				if (newitem)
 				{
 					ResStrItem ri;
@@ -1500,10 +1487,10 @@ namespace GarreLix.Resources.Storage
 				// of XmlStorageItemNode.
 				if (ItemNodeList != null)
 				{
-					XmlStorageItemNode xj = new XmlStorageItemNode();
-					xj.node = block;
-					xj.guid = Item.ID;
-					ItemNodeList.Add(xj);
+					XmlStorageItemNode entry = new XmlStorageItemNode();
+					entry.node = block;
+					entry.guid = Item.ID;
+					ItemNodeList.Add(entry);
 					ItemNodeList.Sort();
 				}
 			}
@@ -1526,13 +1513,13 @@ namespace GarreLix.Resources.Storage
 					key = 1;
 				else
 					key = Int64.Parse(lastKey.Attributes["key"].Value) + 1;
-				XmlNode tkey = xdb.CreateElement("map");
-				indices.AppendChild(tkey);
+				XmlNode map_node = xdb.CreateElement("map");
+				indices.AppendChild(map_node);
 				XmlAttribute attr = xdb.CreateAttribute("key");
-				tkey.Attributes.Append(attr);
+				map_node.Attributes.Append(attr);
 				attr.Value = key.ToString();
 				XmlAttribute path_attr = xdb.CreateAttribute("path");
-				tkey.Attributes.Append(path_attr);
+				map_node.Attributes.Append(path_attr);
 				itm = xdb.CreateElement("item");
 				block.AppendChild(itm);
 				attr = xdb.CreateAttribute("lcid");
@@ -1556,10 +1543,10 @@ namespace GarreLix.Resources.Storage
 				// A CDATA section cannot hold "]]>", so it is stored escaped as "]_]_>_".
 				// getNodeText and getNodeData turn the marker back into "]]>" when reading.
 				cdata_sec.Value = Item.RawText.Replace("]]>", "]_]_>_");
-				XmlNode xcon = xdb.CreateElement("note");
-				itm.AppendChild(xcon);
+				XmlNode note_node = xdb.CreateElement("note");
+				itm.AppendChild(note_node);
 				XmlCDataSection cdata2_sec = xdb.CreateCDataSection("");
-				xcon.AppendChild(cdata2_sec);
+				note_node.AppendChild(cdata2_sec);
 				cdata2_sec.Value = Item.Note.Replace("]]>", "]_]_>_");
 			}
 			else
@@ -1576,8 +1563,8 @@ namespace GarreLix.Resources.Storage
 						}
 					}
 				}
-				XmlNode tn = itm.SelectSingleNode("note");
-				foreach (XmlNode cn in tn.ChildNodes)
+				XmlNode note_node = itm.SelectSingleNode("note");
+				foreach (XmlNode cn in note_node.ChildNodes)
 				{
 					if (cn.NodeType == XmlNodeType.CDATA)
 					{
@@ -1638,9 +1625,8 @@ namespace GarreLix.Resources.Storage
 					{
 						foreach (ResStrItem rb in rblock)
 						{
-							ResStrItem ri2 = rb;
 							DBMessages Msg;
-							insertTextRes(ri2, out Msg);
+							insertTextRes(rb, out Msg);
 							if (Msg != null && (!string.IsNullOrWhiteSpace(Msg.Error) || !string.IsNullOrWhiteSpace(Msg.Warning)))
 								msg.Add(Msg);
 						}
@@ -1657,9 +1643,8 @@ namespace GarreLix.Resources.Storage
 			{
 				foreach (ResStrItem rb in rblock)
 				{
-					ResStrItem ri2 = rb;
 					DBMessages Msg;
-					insertTextRes(ri2, out Msg);
+					insertTextRes(rb, out Msg);
 					if (Msg != null && (!string.IsNullOrWhiteSpace(Msg.Error) || !string.IsNullOrWhiteSpace(Msg.Warning)))
 						msg.Add(Msg);
 				}
@@ -1840,8 +1825,8 @@ namespace GarreLix.Resources.Storage
 						{
 							for (int i = 0; i < ItemNodeList.Count; i++)
 							{
-								XmlStorageItemNode xj = ItemNodeList[i];
-								if (xj.guid == item.ID)
+								XmlStorageItemNode entry = ItemNodeList[i];
+								if (entry.guid == item.ID)
 								{
 									ItemNodeList.RemoveAt(i);
 									break;
@@ -1873,8 +1858,8 @@ namespace GarreLix.Resources.Storage
 					{
 						for (int i = 0; i < ItemNodeList.Count; i++)
 						{
-							XmlStorageItemNode xj = ItemNodeList[i];
-							if (xj.guid == item.ID)
+							XmlStorageItemNode entry = ItemNodeList[i];
+							if (entry.guid == item.ID)
 							{
 								ItemNodeList.RemoveAt(i);
 								break;
@@ -1924,7 +1909,7 @@ namespace GarreLix.Resources.Storage
 		/// absolute, like "/dbroot[1]/texts[1]/block[5]/item[2]", so each later block's maps need
 		/// their block index lowered by one.
 		/// </summary>
-		private void UpdateIndices(XmlNode gn)
+		private void UpdateIndices(XmlNode block)
 		{
 			Regex rgx = new Regex(@"block\[(?<pos>\d+)\]",RegexOptions.Compiled);
 			Hashtable maps = new Hashtable();
@@ -1933,9 +1918,9 @@ namespace GarreLix.Resources.Storage
 			{
 				maps[n.Attributes["key"].Value] = n;
 			}
-			while (gn != null)
+			while (block != null)
 			{
-				nlist = gn.SelectNodes("item");
+				nlist = block.SelectNodes("item");
 				foreach (XmlNode n in nlist)
 				{
 					XmlNode map = maps[n.Attributes["key"].Value] as XmlNode;
@@ -1947,7 +1932,7 @@ namespace GarreLix.Resources.Storage
 					path = path.Insert(m.Groups["pos"].Index, bpos.ToString());
 					map.Attributes["path"].Value = path;
 				}
-				gn = nextSibling(gn);
+				block = nextSibling(block);
 			}
 		}
 
