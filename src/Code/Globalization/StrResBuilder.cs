@@ -97,7 +97,7 @@ namespace GarreLix.Code.Globalization
         /// </summary>
         public ArrayList Errors
         {
-            get { return erros; }
+            get { return errors; }
         }
 
         private LoginStatus _lstatus = null;
@@ -118,7 +118,7 @@ namespace GarreLix.Code.Globalization
             set { _lstatus = value; }
         }
 
-        private IOProgressHandler h = null;
+        private IOProgressHandler _progressHandler = null;
 
         /// <summary>
         /// Lock-free subscribe and unsubscribe: delegates are immutable, so each pass builds a new
@@ -130,7 +130,7 @@ namespace GarreLix.Code.Globalization
         {
             add
             {
-                IOProgressHandler c = this.h;
+                IOProgressHandler c = _progressHandler;
                 IOProgressHandler start;
                 do
                 {
@@ -138,13 +138,13 @@ namespace GarreLix.Code.Globalization
                     // Combine with a null start yields just the new handler, so the first
                     // subscriber needs no special case.
                     IOProgressHandler comparand = (IOProgressHandler)Delegate.Combine(start, value);
-                    c = Interlocked.CompareExchange<IOProgressHandler>(ref this.h, comparand, start);
+                    c = Interlocked.CompareExchange<IOProgressHandler>(ref _progressHandler, comparand, start);
                 }
                 while (c != start);
             }
             remove
             {
-                IOProgressHandler c = this.h;
+                IOProgressHandler c = _progressHandler;
                 IOProgressHandler start;
                 do
                 {
@@ -152,7 +152,7 @@ namespace GarreLix.Code.Globalization
                     // Removing the last handler leaves null, which OnProgress treats as no
                     // subscribers.
                     IOProgressHandler comparand = (IOProgressHandler)Delegate.Remove(start, value);
-                    c = Interlocked.CompareExchange<IOProgressHandler>(ref this.h, comparand, start);
+                    c = Interlocked.CompareExchange<IOProgressHandler>(ref _progressHandler, comparand, start);
                 }
                 while (c != start);
             }
@@ -165,7 +165,7 @@ namespace GarreLix.Code.Globalization
         protected virtual void OnProgress(string Task, string Unit, decimal Total, decimal Per)
         {
             // Reads the field once, so a remove on another thread cannot leave it null at the call.
-            IOProgressHandler handler = h;
+            IOProgressHandler handler = _progressHandler;
             if (handler != null)
                 handler(Task, Unit, Total, Per);
         }
@@ -191,10 +191,10 @@ namespace GarreLix.Code.Globalization
             //default: no implementation
         }
 
-        public virtual GarreLix.Resources.Shared.StoreInfo[] ListStoreInfo()
+        public virtual StoreInfo[] ListStoreInfo()
         {
             //default: no implementation
-            return new GarreLix.Resources.Shared.StoreInfo[] { };
+            return new StoreInfo[] { };
         }
 
         public virtual void SetSchema(string schema)
@@ -525,17 +525,14 @@ namespace GarreLix.Code.Globalization
         /// </summary>
         public virtual string UpdateResID(ResItemBase Member)
         {
-            string id =
-                Member.ID;
-
-            return id;
+            return Member.ID;
         }
 
         #endregion
 
         #region IStrResBuilder Members
 
-        private ArrayList erros = new ArrayList();
+        private ArrayList errors = new ArrayList();
 
         /// <summary>
         /// Walks the InnerException chain from the outermost exception inward, appending type,

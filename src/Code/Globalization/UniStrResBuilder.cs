@@ -37,25 +37,25 @@ namespace GarreLix.Code.Globalization
         {
             add
             {
-                SvcIdleEventHandler jd = _idleHandler;
-                SvcIdleEventHandler jd1;
+                SvcIdleEventHandler c = _idleHandler;
+                SvcIdleEventHandler start;
                 do
                 {
-                    jd1 = jd;
-                    SvcIdleEventHandler jd2 = (SvcIdleEventHandler)Delegate.Combine(jd1, value);
-                    jd = System.Threading.Interlocked.CompareExchange<SvcIdleEventHandler>(ref _idleHandler, jd2, jd1);
-                } while (jd != jd1);
+                    start = c;
+                    SvcIdleEventHandler comparand = (SvcIdleEventHandler)Delegate.Combine(start, value);
+                    c = System.Threading.Interlocked.CompareExchange<SvcIdleEventHandler>(ref _idleHandler, comparand, start);
+                } while (c != start);
             }
             remove
             {
-                SvcIdleEventHandler jd = _idleHandler;
-                SvcIdleEventHandler jd1;
+                SvcIdleEventHandler c = _idleHandler;
+                SvcIdleEventHandler start;
                 do
                 {
-                    jd1 = jd;
-                    SvcIdleEventHandler jd2 = (SvcIdleEventHandler)Delegate.Remove(jd1, (System.Delegate)value);
-                    jd = System.Threading.Interlocked.CompareExchange<SvcIdleEventHandler>(ref _idleHandler, jd2, jd1);
-                } while (jd != jd1);
+                    start = c;
+                    SvcIdleEventHandler comparand = (SvcIdleEventHandler)Delegate.Remove(start, value);
+                    c = System.Threading.Interlocked.CompareExchange<SvcIdleEventHandler>(ref _idleHandler, comparand, start);
+                } while (c != start);
             }
         }
         //-----
@@ -67,25 +67,25 @@ namespace GarreLix.Code.Globalization
         {
             add
             {
-                SvcStateEventHandler kd = _stateHandler;
-                SvcStateEventHandler kd1;
+                SvcStateEventHandler c = _stateHandler;
+                SvcStateEventHandler start;
                 do
                 {
-                    kd1 = kd;
-                    SvcStateEventHandler kd2 = (SvcStateEventHandler)Delegate.Combine(kd1, value);
-                    kd = System.Threading.Interlocked.CompareExchange<SvcStateEventHandler>(ref _stateHandler, kd2, kd1);
-                } while (kd != kd1);
+                    start = c;
+                    SvcStateEventHandler comparand = (SvcStateEventHandler)Delegate.Combine(start, value);
+                    c = System.Threading.Interlocked.CompareExchange<SvcStateEventHandler>(ref _stateHandler, comparand, start);
+                } while (c != start);
             }
             remove
             {
-                SvcStateEventHandler kd = _stateHandler;
-                SvcStateEventHandler kd1;
+                SvcStateEventHandler c = _stateHandler;
+                SvcStateEventHandler start;
                 do
                 {
-                    kd1 = kd;
-                    SvcStateEventHandler kd2 = (SvcStateEventHandler)Delegate.Remove(kd1, value);
-                    kd = System.Threading.Interlocked.CompareExchange<SvcStateEventHandler>(ref _stateHandler, kd2, kd1);
-                } while (kd != kd1);
+                    start = c;
+                    SvcStateEventHandler comparand = (SvcStateEventHandler)Delegate.Remove(start, value);
+                    c = System.Threading.Interlocked.CompareExchange<SvcStateEventHandler>(ref _stateHandler, comparand, start);
+                } while (c != start);
             }
         }
         //~~~~~~~~~~~~~~~~~~~~~~~~
@@ -94,7 +94,7 @@ namespace GarreLix.Code.Globalization
         /// -1 means no previous storage type. commitOld does nothing until the storage type has
         /// been changed at least once.
         /// </summary>
-        private ResStorageType oldStorageType = (ResStorageType)(-1);
+        private ResStorageType oldStorageType = ResStorageType.Unknown;
         private string _dbname = "";
         /// <summary>
         /// Keys are dbname + ":" + storage type. A key is present only for a store that opened
@@ -230,31 +230,22 @@ namespace GarreLix.Code.Globalization
         //-------
         public override string[] GetFileExtensions(ResStorageType ResType)
         {
-            IUniResStore rw;
-            //------------------
             switch (ResType)
             {
                 case ResStorageType.UniResLite: //UniResLite
-                    rw = new Storage.UniResStoreLiteReader();
-                    return rw.FileExtensions;
+                    return new Storage.UniResStoreLiteReader().FileExtensions;
                 case ResStorageType.Xml:
-                    rw = new Storage.UniResXmlStore();
-                    return rw.FileExtensions;
+                    return new Storage.UniResXmlStore().FileExtensions;
                 case ResStorageType.DotNetFile:
-                    rw = new Storage.DotNetResStore(true);
-                    return rw.FileExtensions;
+                    return new Storage.DotNetResStore(true).FileExtensions;
                 case ResStorageType.DotNetX:
-                    rw = new Storage.DotNetResXStore(true);
-                    return rw.FileExtensions;
+                    return new Storage.DotNetResXStore(true).FileExtensions;
                 case ResStorageType.DotNetDll:
-                    rw = new Storage.DotNetResStore(false);
-                    return rw.FileExtensions;
+                    return new Storage.DotNetResStore(false).FileExtensions;
                 case ResStorageType.DotNetDllX:
-                    rw = new Storage.DotNetResXStore(false);
-                    return rw.FileExtensions;
+                    return new Storage.DotNetResXStore(false).FileExtensions;
                 case ResStorageType.WinRT:
-                    rw = new Storage.WinRTReswStore();
-                    return rw.FileExtensions;
+                    return new Storage.WinRTReswStore().FileExtensions;
             }
             return new string[0];
         }
@@ -400,7 +391,7 @@ namespace GarreLix.Code.Globalization
         {
             StoreInfo store = null;
             // The storage type must be chosen before a database is created.
-            if (_stype == (ResStorageType)(-1)) throw new Exception("The storage type is not yet specified");
+            if (_stype == ResStorageType.Unknown) throw new Exception("The storage type is not yet specified");
             //---
             commitOld();
             //--------
@@ -504,7 +495,7 @@ namespace GarreLix.Code.Globalization
         //-------
         public override void LoadDatabase(string dbname)
         {
-            if (_stype == (ResStorageType)(-1)) throw new Exception("The storage type is not yet specified");
+            if (_stype == ResStorageType.Unknown) throw new Exception("The storage type is not yet specified");
             //---
             if (_loadedDb[dbname + ":" + _stype] != null) return;
             loadDatabase(dbname);
@@ -514,7 +505,7 @@ namespace GarreLix.Code.Globalization
         //-------
         public override void ReadDatabase(string dbname)
         {
-            if (_stype == (ResStorageType)(-1)) throw new Exception("The storage type is not yet specified");
+            if (_stype == ResStorageType.Unknown) throw new Exception("The storage type is not yet specified");
             //---
             if (_loadedDb[dbname + ":" + _stype] != null) return;
             loadDatabase(dbname, true);
@@ -523,7 +514,7 @@ namespace GarreLix.Code.Globalization
         //-------
         public override void ReloadDatabase(string dbname)
         {
-            if (_stype == (ResStorageType)(-1)) throw new Exception("The storage type is not yet specified");
+            if (_stype == ResStorageType.Unknown) throw new Exception("The storage type is not yet specified");
             //---
             Shutdown();
             loadDatabase(dbname);
@@ -665,7 +656,7 @@ namespace GarreLix.Code.Globalization
         //-------
         private void commitOld()
         {
-            if (oldStorageType == (ResStorageType)(-1) || ResWriter == null || _loadedDb.Count == 0)
+            if (oldStorageType == ResStorageType.Unknown || ResWriter == null || _loadedDb.Count == 0)
                 return;
             //----
             if (!DBClosed)
@@ -903,9 +894,9 @@ namespace GarreLix.Code.Globalization
         /// </summary>
         private void Import(IUniResStore rd, string in_dbname, int[] lcids, bool update)
         {
-            byte[] datatype;
+            byte[] resid;
             List<ResItemBase> l = new List<ResItemBase>();
-            Hashtable h = new Hashtable();
+            Hashtable seeds = new Hashtable();
             Errors.Clear();
             //--------
             DBMessages[] batch_msg_list;
@@ -916,7 +907,7 @@ namespace GarreLix.Code.Globalization
             OnProgress("Resource DB Import", "items", size, 0);
             try
             {
-                ResItemBase item = rd.FirstItem(out datatype);
+                ResItemBase item = rd.FirstItem(out resid);
                 if (item is ResStrItem) ((ResStrItem)item).Text = ((ResStrItem)item).Text.TrimEnd(trims);
                 //------
                 if (item != null)
@@ -925,17 +916,17 @@ namespace GarreLix.Code.Globalization
                     item.ProjectID = ProjectID;
                 }
                 //-------
-                while (!halt && datatype != null)
+                while (!halt && resid != null)
                 {
                     bool seed = (item is ResStrItem) ? ((ResStrItem)item).Seed : ((ResBinItem)item).Seed;
                     item.Update = update;
                     if (seed || IsSelected(item.LocID, lcids)) l.Add(item);
-                    if (seed) h[item.ID] = 1;
+                    if (seed) seeds[item.ID] = 1;
                     // A batch is flushed only when it holds at least bulk_size items and the
                     // current item's ID already has its seed in the batch. So a flush never
                     // happens on an item whose seed has not been seen in this batch. The batch may
                     // grow past bulk_size while it waits for such an item.
-                    if (l.Count >= bulk_size && h[item.ID] != null)
+                    if (l.Count >= bulk_size && seeds[item.ID] != null)
                     {
                         count += l.Count;
                         // Progress is a percentage because BasePageSize is 100. For example, 250
@@ -957,10 +948,10 @@ namespace GarreLix.Code.Globalization
                             }
                         }
                         l.Clear();
-                        h.Clear();
+                        seeds.Clear();
                     }
-                    item = rd.GetNextItem(out datatype);
-                    if (datatype != null)
+                    item = rd.GetNextItem(out resid);
+                    if (resid != null)
                     {
                         if (item is ResStrItem) ((ResStrItem)item).Text = ((ResStrItem)item).Text.TrimEnd(trims);
                         if (item.Note != null && item.Note.Trim() != "") item.Note = item.Note.TrimEnd(trims);
@@ -987,7 +978,7 @@ namespace GarreLix.Code.Globalization
                         }
                     }
                     l.Clear();
-                    h.Clear();
+                    seeds.Clear();
                 }
             }
             catch (Exception x)
@@ -1132,22 +1123,22 @@ namespace GarreLix.Code.Globalization
         //-------
         private void RawExport(IUniResStore wd, List<ResItemBase> l, int[] lcids, bool update)
         {
-            byte[] datatype;
-            Hashtable h = new Hashtable();
+            byte[] resid;
+            Hashtable seeds = new Hashtable();
             DBMessages[] batch_msg_list;
             bool halt = false;
             OnProgress("Resource DB Export, Counting ...", "items", 0, 0);
             decimal size = ResWriter.ItemCount(-1);
             int count = 0;
             OnProgress("Resource DB Export", "items", size, 0);
-            ResItemBase item = ResWriter.FirstItem(out datatype);
+            ResItemBase item = ResWriter.FirstItem(out resid);
             if (item is ResStrItem) ((ResStrItem)item).Text = ((ResStrItem)item).Text.TrimEnd(trims);
             if (item != null)
             {
                 item.ContextID = ContextID;
                 item.ProjectID = ProjectID;
             }
-            while (!halt && datatype != null)
+            while (!halt && resid != null)
             {
                 bool seed = (item is ResStrItem) ? ((ResStrItem)item).Seed : ((ResBinItem)item).Seed;
                 item.Update = update;
@@ -1155,11 +1146,11 @@ namespace GarreLix.Code.Globalization
                 if (sel)
                 { 
                   l.Add(item);
-                  if (seed) h[item.ID] = 1;
+                  if (seed) seeds[item.ID] = 1;
                 }
                 // Same seed-bounded flush rule as in Import. The destination is wd, while items
                 // are read from the open ResWriter.
-                if (l.Count >= bulk_size && h[item.ID] != null)
+                if (l.Count >= bulk_size && seeds[item.ID] != null)
                 {
                     count += l.Count;
                     decimal percent = ((decimal)BasePageSize * count) / size;
@@ -1189,8 +1180,8 @@ namespace GarreLix.Code.Globalization
                         }
                     }
                 }
-                item = ResWriter.GetNextItem(out datatype);
-                if (datatype != null)
+                item = ResWriter.GetNextItem(out resid);
+                if (resid != null)
                 {
                     if (item is ResStrItem) ((ResStrItem)item).Text = ((ResStrItem)item).Text.TrimEnd(trims);
                     if (item.Note != null && item.Note.Trim() != "") item.Note = item.Note.TrimEnd(trims);
@@ -1217,7 +1208,7 @@ namespace GarreLix.Code.Globalization
                 }
                 l.Clear();
             }
-            h.Clear();
+            seeds.Clear();
         }
         //-------
         private bool IsSeed(ResItemBase itm)
@@ -1227,7 +1218,7 @@ namespace GarreLix.Code.Globalization
         //-------
         private void SelectiveExport(IUniResStore wd, List<ResItemBase> l, int[] lcids, IResEnum iter, bool update)
         {
-            Hashtable h = new Hashtable();
+            Hashtable seeds = new Hashtable();
             DBMessages[] batch_msg_list;
             bool halt = false;
             OnProgress("Resource DB Export, Counting ...", "items", 0, 0);
@@ -1268,8 +1259,8 @@ namespace GarreLix.Code.Globalization
                 item.ContextID = ContextID;
                 item.ProjectID = ProjectID;
                 item.Update = update;
-                if (IsSeed(item)) h[item.ID] = 1;
-                if (l.Count >= bulk_size && h[item.ID] != null)
+                if (IsSeed(item)) seeds[item.ID] = 1;
+                if (l.Count >= bulk_size && seeds[item.ID] != null)
                 {
                   count += l.Count;
                   decimal percent = ((decimal)BasePageSize * count) / size;
@@ -1285,7 +1276,7 @@ namespace GarreLix.Code.Globalization
                       if (!halt) halt = batch_msg_list[n].Error != "";
                     }
                   }
-                  l.Clear(); h.Clear();
+                  l.Clear(); seeds.Clear();
                   if (wd is UniResStoreBase)
                   {
                     if (count > 0 && count % (BasePageSize * bulk_size) == 0)
@@ -1313,13 +1304,13 @@ namespace GarreLix.Code.Globalization
                   if (!halt) halt = batch_msg_list[n].Error != "";
                 }
               }
-              l.Clear(); h.Clear();
+              l.Clear(); seeds.Clear();
             }
         }
         //-------
         public override string[] GetPages(string culture, IResEnum iter, out StoreMatchState matchState, Nullable<Boolean> textOnly = null)
         {
-            if (ResWriter == null || _stype == (ResStorageType)(-1))
+            if (ResWriter == null || _stype == ResStorageType.Unknown)
             {
                 matchState = StoreMatchState.NoMatch;
                 return new string[0];
@@ -1399,13 +1390,13 @@ namespace GarreLix.Code.Globalization
                 {
                     if (de.Value is ResStrItem)
                     {
-                        ResStrItem atr = de.Value as ResStrItem;
-                        atr.TransactMode = tm;
+                        ResStrItem itm = de.Value as ResStrItem;
+                        itm.TransactMode = tm;
                         if (Lookup != null)
                         {
                             KeyVal kv = new KeyVal();
                             kv.Key = de.Key as string;
-                            kv.Value = atr;
+                            kv.Value = itm;
                             Lookup.Add(kv);
                             Lookup.Sort();
                         }
@@ -1421,13 +1412,13 @@ namespace GarreLix.Code.Globalization
                         ArrayList l = de.Value as ArrayList;
                         foreach (Object o in l)
                         {
-                            ResStrItem atr = (ResStrItem)o;
-                            atr.TransactMode = tm;
+                            ResStrItem itm = (ResStrItem)o;
+                            itm.TransactMode = tm;
                             if (Lookup != null)
                             {
                                 KeyVal kv = new KeyVal();
                                 kv.Key = de.Key as string;
-                                kv.Value = atr;
+                                kv.Value = itm;
                                 Lookup.Add(kv);
                             }
                         }
@@ -1520,8 +1511,8 @@ namespace GarreLix.Code.Globalization
                     if (ll.Count >= bulk_size)
                     {
                         batch_msg_list = null;
-                        ResStrItem[] batr_lst = ll.Where(d => d is ResStrItem).Select(d => d as ResStrItem).ToArray();
-                        ResWriter.AddTextResBlock(batr_lst, out batch_msg_list);
+                        ResStrItem[] textItems = ll.OfType<ResStrItem>().ToArray();
+                        ResWriter.AddTextResBlock(textItems, out batch_msg_list);
                         if (batch_msg_list != null)
                         {
                             for (int n = 0; n < batch_msg_list.Length; n++)
@@ -1530,10 +1521,10 @@ namespace GarreLix.Code.Globalization
                                 if (!halt) halt = batch_msg_list[n].Error != "";
                             }
                         }
-                        ResBinItem[] bbatr_lst = ll.Where(d => d is ResBinItem).Select(d => d as ResBinItem).ToArray();
-                        if (bbatr_lst.Length > 0)
+                        ResBinItem[] dataItems = ll.OfType<ResBinItem>().ToArray();
+                        if (dataItems.Length > 0)
                         {
-                            ResWriter.AddDataResBlock(bbatr_lst, out batch_msg_list);
+                            ResWriter.AddDataResBlock(dataItems, out batch_msg_list);
                             if (batch_msg_list != null)
                             {
                                 for (int n = 0; n < batch_msg_list.Length; n++)
@@ -1553,8 +1544,8 @@ namespace GarreLix.Code.Globalization
             if (!halt && ll.Count > 0)
             {
                 batch_msg_list = null;
-                ResStrItem[] batr_lst = ll.Where(d => d is ResStrItem).Select(d => d as ResStrItem).ToArray();
-                ResWriter.AddTextResBlock(batr_lst, out batch_msg_list);
+                ResStrItem[] textItems = ll.OfType<ResStrItem>().ToArray();
+                ResWriter.AddTextResBlock(textItems, out batch_msg_list);
                 if (batch_msg_list != null)
                 {
                     for (int n = 0; n < batch_msg_list.Length; n++)
@@ -1564,10 +1555,10 @@ namespace GarreLix.Code.Globalization
                     }
                 }
                 //----
-                ResBinItem[] bbatr_lst = ll.Where(d => d is ResBinItem).Select(d => d as ResBinItem).ToArray();
-                if (bbatr_lst.Length > 0)
+                ResBinItem[] dataItems = ll.OfType<ResBinItem>().ToArray();
+                if (dataItems.Length > 0)
                 {
-                    ResWriter.AddDataResBlock(bbatr_lst, out batch_msg_list);
+                    ResWriter.AddDataResBlock(dataItems, out batch_msg_list);
                     if (batch_msg_list != null)
                     {
                         for (int n = 0; n < batch_msg_list.Length; n++)
@@ -1587,13 +1578,11 @@ namespace GarreLix.Code.Globalization
                 {
                     if (ResTable[s] is ResStrItem)
                     {
-                        ResStrItem a1 = ResTable[s] as ResStrItem;
-                        ResetText(a1);
+                        ResetText(ResTable[s] as ResStrItem);
                     }
                     else if (ResTable[s] is ResBinItem)
                     {
-                        ResBinItem b1 = ResTable[s] as ResBinItem;
-                        ResetData(b1);
+                        ResetData(ResTable[s] as ResBinItem);
                     }
                     else
                     {
@@ -1814,7 +1803,7 @@ namespace GarreLix.Code.Globalization
         {
             Errors.Clear();
             if (currList == null) InitResource();
-            DBMessages[] msgs = default(DBMessages[]);
+            DBMessages[] msgs = null;
             // The .NET storage types get a table per page in currList. The other types share the
             // whole of currList.
             if (StorageType == ResStorageType.DotNetX || StorageType == ResStorageType.DotNetFile
@@ -1849,10 +1838,10 @@ namespace GarreLix.Code.Globalization
             //----
             foreach (XmlNode n in nl)
             {
-                XmlNodeList n2 = n.SelectNodes(".//control/text");
+                XmlNodeList controlTexts = n.SelectNodes(".//control/text");
                 //----
                 string guid;
-                foreach (XmlNode n1 in n2)
+                foreach (XmlNode n1 in controlTexts)
                 {
                     // The guid attribute is required; a text node without it throws.
                     guid = n1.Attributes["guid"].Value;
@@ -1876,9 +1865,9 @@ namespace GarreLix.Code.Globalization
                     }
                 }
                 //----
-                XmlNodeList n3 = n.SelectNodes(".//menu/text");
+                XmlNodeList menuTexts = n.SelectNodes(".//menu/text");
                 //----
-                foreach (XmlNode n1 in n3)
+                foreach (XmlNode n1 in menuTexts)
                 {
                     guid = n1.Attributes["guid"].Value;
                     foreach (XmlNode n0 in n1.ChildNodes)
@@ -1967,7 +1956,7 @@ namespace GarreLix.Code.Globalization
                 ResWriter.ShutDown();
                 _loadedDb.Clear();
             }
-            oldStorageType = (ResStorageType)(-1);
+            oldStorageType = ResStorageType.Unknown;
             DBClosed = true;
         }
         //-------
